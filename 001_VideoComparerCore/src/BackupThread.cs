@@ -1,0 +1,313 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using VideoComparerCore;
+
+/// <summary>
+/// Background worker. Every five minutes it logs the queue sizes and, when tracing, low memory. It
+/// then writes the completed comparison cache to disk through a temporary file.
+/// </summary>
+internal class BackupThread : VcClassThread
+{// threaded local class
+
+    protected ComparisonSession Session;// reference to parent
+
+    /// <summary>Default constructor </summary>
+    public BackupThread()
+    {
+        // bDispose becomes true only after the body finishes, so the finally block disposes the
+        // instance only when construction throws part way.
+        bool bDispose = false;
+        try
+        {
+            Session = null;
+            bDispose = true;
+        }
+        finally
+        {
+            if (bDispose == false) Dispose(true);
+        }
+
+    }// end of constructor
+
+    public override void DoWork()
+    {
+        string sSrcFileName = null;
+        string sTempFileName = null;
+
+        string sString, sString1;
+
+        VcCacheContainer VcCacheContainerTmp = null;
+
+        int [] intArrayTmp = null;
+
+        VcCacheFile VcCacheFileTmp = null;
+        VcCacheCompare vcCacheCompareTmp = null;
+
+        CacheStorage record32Final = null;
+        CacheStorage record32Src = null;
+
+        Exception exceptionTmp1 = null, exceptionTmp2 = null;
+
+        PerformanceCounter performanceCounterTmp = null;
+        Stopwatch stopWatch = null;
+
+        bool bTrace;
+        int nCnt;
+        m_bIsCompleted = false;
+
+        m_bIsException = false;
+
+        // Session must be assigned through _Deleted before the thread starts; without it the
+        // thread marks itself completed and exits at once.
+        if (Session == null)
+        {
+            m_bIsCompleted = true;
+            Trace.TraceError("\tVcThreadBackup error line {0}", 22);
+            return;
+        }
+
+        try
+        {
+            if (Session.IsBusy) Trace.TraceInformation("\tVcThreadBackup start\tname={0}\tid={1}", Thread.CurrentThread.Name, Thread.CurrentThread.GetHashCode());
+
+            // get Session fields under lock
+            if (Monitor.TryEnter(Session, 30 * 1000) == false)
+            {
+                m_bIsCompleted = true;
+                Trace.TraceError("\tVcThreadBackup error line {0}", 34);
+                return;
+            }
+            // The trace flag is read once, under the lock, so later changes to IsBusy do not
+            // change logging for this run.
+            bTrace = Session.IsBusy;
+
+            Monitor.Exit(Session);
+
+            sSrcFileName = ComparisonSession.PartCachePath();
+            sTempFileName = sSrcFileName + ".temp";
+
+            while (m_bStopThread==false)
+            {
+                // wait while suspended
+                while (m_bSuspendThread == true && m_bStopThread == false)
+                {
+                    // The thread keeps pinging while suspended so that a watcher still sees it as
+                    // alive.
+                    EventPing.Set();
+                    Thread.Sleep(10);
+                }
+
+                // wait before
+                stopWatch = new Stopwatch();
+                stopWatch.Start();
+                // 5 * 60 * 1000 = 300000 ms between saves. Polling every 500 ms means a stop
+                // request is honoured within about half a second.
+                while (m_bStopThread == false && stopWatch.ElapsedMilliseconds < 5 * 60 * 1000)
+                {
+                    EventPing.Set();
+                    Thread.Sleep(500);
+                }
+                if (m_bStopThread == true) break;
+
+                if (bTrace == true)
+                {
+                    try
+                    {
+                        performanceCounterTmp = new PerformanceCounter("Memory", "Available MBytes");
+                        // Logs only when fewer than 100 MB are reported as available. Counter
+                        // failures are traced and do not stop the save.
+                        if (performanceCounterTmp.NextValue() < 100) Trace.TraceInformation("\tWarning low memory available ({0} MB)", performanceCounterTmp.NextValue().ToString());
+                    }
+                    catch (Exception exception)
+                    {
+                        exceptionTmp2 = exception;
+                        Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 80, exceptionTmp2.Message, exceptionTmp2.StackTrace);
+                    }
+                }
+
+                // log pending queues
+                if (Monitor.TryEnter(Session, 30 * 1000) == false)
+                {
+                    m_bIsCompleted = true;
+                    Trace.TraceError("\tVcThreadBackup error line {0}", 88);
+                    return;
+                }
+                sString = "\tQueueComparePending";
+                for (nCnt = 0; nCnt < Session.ProcessQueues.Length; nCnt++) sString += String.Format("\t{0}", Session.ProcessQueues[nCnt].Count);
+
+                sString1 = "\tQueueKfsPending";
+                for (nCnt = 0; nCnt < Session.ReadQueues.Length; nCnt++)
+                {
+                    sString1 += String.Format("\t{0}", Session.ReadQueues[nCnt].Count);
+                }
+
+                // The lock is released before tracing so the session is held only while the counts
+                // are read.
+                Monitor.Exit(Session);
+
+                Trace.TraceInformation(sString);
+                Trace.TraceInformation(sString1);
+
+                // get cache list under lock
+                if (Monitor.TryEnter(Session.CurrentOperation, 30 * 1000) == false)
+                {
+                    m_bIsCompleted = true;
+                    Trace.TraceError("\tVcThreadBackup error line {0}", 109);
+                    return;
+                }
+                if (Session.ReadyItems.Count >= 1)
+                {
+                    VcCacheContainerTmp = new VcCacheContainer();
+
+                    intArrayTmp = new int[Session.ReadyItems.Count];
+                    nCnt = 0;
+                    for (int nCnt2 = 0; nCnt2 < Session.ReadyItems.Count; nCnt2++)
+                    {
+                        // Only non-null, valid and complete items that have keyframe timestamps
+                        // are saved.
+                        if
+                        (
+                            Session.ReadyItems[nCnt2] != null
+                            && Session.ReadyItems[nCnt2].CacheFile.reportStatus == ReportStatus.Valid
+                            && Session.ReadyItems[nCnt2].CacheFile.ArnDiffKfTimeStamp.Length > 0
+                            && Session.ReadyItems[nCnt2].IsComplete == true
+                        )
+                        {
+                            // An item is skipped when its Next holds an equal cache file, so a run
+                            // of equal consecutive entries contributes only its last one.
+                            if (Session.ReadyItems[nCnt2].Next == null || Session.ReadyItems[nCnt2].CacheFile.IsEqual(Session.ReadyItems[nCnt2].Next.CacheFile) == false)
+                            {
+                                VcCacheFileTmp = Session.ReadyItems[nCnt2].CacheFile.Clone();
+                                // intArrayTmp records each saved file's original index in list
+                                // order. It is trimmed to the saved count below.
+                                intArrayTmp[nCnt] = VcCacheFileTmp.nFileIndex;
+                                nCnt++;
+                                VcCacheContainerTmp.ListVcCacheFile.Add(VcCacheFileTmp);
+                            }
+                        }
+                    }
+                    Array.Resize(ref intArrayTmp, nCnt);
+                    // The duplicate data is taken while CurrentOperation is still locked, so it
+                    // matches the file list just collected.
+                    vcCacheCompareTmp = Session.GetDuplicateFinal(false);
+                    Monitor.Exit(Session.CurrentOperation);
+                    if (vcCacheCompareTmp != null)
+                    {
+                        // After a successful remap, files are renumbered 0..n-1 in list order to
+                        // match the remapped comparison; original indexes 4, 9 and 12 become 0, 1
+                        // and 2. When the remap fails, the files are saved without comparison
+                        // data.
+                        if (vcCacheCompareTmp.RemapFileIndex(intArrayTmp) == true)
+                        {
+                            for (nCnt = 0; nCnt < intArrayTmp.Length; nCnt++)
+                            {
+                                VcCacheContainerTmp.ListVcCacheFile[nCnt].nFileIndex = nCnt;
+                            }
+                            VcCacheContainerTmp.ListVcCacheCompareSession.Add(vcCacheCompareTmp);
+                        }
+                    }
+                    else
+                    {
+                        if (bTrace == true) Trace.TraceInformation("\tSaveCache no ArrayDuplicateFound created");
+                    }
+                    record32Final = new CacheStorage();
+                    record32Final._Deleted = VcCacheContainerTmp;
+                    VcCacheContainerTmp.RemoveUnreportedNewFiles();
+
+                    try
+                    {
+                        bool bSaveCache = false;
+                        // The cache is written to the temp file and reloaded to check it before it
+                        // replaces the real cache. A failed save or load leaves the previous cache
+                        // file untouched.
+                        if (record32Final.Save(sTempFileName) == true)
+                        {
+                            record32Src = new CacheStorage();
+                            if (record32Src.Load(sTempFileName) == true)
+                            {
+                                record32Src.Dispose();
+                                // File.Move throws when the destination exists, so the old cache
+                                // is deleted first.
+                                if (File.Exists(sSrcFileName)) File.Delete(sSrcFileName);
+                                File.Move(sTempFileName, sSrcFileName);
+                                bSaveCache = true;
+                                if (bTrace == true) Trace.TraceInformation("\tBackup SaveCache done");
+                            }
+                            else
+                            {
+                                record32Src.Dispose();
+                            }
+                        }
+                        // Removes the temp file left by a failed save or load.
+                        if (File.Exists(sTempFileName))
+                        {
+                            File.Delete(sTempFileName);
+                        }
+
+                    }
+                    catch (Exception exception)
+                    {
+                        exceptionTmp2 = exception;
+                        Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 198, exceptionTmp2.Message, exceptionTmp2.StackTrace);
+                    }
+                    // Disposed whether or not the save threw.
+                    record32Final.Dispose();
+                }
+                else Monitor.Exit(Session.CurrentOperation);
+            }
+        }
+        catch (Exception exception)
+        {
+            exceptionTmp1 = exception;
+            Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 213, exceptionTmp1.Message, exceptionTmp1.StackTrace);
+            // Monitor.Exit throws SynchronizationLockException when the lock is not held by this
+            // thread; that exception is swallowed here.
+            try
+            {
+                Monitor.Exit(Session);
+            }
+            catch (Exception)
+            {
+
+            }
+            m_bIsException = true;
+        }
+
+        if (Session.IsBusy == true) Trace.TraceInformation("\tVcThreadBackup stop");
+        m_bIsCompleted = true;
+        return;
+    }// end of DoWork
+
+
+    public ComparisonSession _Deleted
+    {
+        get
+        {
+            return Session;
+        }
+        set
+        {
+            Session = value;
+        }
+    }
+
+    protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool bDisposing)
+    {
+        if (bDisposing == true)
+        {
+            try
+            {
+            }
+            finally { base.Dispose(true); }
+        }
+        else
+        {
+            base.Dispose(false);
+        }
+    }// end of Dispose
+
+}// end of class BackupThread

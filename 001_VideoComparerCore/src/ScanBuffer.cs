@@ -1,0 +1,62 @@
+using System;
+
+class ScanBuffer : IDisposable
+{
+    protected double Weight;
+    protected int[][] Buckets;
+    protected int ElementCount;
+    protected int BlockSize;
+    protected unsafe ulong* NativeBuffer;
+    protected bool Ready;                   // valid flag
+
+    public unsafe ScanBuffer()
+    {
+        Weight = 1;
+        Buckets = null;
+
+        ElementCount = 0;
+        BlockSize = 0;
+        NativeBuffer = null;
+        Ready = false;
+    }
+
+    #region Dispose
+
+    protected virtual unsafe void Dispose13(bool disposing)
+    {
+        if (disposing)
+        {
+            if (Buckets != null)
+            {
+                for (int i = 0; i < Buckets.Length; ++i)
+                {
+                    if (Buckets[i] != null)
+                    {
+                        Buckets[i] = null;
+                    }
+                }
+                Buckets = null;
+            }
+
+            ulong* ptmp = NativeBuffer;
+            if (ptmp != null)
+            {
+                NativeHeap.Free(ptmp);
+            }
+            NativeBuffer = null;
+        }
+    }
+
+    public void Dispose()
+    {
+        this.Dispose13(true);
+        GC.SuppressFinalize(this);
+    }
+
+    #endregion
+
+    public bool IsReady()
+    {
+        return Ready;
+    }
+}

@@ -1,0 +1,485 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using System.Runtime.InteropServices;
+
+namespace VideoComparerCtrl
+{
+    unsafe public partial class ExplorerExCtrl : TreeView3States
+    {
+        protected void* m_pDesktop;
+        protected void* m_pShellMalloc;
+
+        protected bool m_bIsInit;
+        protected bool m_bScanHiddenFolder;
+
+        protected uint m_ulSHChangeNotifyRegister;
+        
+        protected char* m_sPathPrevious;
+        protected char* m_sPathNew;
+
+        protected IntPtr m_lphimlLarge;
+        protected IntPtr m_lphimlSmall;
+
+        #region DllImport
+
+        
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
+        static extern bool DestroyIcon(IntPtr p0);
+        
+        
+        [DllImport("shell32.dll", EntryPoint = "#71")]
+        static extern bool Shell_GetImageLists(
+              ref IntPtr p0,
+              ref IntPtr p1);
+        
+        
+        [DllImport("shell32.dll", EntryPoint = "#2", SetLastError = true, CharSet = CharSet.Auto)]
+        static extern uint SHChangeNotifyRegister(
+               IntPtr p0,
+               int p1,
+               int p2,
+               uint p3,
+               int p4,
+               ShellChangeEntry* p5);
+
+        
+        [DllImport("shell32.dll", EntryPoint = "#4", CharSet = CharSet.Auto)]
+        static extern bool SHChangeNotifyDeregister(uint p0);
+
+        
+        [DllImport("comctl32.dll", SetLastError = true)]
+        static extern IntPtr ImageList_GetIcon(IntPtr p0, int p1, int p2);
+
+        
+        [DllImport("Shell32.dll", EntryPoint = "#660")]
+        static extern bool EnableFileChangeNotifications(
+              bool p0);
+        #endregion
+
+        // Constructor
+        public ExplorerExCtrl()
+        {
+            char* pCharter;
+
+            m_pDesktop = null;
+
+            m_pShellMalloc = null;
+
+            m_bIsInit = false;
+            m_bScanHiddenFolder = false;
+
+            m_ulSHChangeNotifyRegister = 0;
+
+            // Each buffer is 66000 bytes, which holds 33000 UTF-16 characters. It starts as an
+            // empty string.
+            pCharter = (char*)Marshal.AllocHGlobal(66000);
+            m_sPathPrevious = pCharter;
+            *m_sPathPrevious = '\0';
+
+            pCharter = (char*)Marshal.AllocHGlobal(66000);
+            m_sPathNew = pCharter;
+            *m_sPathNew = '\0';
+
+            m_lphimlLarge = IntPtr.Zero;
+            m_lphimlSmall = IntPtr.Zero;
+        }
+
+        // Function:   IsInit
+        // Returns:    Returns true if the Shell COM was initialiazed
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool IsInit()
+        {
+            return m_bIsInit;
+        }
+
+        // Function:   put_ScanHiddenFolder
+        // Desc:       Determinates if the tree has to scan/display the hidden folders (and files)
+
+        public bool ScanHiddenFolder
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get { return m_bScanHiddenFolder; }
+            [param: MarshalAs(UnmanagedType.U1)]
+            set { m_bScanHiddenFolder = value; }
+        }
+
+        protected override void OnBeforeExpand(TreeViewCancelEventArgs treeViewCancelEventArgs)
+        {
+            NativeResourceHolder pItemData = null;
+            Cursor cursor = null;
+
+            if (treeViewCancelEventArgs != null && treeViewCancelEventArgs.Node != null && treeViewCancelEventArgs.Node.Tag != null)
+            {
+                // We search for sub-folder
+                pItemData = (NativeResourceHolder)treeViewCancelEventArgs.Node.Tag;
+
+                // Subfolders are loaded only when the node is not yet enabled, so each node is
+                // filled just once. The earlier cursor is restored after the load.
+                if (!pItemData.IsEnabled)
+                {
+                    cursor = this.Cursor;
+                    this.Cursor = Cursors.WaitCursor;
+
+                    UpdateNode(treeViewCancelEventArgs.Node, false, true, false);
+                   
+                    this.Cursor = cursor;
+                }
+            }
+
+            base.OnBeforeExpand(treeViewCancelEventArgs);
+        }
+
+        protected override void OnAfterCheck(TreeViewEventArgs treeViewEventArgs)
+        {
+            NativeResourceHolder pItemData = null;
+            Cursor cursor = null;
+
+            if (treeViewEventArgs != null && treeViewEventArgs.Node != null && treeViewEventArgs.Node.Tag != null)
+            {
+                // We search for sub-folder
+
+                if (treeViewEventArgs.Node.Checked)
+                {
+                    pItemData = (NativeResourceHolder)treeViewEventArgs.Node.Tag;
+
+                    // Checking a node loads its subfolders only if they are not loaded yet and the
+                    // node is active. Unchecking never loads anything.
+                    if (!pItemData.IsEnabled)
+                    {
+                        if (pItemData.IsActive)
+                        {
+                            cursor = this.Cursor;
+                            this.Cursor = Cursors.WaitCursor;
+
+                            UpdateNode(treeViewEventArgs.Node, false, true, false);
+
+                            this.Cursor = cursor;
+                        }
+                    }
+                }
+            }
+
+            base.OnAfterCheck(treeViewEventArgs);
+        }
+
+        protected override void OnKeyDown(KeyEventArgs keyEventArgs)
+        {
+            Cursor cursor = null;
+            if (keyEventArgs != null)
+            {
+                if (keyEventArgs.KeyCode == Keys.F5)
+                {
+                    if (Nodes.Count > 0)
+                    {
+                        cursor = this.Cursor;
+                        this.Cursor = Cursors.WaitCursor;
+
+                        // F5 refreshes starting from the first root node only. Any other root
+                        // nodes are not refreshed.
+                        UpdateNode(Nodes[0], false, false, true);
+
+                        this.Cursor = cursor;
+                    }
+                }
+            }
+
+            base.OnKeyDown(keyEventArgs);
+        }
+
+        protected void InternalmEnumDirectories(TreeNodeCollection pNodeCollection, ref string[] pDirectories, int* nDirectoriesCount)
+        {
+            NativeResourceHolder pItemData;
+            TreeNode pNode;
+
+            pNode = null;
+            pItemData = null;
+
+            foreach (TreeNode nodeIt in pNodeCollection)
+            {
+                pNode = nodeIt;
+
+                pItemData = (NativeResourceHolder)pNode.Tag;
+                if (pItemData != null)
+                {
+                    if (pItemData.CheckedState == CheckState.Checked)
+                    {
+                        // Levels 0 and 1 are only walked through, and only checked nodes at level
+                        // 2 or deeper add their path. A checked level-2 node adds its own path and
+                        // its children are not visited, so one checked folder gives one entry for
+                        // its whole subtree.
+                        if (pNode.Level < 2)
+                        {
+                            this.InternalmEnumDirectories(pNode.Nodes, ref pDirectories, nDirectoriesCount);
+                        }
+                        else if (pItemData.PrimaryText != null && pItemData.PrimaryText.Length > 0)
+                        {
+                            // Stores the path at the current count and then advances it; the array
+                            // grows by 64 slots as soon as it is full, so the next store always
+                            // has room. Example: with length 64, the 64th path makes the count 64
+                            // and the array becomes 128 long.
+                            pDirectories[*nDirectoriesCount] = pItemData.PrimaryText;
+
+                            *nDirectoriesCount = *nDirectoriesCount + 1;
+
+                            if (*nDirectoriesCount >= pDirectories.Length)
+                            {
+                                Array.Resize(ref pDirectories, pDirectories.Length + 64);
+                            }
+                        }
+                    }
+                    else if (pItemData.CheckedState == CheckState.Indeterminate)
+                    {
+                        this.InternalmEnumDirectories(pNode.Nodes, ref pDirectories, nDirectoriesCount);
+                    }
+                }
+            }
+        }
+       
+        protected int AddIcon(int nSystemIcon, Icon pIcon)
+        {
+            string strBuf = null;
+            int nImageIndex = 0;
+            int nFindImageIndex = -1;
+
+            strBuf = "";
+            // Icons are keyed by the system icon number written as text, so each system icon is
+            // stored only once. A negative number gets no key and no lookup, so it is always added
+            // again.
+            if (nSystemIcon >= 0)
+            {
+                strBuf = string.Format("{0}", nSystemIcon);
+                nFindImageIndex = ImageListIcon.Images.IndexOfKey(strBuf);
+            }
+
+            if(nFindImageIndex >= 0)
+            {
+                nImageIndex = nFindImageIndex;
+
+                // When the icon is already cached, the handle passed in is destroyed here, so the
+                // caller must not use it afterwards.
+                if(pIcon != null)
+                {
+                    DestroyIcon(pIcon.Handle);
+                }
+            }
+            else
+            {
+                // The new image is appended, so its index is the count taken before the add.
+                nImageIndex = ImageListIcon.Images.Count;
+
+                if(pIcon != null)
+                {
+                    if(strBuf.Length > 0)
+                    {
+                        ImageListIcon.Images.Add(strBuf, pIcon);
+                    }
+                    else
+                    {
+                        ImageListIcon.Images.Add(pIcon);
+                    }
+                }
+                else
+                {
+                    // With no icon to add and no cached match, index 0 is returned, so such nodes
+                    // show the first image.
+                    return 0;
+                }                
+            }
+
+            return nImageIndex;
+        }
+
+        protected void Release()
+        {
+            // Deregistration happens only for a live registration. The handle is then set to zero,
+            // so a second call does nothing.
+            if(m_ulSHChangeNotifyRegister != 0)
+            {
+                SHChangeNotifyDeregister(m_ulSHChangeNotifyRegister);
+            }
+            m_ulSHChangeNotifyRegister = 0;
+
+            this.ReleaseNodes(Nodes);
+        }
+
+        protected void ClearEmptyNodes(TreeNodeCollection pNodeCollection)
+        {
+            NativeResourceHolder pItemData = null;
+            
+            foreach(TreeNode pNodeIt in pNodeCollection)
+            {
+                pItemData = (NativeResourceHolder)pNodeIt.Tag;
+                if(pItemData != null)
+                {
+                    pItemData.Dispose();
+                }
+            }
+
+            // The tag of each child is disposed before the collection is cleared, so the native
+            // data they hold is not left behind.
+            pNodeCollection.Clear();
+        }
+
+        protected TreeNode SearchNodeWithPath(TreeNode pNode, string strPath)
+        {
+            int nIndex;
+
+            TreeNode pItemNode = null;
+            TreeNode pFindedNode = null;
+
+            NativeResourceHolder pParentItemData = null;
+
+            // Direct children are checked first, so a match nearer the top wins over one deeper in
+            // an earlier branch. Children with no tag are never searched into.
+            for (nIndex = 0; nIndex < pNode.Nodes.Count; ++nIndex)
+            {
+                pItemNode = pNode.Nodes[nIndex];
+
+                if (pItemNode != null)
+                {
+                    pParentItemData = (NativeResourceHolder)pItemNode.Tag;
+
+                    if (pParentItemData != null && pParentItemData.PrimaryText != null && pParentItemData.PrimaryText == strPath)
+                    {
+                        return pItemNode;
+                    }
+                }
+            }
+
+            for (nIndex = 0; nIndex < pNode.Nodes.Count; ++nIndex)
+            {
+                pItemNode = pNode.Nodes[nIndex];
+
+                if (pItemNode != null)
+                {
+                    pParentItemData = (NativeResourceHolder)pItemNode.Tag;
+                    if(pParentItemData != null)
+                    {
+                        pFindedNode = this.SearchNodeWithPath(pItemNode, strPath);
+                        if(pFindedNode != null)
+                        {
+                            return pFindedNode;
+                        }
+                    }
+                }
+            }
+
+            return null;
+        }
+
+        protected string GetDirectoryParent(string strDirectory)
+        {
+            if(strDirectory == null)
+            {
+                return null;
+            }
+
+            int nPosStart = strDirectory.IndexOf("\\");
+            // The search starts one character before the end, so a trailing backslash is skipped.
+            // Example: "C:\a\b\" gives "C:\a".
+            int nPos = strDirectory.LastIndexOf("\\", strDirectory.Length - 2);
+
+            if(nPos >= 0)
+            {
+                // When the last backslash is also the first one, it is kept so the parent of a
+                // first-level folder is a root. Example: "C:\a" gives "C:\" and not "C:".
+                if(nPos == nPosStart)
+                {
+                    nPos = Math.Min(nPos + 1, strDirectory.Length);
+                }
+
+                return strDirectory.Substring(0, nPos);
+            }
+
+            // Null is returned for a string with no backslash before its last character, such as a
+            // bare drive name.
+            return null;
+        }
+
+        protected void GetNodeInsertPos(TreeNode pNode, string strPath, bool* bAlreadyExisting, int* nInsertIndex)
+        {
+            NativeResourceHolder pItemData = null;
+            NativeResourceHolder pFindedItemData = null;
+
+            *bAlreadyExisting = false;
+
+            // On a null path the insert index is never written, so callers must not read it in
+            // that case.
+            if (strPath == null)
+            {
+                return;
+            }
+
+            // The first pass looks only for an exact match, so an existing child is reported
+            // before any insert position is worked out.
+            for (*nInsertIndex = 0; *nInsertIndex < pNode.Nodes.Count; ++(*nInsertIndex))
+            {
+                pFindedItemData = (NativeResourceHolder)pNode.Nodes[*nInsertIndex].Tag;
+
+                if (pFindedItemData != null && pFindedItemData.PrimaryText != null && pFindedItemData.PrimaryText.CompareTo(strPath) == 0) 
+                {
+                    *bAlreadyExisting = true;
+                    return;
+                }                
+            }
+
+            // The second pass stops at the first child whose text sorts after the path. If none
+            // does, the index ends at Nodes.Count, which means append. Children with no tag or no
+            // text are passed over and do not stop the scan.
+            for (*nInsertIndex = 0; *nInsertIndex < pNode.Nodes.Count; ++(*nInsertIndex))
+            {
+                pItemData = (NativeResourceHolder)pNode.Nodes[*nInsertIndex].Tag;
+                if (pItemData != null && pItemData.PrimaryText != null && pItemData.PrimaryText.CompareTo(strPath) > 0)
+                {
+                    break;
+                }
+            }
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        protected bool IsIconExisting(int nSystemIcon)
+        {
+            int nFindImageIndex = -1;
+            string strFindIcon = null;
+            if (nSystemIcon < 0)
+            {
+                return false;
+            }
+
+            strFindIcon = string.Format("{0}", nSystemIcon);
+            nFindImageIndex = ImageListIcon.Images.IndexOfKey(strFindIcon);
+            if (nFindImageIndex >= 0)
+            {
+                return true;
+            }
+
+            return false;
+        }
+
+        // Disposes the object
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool bDisposing)
+        {
+            if (bDisposing)
+            {
+                // The finally block makes sure the base dispose still runs if releasing the shell
+                // objects throws.
+                try
+                {
+                    // Disposes the managed Objects
+                    ReleaseShellCOM();
+                }
+                finally
+                {
+                    // Call base class implementation
+                    base.Dispose(true);
+                }
+            }
+            else
+            {
+                // Call base class implementation
+                base.Dispose(false);
+            }
+        }
+    }
+}
