@@ -215,7 +215,7 @@ internal class BackupThread : VcClassThread
                         if (bTrace == true) Trace.TraceInformation("\tSaveCache no ArrayDuplicateFound created");
                     }
                     record32Final = new CacheStorage();
-                    record32Final._Deleted = VcCacheContainerTmp;
+                    record32Final.Container = VcCacheContainerTmp;
                     VcCacheContainerTmp.RemoveUnreportedNewFiles();
 
                     try

@@ -280,6 +280,25 @@ partial class CacheStorage : IDisposable
     }
 
 
+    /// <summary>
+    /// Symmetric in-place transform of the cache body: each byte is XORed with a key stream that
+    /// depends only on its position, so the same call encodes and decodes.
+    /// </summary>
+    protected bool CryptData(byte[] arBuffer)
+    {
+        if (arBuffer == null)
+        {
+            return false;
+        }
+        uint uiKey = 0x3C6EF372;
+        for (int nIdx = 0; nIdx < arBuffer.Length; ++nIdx)
+        {
+            uiKey = uiKey * 1664525u + 1013904223u;
+            arBuffer[nIdx] ^= (byte)(uiKey >> 24);
+        }
+        return true;
+    }
+
     protected uint ComputeChecksum(byte[] arBuffer, int nSiz)
     {
         uint uiCrc = 0;

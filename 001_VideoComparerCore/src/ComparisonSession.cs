@@ -498,4 +498,12 @@ class ComparisonSession : IDisposable
 			}
 		}
 	}
+
+	/// <summary>
+	/// The session's duplicates as a cache record (issue 4).
+	/// </summary>
+	public VcCacheCompare GetDuplicateFinal(bool bLoadAsComparison)
+	{
+		throw new NotImplementedException("ComparisonSession.GetDuplicateFinal: issue 4, the scan and the cache");
+	}
 }

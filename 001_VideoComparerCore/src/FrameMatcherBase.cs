@@ -192,7 +192,7 @@ internal partial class FrameMatcherBase : IDisposable
             {
                 do
                 {
-                    listSep[i].p();
+                    listSep[i].FreeBuffers();
                     IDisposable disposable = listSep[i];
                     if (disposable != null)
                     {
@@ -501,8 +501,8 @@ internal partial class FrameMatcherBase : IDisposable
     [return: MarshalAs(UnmanagedType.U1)]
     protected bool ReleaseWaiters(ReportSlot threadCtx)
     {
-        threadCtx.a = WaitState.eThreadIleTasksNumber;
-        List<AutoResetEvent> list_pColWake = threadCtx.b;
+        threadCtx.Kind = WaitState.eThreadIleTasksNumber;
+        List<AutoResetEvent> list_pColWake = threadCtx.Signals;
         if (list_pColWake != null)
         {
             int i = 0;
@@ -510,10 +510,10 @@ internal partial class FrameMatcherBase : IDisposable
             {
                 do
                 {
-                    threadCtx.b[i].Set();
+                    threadCtx.Signals[i].Set();
                     i++;
                 }
-                while (i < threadCtx.b.Count);
+                while (i < threadCtx.Signals.Count);
             }
         }
         return true;
@@ -529,15 +529,15 @@ internal partial class FrameMatcherBase : IDisposable
         int attempt = 0;
         do
         {
-            if (threadCtx.a == WaitState.eThreadTasksAllCompleted)
+            if (threadCtx.Kind == WaitState.eThreadTasksAllCompleted)
             {
-                if (threadCtx.b == null)
+                if (threadCtx.Signals == null)
                 {
-                    threadCtx.b = new List<AutoResetEvent>();
+                    threadCtx.Signals = new List<AutoResetEvent>();
                 }
                 // The event is reset before the lock is released, so an earlier Set does not end
                 // the wait.
-                threadCtx.b.Add(WakeSignal);
+                threadCtx.Signals.Add(WakeSignal);
                 WakeSignal.Reset();
                 Monitor.Exit(SyncRoot);
                 // If no wake arrives within 30 seconds the lock is not retaken; the caller must
@@ -551,16 +551,16 @@ internal partial class FrameMatcherBase : IDisposable
                 {
                     return false;
                 }
-                threadCtx.b.Remove(WakeSignal);
+                threadCtx.Signals.Remove(WakeSignal);
             }
-            if (threadCtx.a == WaitState.eThreadIleTasksNumber)
+            if (threadCtx.Kind == WaitState.eThreadIleTasksNumber)
             {
                 break;
             }
             attempt++;
         }
         while (attempt < 2);
-        if (threadCtx.a != WaitState.eThreadIleTasksNumber)
+        if (threadCtx.Kind != WaitState.eThreadIleTasksNumber)
         {
             Trace.Assert(false);
             return false;
@@ -623,7 +623,7 @@ internal partial class FrameMatcherBase : IDisposable
                             int entryIndex = group.LastIndex;
                             if (entryIndex >= 0)
                             {
-                                sumSquares = Math.Pow(group.Entries.a[entryIndex].wf, 2.0) + sumSquares;
+                                sumSquares = Math.Pow(group.Entries.Entries[entryIndex].Time, 2.0) + sumSquares;
                                 sampled++;
                                 matched++;
                                 matchedStart = Math.Min(matchedStart, groupIndex);
@@ -872,6 +872,46 @@ internal partial class FrameMatcherBase : IDisposable
             *m_iDetectedGopSkipped = skippedGops;
         }
         return true;
+    }
+
+    /// <summary>
+    /// The named phase-correlation work buffer for size x size images (2 * size * size floats,
+    /// room for a complex spectrum); a new size frees the buffers of the old one.
+    /// </summary>
+    protected unsafe float* a(BufferPhaseCorr buffer, int size)
+    {
+        if (SpectrumBuffers == null || BufferSize != size)
+        {
+            a();
+            SpectrumBuffers = new float*[(int)BufferPhaseCorr.Count];
+            BufferSize = size;
+        }
+        if (SpectrumBuffers[(int)buffer] == null)
+        {
+            SpectrumBuffers[(int)buffer] = (float*)Module1.c((ulong)(2L * size * size * sizeof(float)));
+        }
+        return SpectrumBuffers[(int)buffer];
+    }
+
+    /// <summary>
+    /// Frees the work buffers.
+    /// </summary>
+    protected unsafe void a()
+    {
+        if (SpectrumBuffers != null)
+        {
+            for (int i = 0; i < SpectrumBuffers.Length; i++)
+            {
+                Module1.g(SpectrumBuffers[i]);
+                SpectrumBuffers[i] = null;
+            }
+            SpectrumBuffers = null;
+        }
+        Module1.g(ScoreBuffer);
+        ScoreBuffer = null;
+        Module1.g(ResultBuffer);
+        ResultBuffer = null;
+        BufferSize = 0;
     }
 
     protected virtual void DisposeManaged([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -184,6 +184,22 @@ partial class FrameReaderBase : NativePointerTracker
 		return false;
 	}
 
+	/// <summary>
+	/// One pass of the decode thread (issue 4).
+	/// </summary>
+	protected void _startProcess()
+	{
+		throw new NotImplementedException("FrameReaderBase._startProcess: issue 4, reading the videos");
+	}
+
+	/// <summary>
+	/// Frees the decoder and the source (issue 4).
+	/// </summary>
+	protected void DisposeData()
+	{
+		throw new NotImplementedException("FrameReaderBase.DisposeData: issue 4, reading the videos");
+	}
+
 	#region ===== Public Delegated =====
 	[return: MarshalAs(UnmanagedType.U1)]
 	public virtual bool TryProcessItem(VideoFileIndex data, [MarshalAs(UnmanagedType.U1)]bool has)

@@ -48,4 +48,26 @@ partial class NativeBuffers:IDisposable
 	}
 
 	protected int PendingCount;
+
+	/// <summary>
+	/// Frees the native buffers and the frame; each pointer is set to null so a second call frees
+	/// nothing.
+	/// </summary>
+	protected unsafe void DisposeData()
+	{
+		Module1.g(FirstBuffer);
+		FirstBuffer = null;
+		Module1.g(SecondBuffer);
+		SecondBuffer = null;
+		Module1.g(Flags);
+		Flags = null;
+		Module1.g(Values);
+		Values = null;
+		if (Frame != null)
+		{
+			Module1.a((HeaderBlock*)Frame);
+			Module1.a(Frame);
+		}
+		Frame = null;
+	}
 }

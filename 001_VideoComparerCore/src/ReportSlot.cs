@@ -18,7 +18,7 @@ internal class ReportSlot : IDisposable {
     public int Total;
     public IntPtr[] Handles;
     public unsafe ReportSlot() {
-        Kind = WaitState.c;
+        Kind = WaitState.eThreadIleTasksNumber;
         Signals = null;
         Capacity = 0;
         Scale = 1.0;

@@ -41,7 +41,7 @@ class ScanBuffer : IDisposable
             ulong* ptmp = NativeBuffer;
             if (ptmp != null)
             {
-                NativeHeap.Free(ptmp);
+                Module1.g(ptmp);
             }
             NativeBuffer = null;
         }

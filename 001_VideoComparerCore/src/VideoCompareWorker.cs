@@ -114,7 +114,7 @@ internal partial class VideoCompareWorker : VcClassThread
     }
 
     [DllImport("kernel32.dll", EntryPoint = "GetFileAttributesExW", CharSet = CharSet.Auto)]
-    public static extern unsafe bool GetFileAttributesExW(string lpFileName, int fInfoLevelId, FileAttributeData* lpFileInformation);
+    public static extern unsafe bool GetFileAttributesExW(string lpFileName, int fInfoLevelId, NativeRecord36* lpFileInformation);
 
     [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Auto)]
     public static extern unsafe void* CreateFileW(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
@@ -270,7 +270,7 @@ internal partial class VideoCompareWorker : VcClassThread
     {
         if (input_file != null && input_file.FileReport != null)
         {
-            return input_file.aw(UseStrictMode, SourceName);
+            return input_file.Save(UseStrictMode, SourceName);
         }
         return false;
     }
@@ -366,11 +366,11 @@ internal partial class VideoCompareWorker : VcClassThread
             {
                 scanFileCacheLevel = ScanFileCacheLevel.Continue;
             }
-            else if (cache.reportStatus == ReportStatus.RequiredScanStandard && ScanLevel >= ScanType.VcScanStandard)
+            else if (cache.reportStatus == ReportStatus.RequiredScanStandard && ScanLevel >= ScanType.Standard)
             {
                 scanFileCacheLevel = ScanFileCacheLevel.Continue;
             }
-            else if (cache.reportStatus == ReportStatus.RequiredScanThorough && ScanLevel >= ScanType.VcScanThorough)
+            else if (cache.reportStatus == ReportStatus.RequiredScanThorough && ScanLevel >= ScanType.Thorough)
             {
                 scanFileCacheLevel = ScanFileCacheLevel.Continue;
             }
@@ -449,5 +449,13 @@ internal partial class VideoCompareWorker : VcClassThread
         {
             base.Dispose(true);
         }
+    }
+
+    /// <summary>
+    /// The reading worker's loop (issue 4).
+    /// </summary>
+    private void e()
+    {
+        throw new NotImplementedException("VideoCompareWorker.e: issue 4, reading the videos");
     }
 }

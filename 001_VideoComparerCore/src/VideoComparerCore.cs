@@ -572,13 +572,13 @@ internal partial class ProcessingContext : IDisposable
         this.BlockSize = blockSize;
         // 56 bytes are allocated natively. If CreateHandle throws, the block is freed and the
         // exception rethrown. If allocation fails, NativeBuffer stays null.
-        NativeHandle* ptr = (NativeHandle*)NativeModule.Allocate(56UL);
+        NativeHandle* ptr = (NativeHandle*)Module1.c(56UL);
         NativeHandle* value;
         try
         {
             if (ptr != null)
             {
-                value = NativeModule.CreateHandle(ptr);
+                value = Module1.b(ptr);
             }
             else
             {
@@ -587,7 +587,7 @@ internal partial class ProcessingContext : IDisposable
         }
         catch
         {
-            NativeModule.Free((void*)ptr);
+            Module1.g((void*)ptr);
             throw;
         }
         this.NativeBuffer = value;
@@ -629,6 +629,15 @@ internal partial class ProcessingContext : IDisposable
         set
         {
             this.ReadyEvent = value;
+        }
+    }
+
+    protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    {
+        if (disposing)
+        {
+            Module1.g(this.NativeBuffer);
+            this.NativeBuffer = null;
         }
     }
 
@@ -719,6 +728,14 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
             }
         }
         this.m_bIsCompleted = true;
+    }
+
+    /// <summary>
+    /// The comparing loop (issue 5).
+    /// </summary>
+    private void CompareFiles()
+    {
+        throw new NotImplementedException("CompareThread.CompareFiles: issue 5, comparing the videos");
     }
 
     [return: MarshalAs(UnmanagedType.U1)]

@@ -126,7 +126,7 @@ class VideoFileIndex : IDisposable
                 if (SubItems[iItem] != null) {
 
                     // p() is called on each sub-item before it is disposed.
-                    SubItems[iItem].p();
+                    SubItems[iItem].FreeBuffers();
 
                     ((IDisposable)SubItems[iItem]).Dispose();
                 }
@@ -355,7 +355,7 @@ class VideoFileIndex : IDisposable
         KfCleanedOnBorder = vcCacheFile.KfCleanedOnBorder;
 
         // A status that is already Error or higher is never overwritten by the cached status.
-        if (CurrentReportStatus < ReportStatus.Error) {
+        if (CurrentReportStatus < ReportStatus.ErrorUnknow) {
           CurrentReportStatus = vcCacheFile.reportStatus;
         }
 
@@ -680,5 +680,12 @@ class VideoFileIndex : IDisposable
         Dispose10(true);
 
         GC.SuppressFinalize(this);
+    }
+
+    /// <summary>
+    /// Fills the file's VcFileReport (issue 4).
+    /// </summary>
+    public bool Save(bool UseStrictMode, string SourceName) {
+        throw new NotImplementedException("VideoFileIndex.Save: issue 4, reading the videos");
     }
 }

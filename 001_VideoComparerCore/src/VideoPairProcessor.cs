@@ -257,7 +257,7 @@ internal partial class VideoPairProcessor : IDisposable
                     if (snapshot.Position != null)
                     {
                         // A frame without a position keeps the default time of a new VcBitmapInfo.
-                        info.nTimeMs = snapshot.Position.c;
+                        info.nTimeMs = snapshot.Position.Index;
                     }
 
                     sequence.Frames[frameIndex].Frame = null;
@@ -291,4 +291,12 @@ internal partial class VideoPairProcessor : IDisposable
     // Данные
     protected int batchSize;
     protected bool allowPartial;
+
+    /// <summary>
+    /// Aligns the display sequences of a pair (issue 5).
+    /// </summary>
+    protected bool SynchronizeSequences(SyncPlan plan, VideoComparerCore.VcSequenceSync sync, VideoFileIndex[] files)
+    {
+        throw new NotImplementedException("VideoPairProcessor.SynchronizeSequences: issue 5, comparing the videos");
+    }
 }

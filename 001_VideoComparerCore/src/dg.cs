@@ -192,7 +192,7 @@ internal class FrameEntryBuffer : IDisposable
 
 	private void ReleaseEntries()
 	{
-		IDisposable disposable = this.Entries as IDisposable;
+		IDisposable disposable = (object)this.Entries as IDisposable;
 		if (disposable != null)
 		{
 			disposable.Dispose();

@@ -119,6 +119,26 @@ namespace VideoComparerCore
 
 
         /// <summary>
+        /// Adds a found duplicate to the table that PrepareDuplicateFound built: the row of global
+        /// file nIndex1 (in the source list, or in the search list without one) gets the position
+        /// of global file nIndex2 in the search list, once. False when a file is not listed.
+        /// </summary>
+        public bool InsertDuplicateFound(int nIndex1, int nIndex2)
+        {
+            int nRow = Array.IndexOf((m_arnFileSrcCacheIndex.Length > 0) ? m_arnFileSrcCacheIndex : m_arnFileSearchCacheIndex, nIndex1);
+            int nCol = Array.IndexOf(m_arnFileSearchCacheIndex, nIndex2);
+            if (nRow < 0 || nRow >= m_ararnDuplicateFound.Length || nCol < 0)
+                return false;
+
+            if (Array.IndexOf(m_ararnDuplicateFound[nRow], nCol) < 0)
+            {
+                Array.Resize(ref m_ararnDuplicateFound[nRow], m_ararnDuplicateFound[nRow].Length + 1);
+                m_ararnDuplicateFound[nRow][m_ararnDuplicateFound[nRow].Length - 1] = nCol;
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Removes global file nIndex from both lists and the table. With bRemap, higher global
         /// indexes shift down by one, e.g. files 4,7 become 4,6 after removing 5. Always returns
         /// true.

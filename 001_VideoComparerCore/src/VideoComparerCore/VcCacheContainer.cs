@@ -295,7 +295,7 @@ namespace VideoComparerCore
                     k = 0;
                     for (i = 0; i < m_listVcCacheFile.Count; ++i)
                     {
-                        if (m_listVcCacheFile[i].reportStatus == ReportStatus.Cleared ||
+                        if (m_listVcCacheFile[i].reportStatus == ReportStatus.Unknow ||
                             (m_listVcCacheFile[i].reportStatus == ReportStatus.Pending &&
                              m_listVcCacheFile[i].ArnDiffKfTimeStamp.Length <= 0) ||
                             m_listVcCacheFile[i].reportStatus == ReportStatus.MaxFileReached)

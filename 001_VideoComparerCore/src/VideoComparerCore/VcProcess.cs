@@ -176,6 +176,36 @@ namespace VideoComparerCore
             }
             this._systemProgramData = null;
         }
+        /// <summary>
+        /// Stops a previous scan and frees what it holds: the scan thread, the GC handle and the
+        /// native slot that points at it.
+        /// </summary>
+        private void Release()
+        {
+            if (this.m_threadProcessProcessor != null)
+            {
+                this.m_bStopThread = true;
+                if (!this.m_threadProcessProcessor.Join(15000))
+                {
+                    Trace.TraceWarning("StopProcess timeout !");
+                }
+                this.m_threadProcessProcessor = null;
+            }
+            if (this.m_gcHandle != null)
+            {
+                ((GCHandle)this.m_gcHandle).Free();
+                this.m_gcHandle = null;
+            }
+            Module1.bc = null;
+            this.m_bIsProcessing = false;
+        }
+        /// <summary>
+        /// The scan thread's body (issue 4).
+        /// </summary>
+        public override void DoWork()
+        {
+            throw new NotImplementedException("VcProcess.DoWork: issue 4, the scan thread");
+        }
         [return: MarshalAs(UnmanagedType.U1)]
         public bool Lock(int millisecondsTimeout)
         {
@@ -458,7 +488,7 @@ namespace VideoComparerCore
                     if (this.m_vcStatistics.ColorGroups != null)
                     {
                         // With AllGroup, no group is touched and the call still returns true.
-                        if (this.m_groupKeepSel != GroupKeepSel.AllGroup)
+                        if (this.m_groupKeepSel != GroupKeepSel.None)
                         {
                             VcVideoGroupSelector vcVideoGroupSelector = new VcVideoGroupSelector();
                             for (int i = 0; i < this.m_vcStatistics.ColorGroups.Count; i++)

@@ -83,6 +83,32 @@ namespace VideoComparerCtrl
 
             m_lphimlLarge = IntPtr.Zero;
             m_lphimlSmall = IntPtr.Zero;
+
+            // The root: Desktop, then Computer, then the drives, all with a blank icon so the
+            // check boxes can be drawn.
+            ImageListIcon = new ImageList();
+            if (!IsIconExisting(0))
+            {
+                AddIcon(0, Icon.FromHandle(new Bitmap(16, 16).GetHicon()));
+            }
+            Nodes.Add(CreateNode("Desktop", "Desktop", true));
+            UpdateNode(Nodes[0], false, true, false);
+            UpdateNode(Nodes[0].Nodes[0], false, true, false);
+            Nodes[0].Expand();
+            Nodes[0].Nodes[0].Expand();
+            m_bIsInit = true;
+        }
+
+        // Function:   GetCheckedDirectories
+        // Returns:    The checked folders; a checked folder stands for its whole subtree
+        public string[] GetCheckedDirectories()
+        {
+            string[] pDirectories = new string[64];
+            int nDirectoriesCount = 0;
+
+            InternalmEnumDirectories(Nodes, ref pDirectories, &nDirectoriesCount);
+            Array.Resize(ref pDirectories, nDirectoriesCount);
+            return pDirectories;
         }
 
         // Function:   IsInit
@@ -185,6 +211,149 @@ namespace VideoComparerCtrl
             }
 
             base.OnKeyDown(keyEventArgs);
+        }
+
+        // Function:   UpdateNode
+        // Desc:       bLoad reads one level of subfolders under pNode if it is not loaded yet;
+        //             bRefresh reads again every loaded level below pNode, keeping the order and
+        //             dropping what vanished. bReserved is false in every caller.
+        protected void UpdateNode(TreeNode pNode, bool bReserved, bool bLoad, bool bRefresh)
+        {
+            NativeResourceHolder pItemData = (NativeResourceHolder)pNode.Tag;
+            bool bAlreadyExisting;
+            int nInsertIndex = 0;
+
+            if (pItemData == null)
+            {
+                return;
+            }
+
+            if ((bLoad && !pItemData.IsEnabled) || (bRefresh && pItemData.IsEnabled))
+            {
+                string[] arstrPath;
+                if (pNode.Level == 0)
+                {
+                    arstrPath = new string[] { "Computer" };
+                }
+                else if (pNode.Level == 1)
+                {
+                    arstrPath = Array.ConvertAll(Array.FindAll(System.IO.DriveInfo.GetDrives(), d => d.IsReady), d => d.Name);
+                }
+                else
+                {
+                    arstrPath = GetSubFolders(pItemData.PrimaryText);
+                }
+
+                if (!pItemData.IsEnabled)
+                {
+                    // Drops the placeholder that lets a node be expanded before it is loaded.
+                    ClearEmptyNodes(pNode.Nodes);
+                }
+
+                for (int nIndex = pNode.Nodes.Count - 1; nIndex >= 0; --nIndex)
+                {
+                    TreeNode pChild = pNode.Nodes[nIndex];
+                    NativeResourceHolder pChildData = (NativeResourceHolder)pChild.Tag;
+                    if (Array.IndexOf(arstrPath, pChildData.PrimaryText) < 0)
+                    {
+                        ReleaseNodes(pChild.Nodes);
+                        pChildData.Dispose();
+                        pChild.Remove();
+                    }
+                }
+
+                foreach (string strPath in arstrPath)
+                {
+                    GetNodeInsertPos(pNode, strPath, &bAlreadyExisting, &nInsertIndex);
+                    if (!bAlreadyExisting)
+                    {
+                        string strText = (pNode.Level < 2) ? strPath : System.IO.Path.GetFileName(strPath);
+                        pNode.Nodes.Insert(nInsertIndex, CreateNode(strPath, strText, pNode.Level < 1 || GetSubFolders(strPath).Length > 0));
+                    }
+                }
+
+                pItemData.IsEnabled = true;
+            }
+
+            if (bRefresh)
+            {
+                foreach (TreeNode pChild in pNode.Nodes)
+                {
+                    UpdateNode(pChild, bReserved, false, true);
+                }
+            }
+        }
+
+        // Function:   CreateNode
+        // Desc:       A node tagged with its path; an active node gets a placeholder child so it
+        //             can be expanded
+        protected TreeNode CreateNode(string strPath, string strText, bool bActive)
+        {
+            NativeResourceHolder pItemData = new NativeResourceHolder();
+            pItemData.PrimaryText = strPath;
+            pItemData.IsActive = bActive;
+            pItemData.IconIndex = 0;
+
+            TreeNode pNode = new TreeNode(strText);
+            pNode.Tag = pItemData;
+            if (bActive)
+            {
+                pNode.Nodes.Add(new TreeNode());
+            }
+            UpdateState(pNode);
+            return pNode;
+        }
+
+        // Function:   GetSubFolders
+        // Returns:    The subfolders of strPath, hidden ones only with ScanHiddenFolder; none when
+        //             the folder can't be read
+        protected string[] GetSubFolders(string strPath)
+        {
+            try
+            {
+                return Array.FindAll(System.IO.Directory.GetDirectories(strPath),
+                    s => m_bScanHiddenFolder || (System.IO.File.GetAttributes(s) & System.IO.FileAttributes.Hidden) == 0);
+            }
+            catch (Exception)
+            {
+                return new string[0];
+            }
+        }
+
+        // Function:   ReleaseNodes
+        // Desc:       Disposes the tag of every node below the collection
+        protected void ReleaseNodes(TreeNodeCollection pNodeCollection)
+        {
+            foreach (TreeNode pNode in pNodeCollection)
+            {
+                ReleaseNodes(pNode.Nodes);
+                NativeResourceHolder pItemData = (NativeResourceHolder)pNode.Tag;
+                if (pItemData != null)
+                {
+                    pItemData.Dispose();
+                }
+            }
+        }
+
+        // Function:   ReleaseShellCOM
+        // Desc:       Releases the nodes and frees the two path buffers
+        protected void ReleaseShellCOM()
+        {
+            Release();
+
+            if (m_sPathPrevious != null)
+            {
+                Marshal.FreeHGlobal((IntPtr)m_sPathPrevious);
+            }
+            m_sPathPrevious = null;
+
+            if (m_sPathNew != null)
+            {
+                Marshal.FreeHGlobal((IntPtr)m_sPathNew);
+            }
+            m_sPathNew = null;
+
+            m_bIsInit = false;
         }
 
         protected void InternalmEnumDirectories(TreeNodeCollection pNodeCollection, ref string[] pDirectories, int* nDirectoriesCount)
