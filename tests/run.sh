@@ -16,7 +16,7 @@ runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.cons
 out=$(mktemp)
 mono "$runner" tests/VideoComparer.Tests/bin/Debug/net48/VideoComparer.Tests.dll -noshadow -parallel none 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
-[ -n "${xvfb:-}" ] && kill "$xvfb"
+[ -n "${xvfb:-}" ] && kill "$xvfb" 2>/dev/null
 total=$(grep -oE 'Total: [0-9]+' "$out" | tail -1 | grep -oE '[0-9]+')
 failed=$(grep -oE 'Failed: [0-9]+' "$out" | tail -1 | grep -oE '[0-9]+')
 errors=$(grep -oE 'Errors: [0-9]+' "$out" | tail -1 | grep -oE '[0-9]+')

@@ -500,10 +500,38 @@ class ComparisonSession : IDisposable
 	}
 
 	/// <summary>
-	/// The session's duplicates as a cache record (issue 4).
+	/// The session's duplicates as a cache record: the source and search files by their cache
+	/// index and, for each pair found, its search file in the row of its other file. Null when
+	/// nothing was found.
 	/// </summary>
 	public VcCacheCompare GetDuplicateFinal(bool bLoadAsComparison)
 	{
-		throw new NotImplementedException("ComparisonSession.GetDuplicateFinal: issue 4, the scan and the cache");
+		if (DataPairs.Count == 0)
+		{
+			return null;
+		}
+
+		VcCacheCompare compare = new VcCacheCompare();
+		compare.DurationRation = ScaleFactor;
+		compare.ArnFileSrcCacheIndex = StandardItems.ConvertAll(item => item.CacheFile.nFileIndex).ToArray();
+		compare.ArnFileSearchCacheIndex = ThoroughItems.ConvertAll(item => item.CacheFile.nFileIndex).ToArray();
+		if (!compare.PrepareDuplicateFound(bLoadAsComparison || UsesSequentialIndex))
+		{
+			compare.Dispose();
+			return null;
+		}
+
+		for (int i = 0; i < DataPairs.Count; i++)
+		{
+			int first = DataPairs[i].arVcDataBase[0].vcFileReport.nFileIndex;
+			int second = DataPairs[i].arVcDataBase[1].vcFileReport.nFileIndex;
+			// The pair's sides may stand in either order against the source and search lists.
+			if (!compare.InsertDuplicateFound(first, second) && !compare.InsertDuplicateFound(second, first))
+			{
+				compare.Dispose();
+				return null;
+			}
+		}
+		return compare;
 	}
 }

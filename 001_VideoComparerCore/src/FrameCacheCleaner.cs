@@ -1,11 +1,298 @@
 #define TRACE
 
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
+using VideoComparerCore;
 
 internal class FrameCacheCleaner : FrameReaderBase {
+    /// <summary>
+    /// Side of the square gray frames that are scored, and width of the display frames.
+    /// </summary>
+    public const int GraySize = 64;
+    public const int DisplayWidth = 160;
+
     public FrameCacheCleaner() {
+        PendingFrames = new Queue();
+    }
+
+    /// <summary>
+    /// Hands the file to the decode thread: has false reads its stream information, has true its
+    /// key frames at the level ReadStatus asks for. IsPending stays set until it is done.
+    /// </summary>
+    public override bool TryQueueItem(VideoFileIndex data, bool has) {
+        data.IsPending = true;
+        lock (PendingFrames) {
+            PendingFrames.Enqueue(new KeyValuePair<VideoFileIndex, bool>(data, has));
+        }
+        WorkSignal.Set();
+        return true;
+    }
+
+    public override unsafe bool TryProcessItem(VideoFileIndex data, bool has) {
+        try {
+            LeakLabel = Path.GetFileName(data.FilePath);
+            bool analyze = has && data.ReadStatus >= ReadKfsStatus.DetectKfFromHeaderSize;
+            if (!OpenSource(data, analyze)) {
+                return false;
+            }
+            if (!has) {
+                NativeStream* stream = NativeHandle->Streams[SourceIndex];
+                data.TimeBaseNum = stream->TimeBaseNum;
+                data.TimeBaseDen = stream->TimeBaseDen;
+                if (data.TimeBaseNum <= 0 || data.TimeBaseDen <= 0) {
+                    data.SetReportStatus(ReportStatus.ErrorDataCorrupted);
+                    return false;
+                }
+                data.FrameRate = (stream->FrameRateDen > 0) ? (double)stream->FrameRateNum / stream->FrameRateDen : 0.0;
+                data.StartTimeMs = (stream->StartTime != NativeMethods.NoPts) ? ToMs(data, stream->StartTime) : 0;
+                data.DurationMs = (stream->Duration > 0) ? ToMs(data, stream->Duration) : NativeHandle->Duration / 1000;
+                data.FrameCount = (stream->FrameCount > 0) ? stream->FrameCount : (long)(data.DurationMs * data.FrameRate / 1000.0);
+                data.SizeImage = new Size(stream->CodecPar->Width, stream->CodecPar->Height);
+                data.CodecFourCc = stream->CodecPar->CodecTag;
+                if (data.CodecFourCc == 0) {
+                    // Without a tag in the container the codec's own name gives the FourCC.
+                    string name = (Marshal.PtrToStringAnsi(NativeMethods.GetCodecName(stream->CodecPar->CodecId)) + "    ").Substring(0, 4);
+                    for (int i = 3; i >= 0; i--) {
+                        data.CodecFourCc = (data.CodecFourCc << 8) | (byte)name[i];
+                    }
+                }
+                if (!IsValidFrameSize(data.SizeImage)) {
+                    data.SetReportStatus(ReportStatus.ErrorParamsOutOfRange);
+                }
+                return true;
+            }
+            List<PositionKey> keys = analyze ? AnalyzeFrames(data) : ReadKeyFrames(data);
+            keys.Sort((first, second) => first.Index.CompareTo(second.Index));
+            data.Entries = keys.ToArray();
+            data.KfsReadStatus = analyze ? ReadKfsStatus.DetectKfFromFullAnalyze : ReadKfsStatus.ReadKfFromEntry;
+            data.ReadStatus = data.KfsReadStatus;
+            if (data.Entries.Length < 2) {
+                data.SetReportStatus(ReportStatus.ErrorNotEnoughContent);
+            }
+            return true;
+        } catch (Exception ex) {
+            Trace.TraceError("Exception (traceline {0}, videoname {1} )\t{2}\n{3}", 1410, LeakLabel ?? "", ex.Message, ex.StackTrace);
+            data.SetReportStatus(ReportStatus.ErrorUnknow);
+            return false;
+        } finally {
+            DisposeData();
+        }
+    }
+
+    /// <summary>
+    /// Decodes the frames that the sequence of kind *t asks for on branch n: small gray frames for
+    /// GrayPairing, display frames for the others.
+    /// </summary>
+    public override unsafe void ReadFrame(SyncPlan data, int n, SequenceType* t) {
+        SequenceBuffer sequence = data.FindSequence(*t, n);
+        VideoFileIndex file = data.Branches[n];
+        if (sequence == null || sequence.Frames == null) {
+            return;
+        }
+        try {
+            LeakLabel = Path.GetFileName(file.FilePath);
+            if (!OpenSource(file, true)) {
+                return;
+            }
+            bool gray = *t == SequenceType.GrayPairing;
+            Size size = gray ? new Size(GraySize, GraySize) : new Size(DisplayWidth, Math.Max(2, DisplayWidth * file.SizeImage.Height / Math.Max(1, file.SizeImage.Width) / 2 * 2));
+            NativeFrame* frame = NativeMethods.FrameAlloc();
+            NativePacket* packet = NativeMethods.PacketAlloc();
+            foreach (FrameSnapshot snapshot in sequence.Frames) {
+                if (snapshot == null || snapshot.IsLoaded || StopRequested) {
+                    continue;
+                }
+                // Seeks by time in ms, so that both files of a pair are read at the same times
+                // whatever their time bases.
+                long target = (long)snapshot.Position.Index * file.TimeBaseDen / ((long)file.TimeBaseNum * 1000L);
+                NativeMethods.SeekFrame(NativeHandle, SourceIndex, target, NativeMethods.SeekFlagBackward);
+                NativeMethods.FlushBuffers(NativeContext);
+                if (DecodeFrame(packet, frame, target)) {
+                    snapshot.Frame = ToBitmap(frame, size, gray ? FrameOptions.Gray : FrameOptions.Bgr24);
+                    snapshot.IsLoaded = true;
+                }
+            }
+            NativeMethods.PacketFree(&packet);
+            NativeMethods.FrameFree(&frame);
+        } catch (Exception ex) {
+            Trace.TraceError("Exception (traceline {0}, videoname {1} )\t{2}\n{3}", 1460, LeakLabel ?? "", ex.Message, ex.StackTrace);
+        } finally {
+            DisposeData();
+        }
+    }
+
+    protected override unsafe NativeFrame* AllocateFrame(Size s, FrameOptions i) {
+        NativeFrame* frame = NativeMethods.FrameAlloc();
+        if (frame != null && NativeMethods.ImageAlloc(frame->Header.Data, frame->Header.LineSize, s.Width, s.Height, (int)i, 1) < 0) {
+            Module1.a(frame);
+            return null;
+        }
+        return frame;
+    }
+
+    /// <summary>
+    /// Opens the file and finds its video stream, with its decoder when withDecoder is set; a
+    /// failure sets ErrorFile or ErrorCodec.
+    /// </summary>
+    private unsafe bool OpenSource(VideoFileIndex file, bool withDecoder) {
+        DisposeData();
+        NativeSource* source = null;
+        if (NativeMethods.OpenInput(&source, file.FilePath, null, null) < 0) {
+            file.SetReportStatus(ReportStatus.ErrorFile);
+            return false;
+        }
+        NativeHandle = source;
+        if (NativeMethods.FindStreamInfo(source, null) < 0) {
+            file.SetReportStatus(ReportStatus.ErrorFile);
+            return false;
+        }
+        void* decoder = null;
+        SourceIndex = NativeMethods.FindBestStream(source, NativeMethods.MediaTypeVideo, -1, -1, &decoder, 0);
+        if (SourceIndex < 0 || decoder == null) {
+            file.SetReportStatus(ReportStatus.ErrorCodec);
+            return false;
+        }
+        if (withDecoder) {
+            NativeContext = NativeMethods.AllocContext(decoder);
+            if (NativeContext == null
+                || NativeMethods.ParametersToContext(NativeContext, source->Streams[SourceIndex]->CodecPar) < 0
+                || NativeMethods.OpenCodec(NativeContext, decoder, null) < 0) {
+                file.SetReportStatus(ReportStatus.ErrorCodec);
+                return false;
+            }
+        }
+        return true;
+    }
+
+    private static int ToMs(VideoFileIndex file, long timestamp) {
+        return (int)(timestamp * file.TimeBaseNum * 1000L / file.TimeBaseDen);
+    }
+
+    /// <summary>
+    /// The key frames that the container marks, read from the packets without decoding.
+    /// </summary>
+    private unsafe List<PositionKey> ReadKeyFrames(VideoFileIndex file) {
+        List<PositionKey> keys = new List<PositionKey>();
+        NativePacket* packet = NativeMethods.PacketAlloc();
+        while (!StopRequested && NativeMethods.ReadPacket(NativeHandle, packet) >= 0) {
+            long pts = (packet->Pts != NativeMethods.NoPts) ? packet->Pts : packet->Dts;
+            if (packet->StreamIndex == SourceIndex && (packet->Flags & NativeMethods.PacketFlagKey) != 0 && pts != NativeMethods.NoPts) {
+                PositionKey key = new PositionKey();
+                key.Position = pts;
+                key.Index = ToMs(file, pts);
+                keys.Add(key);
+            }
+            NativeMethods.PacketUnref(packet);
+        }
+        NativeMethods.PacketFree(&packet);
+        return keys;
+    }
+
+    /// <summary>
+    /// Full analysis: every frame is decoded and compared with the one before on a 16x16 gray
+    /// thumbnail; after the median filter the peaks of that difference are the scene cuts.
+    /// </summary>
+    private unsafe List<PositionKey> AnalyzeFrames(VideoFileIndex file) {
+        List<long> positions = new List<long>();
+        List<float> changes = new List<float>();
+        byte[] previous = null;
+        NativeFrame* frame = NativeMethods.FrameAlloc();
+        NativePacket* packet = NativeMethods.PacketAlloc();
+        while (!StopRequested && DecodeFrame(packet, frame, NativeMethods.NoPts)) {
+            byte[] thumbnail = new byte[256];
+            using (Bitmap bitmap = ToBitmap(frame, new Size(16, 16), FrameOptions.Gray)) {
+                BitmapData bits = bitmap.LockBits(new Rectangle(0, 0, 16, 16), ImageLockMode.ReadOnly, bitmap.PixelFormat);
+                for (int y = 0; y < 16; y++) {
+                    Marshal.Copy(bits.Scan0 + y * bits.Stride, thumbnail, y * 16, 16);
+                }
+                bitmap.UnlockBits(bits);
+            }
+            float change = 0f;
+            for (int i = 0; previous != null && i < 256; i++) {
+                change += Math.Abs(thumbnail[i] - previous[i]) / 256f;
+            }
+            positions.Add(frame->BestEffortTimestamp);
+            changes.Add(previous == null ? float.MaxValue : change);
+            previous = thumbnail;
+        }
+        NativeMethods.PacketFree(&packet);
+        NativeMethods.FrameFree(&frame);
+        float[] values = changes.ToArray();
+        ApplyMedianFilter(ref values, values.Length, 5);
+        float[] sorted = (float[])values.Clone();
+        Array.Sort(sorted);
+        float threshold = Math.Max(sorted.Length > 0 ? sorted[sorted.Length / 2] * 4f : 0f, 8f);
+        List<PositionKey> keys = new List<PositionKey>();
+        for (int i = 0; i < values.Length; i++) {
+            bool peak = (i == 0 || values[i] >= values[i - 1]) && (i + 1 == values.Length || values[i] >= values[i + 1]);
+            if (values[i] > threshold && peak && positions[i] != NativeMethods.NoPts) {
+                PositionKey key = new PositionKey();
+                key.Position = positions[i];
+                key.Index = ToMs(file, positions[i]);
+                keys.Add(key);
+            }
+        }
+        return keys;
+    }
+
+    /// <summary>
+    /// Decodes on until a frame at or after target (NoPts: the next frame); false at the end.
+    /// </summary>
+    private unsafe bool DecodeFrame(NativePacket* packet, NativeFrame* frame, long target) {
+        while (!StopRequested) {
+            int received = NativeMethods.ReceiveFrame(NativeContext, frame);
+            if (received >= 0) {
+                if (target == NativeMethods.NoPts || frame->BestEffortTimestamp == NativeMethods.NoPts || frame->BestEffortTimestamp >= target) {
+                    return true;
+                }
+                continue;
+            }
+            if (received != NativeMethods.ErrorAgain) {
+                return false;
+            }
+            // The decoder wants more input: the next packet of the stream, or a flush at the end.
+            int read;
+            do {
+                NativeMethods.PacketUnref(packet);
+                read = NativeMethods.ReadPacket(NativeHandle, packet);
+            } while (read >= 0 && packet->StreamIndex != SourceIndex);
+            NativeMethods.SendPacket(NativeContext, read >= 0 ? packet : null);
+            NativeMethods.PacketUnref(packet);
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Scales a decoded frame to a bitmap: 8-bit gray or 24-bit colour.
+    /// </summary>
+    private unsafe Bitmap ToBitmap(NativeFrame* frame, Size size, FrameOptions format) {
+        NativeFrame* scaled = AllocateFrame(size, format);
+        void* scaler = NativeMethods.ScaleContext(frame->Width, frame->Height, NativeContext->PixelFormat, size.Width, size.Height, (int)format, 2, null, null, null);
+        NativeMethods.Scale(scaler, frame->Header.Data, frame->Header.LineSize, 0, frame->Height, scaled->Header.Data, scaled->Header.LineSize);
+        NativeMethods.FreeScaleContext(scaler);
+        bool gray = format == FrameOptions.Gray;
+        Bitmap bitmap = new Bitmap(size.Width, size.Height, gray ? PixelFormat.Format8bppIndexed : PixelFormat.Format24bppRgb);
+        if (gray) {
+            ColorPalette palette = bitmap.Palette;
+            for (int i = 0; i < 256; i++) {
+                palette.Entries[i] = Color.FromArgb(i, i, i);
+            }
+            bitmap.Palette = palette;
+        }
+        BitmapData bits = bitmap.LockBits(new Rectangle(Point.Empty, size), ImageLockMode.WriteOnly, bitmap.PixelFormat);
+        int rowBytes = gray ? size.Width : size.Width * 3;
+        for (int y = 0; y < size.Height; y++) {
+            Buffer.MemoryCopy((byte*)scaled->Header.Data[0] + (long)y * scaled->Header.LineSize[0], (byte*)bits.Scan0 + (long)y * bits.Stride, rowBytes, rowBytes);
+        }
+        bitmap.UnlockBits(bits);
+        FreeFrame(scaled);
+        return bitmap;
     }
 
     public override void HandleChange(SequenceBuffer buffer) {

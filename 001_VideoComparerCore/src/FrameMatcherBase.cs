@@ -47,6 +47,25 @@ internal partial class FrameMatcherBase : IDisposable
 
     protected List<IndexPair> SecondaryPairs;
 
+    public FrameMatcherBase()
+    {
+        ActiveWorkerCount = 4;
+        MaxThreads = 8;
+        MaxRatio = 4.0;
+        MinDurationSec = 120;
+        MaxDurationSec = 86399;
+    }
+
+    /// <summary>
+    /// Sets the rules of a scan: the duration-ratio limit and the duration limits in seconds.
+    /// </summary>
+    public void Configure(double maxRatio, int minDurationSec, int maxDurationSec)
+    {
+        MaxRatio = maxRatio;
+        MinDurationSec = minDurationSec;
+        MaxDurationSec = maxDurationSec;
+    }
+
     public bool IsStopping
     {
         [return: MarshalAs(UnmanagedType.U1)]
@@ -165,6 +184,47 @@ internal partial class FrameMatcherBase : IDisposable
             }
         }
         return 0.0;
+    }
+
+    /// <summary>
+    /// The key-frame check of reading: key frames set at a fixed period carry no scene
+    /// information, so the file moves up to a level that analyses its frames; false when it needs
+    /// that level.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    public unsafe bool IsKeyFrameIndexUsable(VideoFileIndex input_file)
+    {
+        int period;
+        int skipped;
+        EstimateStepSize(input_file.Entries, &period, &skipped);
+        input_file.KfPeriodLowDetectedMs = period;
+        input_file.KfPeriodHighDetectedMs = period;
+        if (period > 0 && input_file.KfsReadStatus < ReadKfsStatus.DetectKfFromHeaderSize)
+        {
+            ResetKfStatus(input_file);
+            return false;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Orders the pair for comparing (FindBestAlignment).
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    public unsafe bool IsAligned(SyncPlan input_file)
+    {
+        int edgeMs;
+        return FindBestAlignment(input_file, &edgeMs);
+    }
+
+    /// <summary>
+    /// Scores the plan's gray frames into plan.MaxDelta; true when it reaches threshold.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    public bool IsSimilar(SyncPlan input_file, double threshold)
+    {
+        int count = (input_file.Tracks != null) ? input_file.Tracks.Length : 0;
+        return TryFinalizeMatch(input_file, count, threshold, null, FrameCacheCleaner.GraySize, FrameCacheCleaner.GraySize);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]

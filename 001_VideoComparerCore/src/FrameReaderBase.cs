@@ -185,19 +185,46 @@ partial class FrameReaderBase : NativePointerTracker
 	}
 
 	/// <summary>
-	/// One pass of the decode thread (issue 4).
+	/// One pass of the decode thread: every queued file is processed, and its IsPending cleared
 	/// </summary>
 	protected void _startProcess()
 	{
-		throw new NotImplementedException("FrameReaderBase._startProcess: issue 4, reading the videos");
+		while (!StopRequested)
+		{
+			System.Collections.Generic.KeyValuePair<VideoFileIndex, bool> item;
+			lock (PendingFrames)
+			{
+				if (PendingFrames.Count == 0)
+					return;
+				item = (System.Collections.Generic.KeyValuePair<VideoFileIndex, bool>)PendingFrames.Dequeue();
+			}
+
+			try
+			{
+				TryProcessItem(item.Key, item.Value);
+			}
+			finally
+			{
+				item.Key.IsPending = false;
+			}
+		}
 	}
 
 	/// <summary>
-	/// Frees the decoder and the source (issue 4).
+	/// Frees the decoder and closes the source
 	/// </summary>
-	protected void DisposeData()
+	protected unsafe void DisposeData()
 	{
-		throw new NotImplementedException("FrameReaderBase.DisposeData: issue 4, reading the videos");
+		NativeContextHandle* context = NativeContext;
+		if (context != null)
+			NativeMethods.FreeContext(&context);
+		NativeContext = null;
+
+		NativeSource* source = NativeHandle;
+		if (source != null)
+			NativeMethods.CloseInput(&source);
+		NativeHandle = null;
+		SourceIndex = -1;
 	}
 
 	#region ===== Public Delegated =====

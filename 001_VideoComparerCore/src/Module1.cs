@@ -51,10 +51,11 @@ internal static unsafe class Module1
     }
 
     /// <summary>
-    /// FFmpeg 5 needs no global set-up.
+    /// FFmpeg 5 needs no global set-up; its log is quieted, the readers report their errors.
     /// </summary>
     public static void l()
     {
+        NativeMethods.SetLogLevel(-8);
     }
 
     /// <summary>

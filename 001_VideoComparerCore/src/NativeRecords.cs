@@ -32,8 +32,8 @@ internal struct CopyBlock
 /// </summary>
 internal enum FrameOptions
 {
-    Gray = 0,
-    Bgr24 = 1
+    Gray = 8,
+    Bgr24 = 3
 }
 
 /// <summary>
@@ -49,26 +49,73 @@ internal unsafe struct HeaderBlock
 /// <summary>
 /// FFmpeg 5.1's AVFrame, the fields read here only.
 /// </summary>
-[StructLayout(LayoutKind.Sequential)]
+[StructLayout(LayoutKind.Explicit)]
 internal struct NativeFrame
 {
-    public HeaderBlock Header;
+    [FieldOffset(0)] public HeaderBlock Header;
+    [FieldOffset(104)] public int Width;
+    [FieldOffset(108)] public int Height;
+    [FieldOffset(136)] public long Pts;
+    [FieldOffset(344)] public long BestEffortTimestamp;
 }
 
 /// <summary>
 /// FFmpeg 5.1's AVFormatContext, the fields read here only.
 /// </summary>
-[StructLayout(LayoutKind.Sequential)]
-internal struct NativeSource
+[StructLayout(LayoutKind.Explicit)]
+internal unsafe struct NativeSource
 {
-    private long alignment;
+    [FieldOffset(48)] public NativeStream** Streams;
+    [FieldOffset(72)] public long Duration;
+}
+
+/// <summary>
+/// FFmpeg 5.1's AVStream, the fields read here only.
+/// </summary>
+[StructLayout(LayoutKind.Explicit)]
+internal unsafe struct NativeStream
+{
+    [FieldOffset(16)] public int TimeBaseNum;
+    [FieldOffset(20)] public int TimeBaseDen;
+    [FieldOffset(24)] public long StartTime;
+    [FieldOffset(32)] public long Duration;
+    [FieldOffset(40)] public long FrameCount;
+    [FieldOffset(72)] public int FrameRateNum;
+    [FieldOffset(76)] public int FrameRateDen;
+    [FieldOffset(208)] public NativeCodecParameters* CodecPar;
+}
+
+/// <summary>
+/// FFmpeg 5.1's AVCodecParameters, the fields read here only.
+/// </summary>
+[StructLayout(LayoutKind.Explicit)]
+internal struct NativeCodecParameters
+{
+    [FieldOffset(4)] public int CodecId;
+    [FieldOffset(8)] public uint CodecTag;
+    [FieldOffset(56)] public int Width;
+    [FieldOffset(60)] public int Height;
 }
 
 /// <summary>
 /// FFmpeg 5.1's AVCodecContext, the fields read here only.
 /// </summary>
-[StructLayout(LayoutKind.Sequential)]
+[StructLayout(LayoutKind.Explicit)]
 internal struct NativeContextHandle
 {
-    private long alignment;
+    [FieldOffset(116)] public int Width;
+    [FieldOffset(120)] public int Height;
+    [FieldOffset(136)] public int PixelFormat;
+}
+
+/// <summary>
+/// FFmpeg 5.1's AVPacket, the fields read here only.
+/// </summary>
+[StructLayout(LayoutKind.Explicit)]
+internal struct NativePacket
+{
+    [FieldOffset(8)] public long Pts;
+    [FieldOffset(16)] public long Dts;
+    [FieldOffset(36)] public int StreamIndex;
+    [FieldOffset(40)] public int Flags;
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.IO;
 using System.Threading;
 using VideoComparerCore;
 using Path = System.IO.Path;
@@ -38,6 +39,17 @@ internal partial class VideoCompareWorker : VcClassThread
     protected List<string> StatusTexts;
 
     protected string SourceName;
+
+    public VideoCompareWorker(int itemIndex, ScanType scanLevel, int minDurationSec, int maxDurationSec, bool useStrictMode)
+    {
+        ItemIndex = itemIndex;
+        ScanLevel = scanLevel;
+        MinDurationSec = minDurationSec;
+        MaxDurationSec = maxDurationSec;
+        UseStrictMode = useStrictMode;
+        Cancelled = false;
+        Reader = new FrameCacheCleaner();
+    }
 
     public bool IsCancelled
     {
@@ -452,10 +464,216 @@ internal partial class VideoCompareWorker : VcClassThread
     }
 
     /// <summary>
-    /// The reading worker's loop (issue 4).
+    /// The reading loop: each enumerated file, the source files first, is read or taken from the
+    /// cache, checked, stored in the cache and reported; meanwhile and afterwards the frame
+    /// requests of the comparing threads are served, until the worker is stopped.
     /// </summary>
-    private void e()
+    private unsafe void e()
     {
-        throw new NotImplementedException("VideoCompareWorker.e: issue 4, reading the videos");
+        FramePairer rules = new FramePairer();
+        rules.Configure(0.0, MinDurationSec, MaxDurationSec);
+        try
+        {
+            while (!m_bStopThread)
+            {
+                EventPing.Set();
+                if (!Monitor.TryEnter(ScanContext, 30000))
+                {
+                    m_bIsException = true;
+                    return;
+                }
+                ComparisonSession session = ScanContext;
+                string path = null;
+                bool isSource = false;
+                // The source paths are all known once the search folders are being enumerated.
+                if (session.ScannedPaths.Count > session.ProcessedCount)
+                {
+                    path = session.ScannedPaths[session.ProcessedCount++];
+                    isSource = true;
+                }
+                else if (session.ReadState >= ReadStatus.EnumFilesSrcCompleted && session.PendingPaths.Count > session.TotalCount)
+                {
+                    path = session.PendingPaths[session.TotalCount++];
+                }
+                else if (session.ReadState >= ReadStatus.EnumFilesCompleted && session.ReadStates[ItemIndex] < ReadStatus.ReadKeyFrameCompleted)
+                {
+                    // Every enumerated file is read; the session status follows only once the
+                    // enumeration has ended, so it can't hide that end.
+                    session.ReadStates[ItemIndex] = ReadStatus.ReadKeyFrameCompleted;
+                    MergeStatuses();
+                }
+                Monitor.Exit(session);
+
+                if (path != null)
+                {
+                    ReadFile(path, isSource, rules);
+                }
+                else if (!ServeQueues())
+                {
+                    Thread.Sleep(10);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 1702, ex.Message, ex.StackTrace);
+            m_bIsException = true;
+        }
+        finally
+        {
+            Reader.IsStopRequested = true;
+            ((IDisposable)rules).Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Reads one file into a new index, or takes its index from the cache, and reports it.
+    /// </summary>
+    private unsafe void ReadFile(string path, bool isSource, FramePairer rules)
+    {
+        VideoFileIndex file = new VideoFileIndex();
+        file.FilePath = path;
+        file.FileReport = new VcFileReport();
+        file.CacheFile = new VcCacheFile();
+        FileInfo info = new FileInfo(path);
+        file.FileLength = info.Length;
+        file.LastWriteTime = info.LastWriteTime;
+        CacheStorage cache = ScanContext.CurrentOperation;
+
+        if (ScanContext.StandardItems.Count + ScanContext.ThoroughItems.Count >= FrameTotal)
+        {
+            file.SetReportStatus(ReportStatus.MaxFileReached);
+        }
+        else if (Read(file, false))
+        {
+            // The stream information identifies the file in the cache.
+            file.SaveToCacheFile();
+            VcCacheFile cached;
+            lock (cache)
+            {
+                cached = cache.Container.FindFile(file.CacheFile);
+            }
+            ScanFileCacheLevel level = ScanFileCacheLevel.FromBeginning;
+            if (cached != null)
+            {
+                ResolveCacheLevel(file, cached, ref level);
+                file.CacheFile.Dispose();
+                file.CacheFile = cached;
+            }
+            if (level == ScanFileCacheLevel.NoUpdate)
+            {
+                file.LoadFromCacheFile();
+                file.IsCached = true;
+            }
+            if (rules.IsDurationInRange(file) && level != ScanFileCacheLevel.NoUpdate && Read(file, true))
+            {
+                file.CacheFile.bKfsUpdated = true;
+                file.CacheFileVersion = 1052684u;
+                ReadKfsStatus allowed = (ScanLevel >= ScanType.Thorough) ? ReadKfsStatus.DetectKfFromFullAnalyze
+                    : ((ScanLevel == ScanType.Standard) ? ReadKfsStatus.DetectKfFromHeaderSize : ReadKfsStatus.ReadKfFromTagHeader);
+                if (!rules.IsKeyFrameIndexUsable(file))
+                {
+                    if (file.ReadStatus <= allowed)
+                    {
+                        Read(file, true);
+                    }
+                    else
+                    {
+                        file.SetReportStatus((file.ReadStatus <= ReadKfsStatus.DetectKfFromHeaderSize) ? ReportStatus.RequiredScanStandard : ReportStatus.RequiredScanThorough);
+                    }
+                }
+            }
+        }
+        if (file.CurrentReportStatus == ReportStatus.Pending && file.Entries != null)
+        {
+            file.SetReportStatus(ReportStatus.Valid);
+        }
+        file.IsValid = file.CurrentReportStatus == ReportStatus.Valid;
+        file.IsComplete = file.IsValid;
+
+        file.SaveToCacheFile();
+        lock (cache)
+        {
+            bool added;
+            VcCacheFile record = file.CacheFile;
+            cache.Container.AddOrMergeFile(ref record, &added);
+            file.CacheFile = record;
+        }
+        IsMatchCandidate(file);
+        SetStatusText(file);
+
+        lock (ScanContext)
+        {
+            ScanContext.ReadyItems.Add(file);
+            ScanContext.FileReports.Add(file.FileReport);
+            if (file.IsValid)
+            {
+                (isSource ? ScanContext.StandardItems : ScanContext.ThoroughItems).Add(file);
+            }
+            else if (isSource)
+            {
+                ScanContext.ReadCount++;
+            }
+            else
+            {
+                ScanContext.ErrorCount++;
+            }
+            UpdateCounts();
+        }
+    }
+
+    /// <summary>
+    /// Has the reader's thread read the file (has: its key frames) and waits for it; false when
+    /// that failed or the worker was stopped.
+    /// </summary>
+    private bool Read(VideoFileIndex file, bool has)
+    {
+        Reader.TryQueueItem(file, has);
+        if (!Monitor.TryEnter(ScanContext, 30000))
+        {
+            return false;
+        }
+        if (YieldAndReacquire(file))
+        {
+            Monitor.Exit(ScanContext);
+        }
+        return !file.IsPending && file.CurrentReportStatus < ReportStatus.ErrorUnknow;
+    }
+
+    /// <summary>
+    /// Serves one frame request of the comparing threads: gray frames for ReadVideoPair, display
+    /// frames for ReadVideoBorder. False when none waits.
+    /// </summary>
+    private unsafe bool ServeQueues()
+    {
+        SyncPlan plan = null;
+        SequenceType[] kinds = null;
+        lock (ScanContext)
+        {
+            if (ScanContext.ProcessQueues[(int)QueueCompareContainer.ReadVideoPair].Count > 0)
+            {
+                plan = ScanContext.ProcessQueues[(int)QueueCompareContainer.ReadVideoPair].Dequeue();
+                kinds = new SequenceType[] { SequenceType.GrayPairing };
+            }
+            else if (ScanContext.ProcessQueues[(int)QueueCompareContainer.ReadVideoBorder].Count > 0)
+            {
+                plan = ScanContext.ProcessQueues[(int)QueueCompareContainer.ReadVideoBorder].Dequeue();
+                kinds = new SequenceType[] { SequenceType.DisplayBefore, SequenceType.DisplayPairing, SequenceType.DisplayAfter };
+            }
+        }
+        if (plan == null)
+        {
+            return false;
+        }
+        for (int side = 0; side < 2; side++)
+        {
+            for (int k = 0; k < kinds.Length; k++)
+            {
+                SequenceType kind = kinds[k];
+                Reader.ReadFrame(plan, side, &kind);
+            }
+        }
+        plan.IsBusy = false;
+        return true;
     }
 }

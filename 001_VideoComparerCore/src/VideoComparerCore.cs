@@ -1,9 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.InteropServices;
 
 internal class FramePairer : FrameMatcherBase
 {
+    /// <summary>
+    /// Mean phase-correlation peak from which two files are duplicates.
+    /// </summary>
+    public const double SimilarityThreshold = 0.3;
+
     public FramePairer()
     {
     }
@@ -335,6 +341,173 @@ internal class FramePairer : FrameMatcherBase
             result = false;
         }
         return result;
+    }
+
+    /// <summary>
+    /// Aligns the pair by its key-frame pattern: the time shift that lines up the most key frames
+    /// of both files, within 100 ms, maps the overlap into plan.Groups, and sampleCount gray frames
+    /// are placed in it at the same content times on both sides.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    protected override bool IsCandidateFrame(SyncPlan plan, int sampleCount)
+    {
+        VideoFileIndex first = plan.Branches[0];
+        VideoFileIndex second = plan.Branches[1];
+        if (first.Entries == null || second.Entries == null || first.Entries.Length < 3 || second.Entries.Length < 3)
+        {
+            return false;
+        }
+        const int tolerance = 100;
+        Dictionary<int, int> votes = new Dictionary<int, int>();
+        int step = Math.Max(1, first.Entries.Length / 200);
+        for (int i = 0; i < first.Entries.Length; i += step)
+        {
+            for (int j = 0; j < second.Entries.Length; j++)
+            {
+                int bucket = (int)Math.Round((second.Entries[j].Index - first.Entries[i].Index) / (double)tolerance);
+                int count;
+                votes.TryGetValue(bucket, out count);
+                votes[bucket] = count + 1;
+            }
+        }
+        int bestBucket = 0;
+        int bestVotes = 0;
+        foreach (KeyValuePair<int, int> vote in votes)
+        {
+            if (vote.Value > bestVotes)
+            {
+                bestVotes = vote.Value;
+                bestBucket = vote.Key;
+            }
+        }
+        int shift = bestBucket * tolerance;
+        long start = Math.Max(first.StartTimeMs, second.StartTimeMs - shift);
+        long end = Math.Min(first.StartTimeMs + first.DurationMs, second.StartTimeMs + second.DurationMs - shift);
+        // The shift holds when at least half of the key frames of the overlap have a partner.
+        int inside = 0;
+        int matched = 0;
+        foreach (PositionKey key in first.Entries)
+        {
+            if (key.Index < start || key.Index > end)
+            {
+                continue;
+            }
+            inside++;
+            foreach (PositionKey other in second.Entries)
+            {
+                if (Math.Abs(other.Index - key.Index - shift) <= tolerance)
+                {
+                    matched++;
+                    break;
+                }
+            }
+        }
+        sampleCount = Math.Min(sampleCount, (int)((end - start) / 5000L));
+        if (matched < 3 || matched * 2 < inside || sampleCount < 8)
+        {
+            return false;
+        }
+        plan.ClearGroups();
+        plan.Groups = new TimeMapper[1];
+        plan.Groups[0] = new TimeMapper();
+        plan.Groups[0].SourceOffset = (int)start;
+        plan.Groups[0].TargetOffset = (int)start + shift;
+        plan.Groups[0].Duration = end - start;
+        plan.CurrentIndex = 0;
+        plan.Step = 1;
+        DualFrameHolder[] holders = new DualFrameHolder[sampleCount];
+        for (int k = 0; k < 2; k++)
+        {
+            VideoFileIndex file = plan.Branches[k];
+            SequenceBuffer gray = plan.FindSequence(VideoComparerCore.SequenceType.GrayPairing, k);
+            SequenceBuffer display = plan.FindSequence(VideoComparerCore.SequenceType.DisplayPairing, k);
+            gray.Dispose();
+            display.Dispose();
+            gray.Frames = new FrameSnapshot[sampleCount];
+            display.Frames = new FrameSnapshot[sampleCount];
+            for (int i = 0; i < sampleCount; i++)
+            {
+                int index = (int)(start + (i + 1) * (end - start) / (sampleCount + 1)) + ((k == 0) ? 0 : shift);
+                gray.Frames[i] = new FrameSnapshot();
+                gray.Frames[i].Position.Index = index;
+                gray.Frames[i].Position.Position = (long)file.TimeBaseDen * index / ((long)file.TimeBaseNum * 1000L);
+                display.Frames[i] = new FrameSnapshot();
+                display.Frames[i].Position.CopyFrom(gray.Frames[i].Position);
+                if (k == 0)
+                {
+                    holders[i] = new DualFrameHolder();
+                }
+                holders[i].Frames[k] = gray.Frames[i];
+            }
+        }
+        plan.Tracks = holders;
+        return true;
+    }
+
+    /// <summary>
+    /// Scores each pair of gray frames by the peak of its phase correlation, after the mean is
+    /// taken out and a Hann window applied; plan.MaxDelta is the mean of the scores.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    protected override unsafe bool TryFinalizeMatch(SyncPlan plan, int sample_size, double threshold, MatchState regionForSearch, int resW, int resH)
+    {
+        int size = resW;
+        float* first = this.a(VideoComparerCore.BufferPhaseCorr.Fft0, size);
+        float* second = this.a(VideoComparerCore.BufferPhaseCorr.Fft1, size);
+        float* correlation = this.a(VideoComparerCore.BufferPhaseCorr.PhaseCorr, size);
+        double sum = 0.0;
+        int scored = 0;
+        for (int i = 0; i < sample_size; i++)
+        {
+            DualFrameHolder holder = plan.Tracks[i];
+            if (!this.LoadGray(holder.Frames[0], first, size) || !this.LoadGray(holder.Frames[1], second, size))
+            {
+                continue;
+            }
+            this.ComputeCorrelation(size, first, second, correlation);
+            float peak = 0f;
+            for (int n = 0; n < size * size; n++)
+            {
+                peak = Math.Max(peak, correlation[n]);
+            }
+            holder.Score = peak;
+            holder.IsReady = true;
+            sum += peak;
+            scored++;
+        }
+        plan.MaxDelta = (scored > 0) ? sum / scored : 0.0;
+        this.LastScore = plan.MaxDelta;
+        return scored > 0 && plan.MaxDelta >= threshold;
+    }
+
+    private unsafe bool LoadGray(FrameSnapshot snapshot, float* image, int size)
+    {
+        if (snapshot == null || snapshot.Frame == null || snapshot.Frame.Width != size || snapshot.Frame.Height != size)
+        {
+            return false;
+        }
+        System.Drawing.Imaging.BitmapData bits = snapshot.Frame.LockBits(new Rectangle(0, 0, size, size), System.Drawing.Imaging.ImageLockMode.ReadOnly, snapshot.Frame.PixelFormat);
+        float mean = 0f;
+        for (int y = 0; y < size; y++)
+        {
+            byte* row = (byte*)bits.Scan0 + (long)y * bits.Stride;
+            for (int x = 0; x < size; x++)
+            {
+                image[y * size + x] = row[x];
+                mean += row[x];
+            }
+        }
+        snapshot.Frame.UnlockBits(bits);
+        mean /= size * size;
+        for (int y = 0; y < size; y++)
+        {
+            for (int x = 0; x < size; x++)
+            {
+                double window = (1.0 - Math.Cos(2.0 * Math.PI * x / (size - 1))) * (1.0 - Math.Cos(2.0 * Math.PI * y / (size - 1))) / 4.0;
+                image[y * size + x] = (float)((image[y * size + x] - mean) * window);
+            }
+        }
+        return true;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -730,12 +903,148 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
         this.m_bIsCompleted = true;
     }
 
-    /// <summary>
-    /// The comparing loop (issue 5).
-    /// </summary>
-    private void CompareFiles()
+    public CompareThread(int workerIndex, double timeRatioMax)
     {
-        throw new NotImplementedException("CompareThread.CompareFiles: issue 5, comparing the videos");
+        this.WorkerIndex = workerIndex;
+        this.ErrorIndex = workerIndex;
+        this.Comparer = new FramePairer();
+        this.Comparer.Configure(timeRatioMax, 0, int.MaxValue);
+        this.CacheTrimmed = false;
+    }
+
+    /// <summary>
+    /// The comparing loop: once every file is read, TryAdvance hands out the pairs, and each one
+    /// is compared and counted in StartTicks.
+    /// </summary>
+    private unsafe void CompareFiles()
+    {
+        try
+        {
+            lock (this.State)
+            {
+                this.State.ProcessStates[this.WorkerIndex] = VideoComparerCore.ProcessStatus.Started;
+            }
+            bool ready = false;
+            while (!ready && !this.m_bStopThread)
+            {
+                this.EventPing.Set();
+                lock (this.State)
+                {
+                    ready = this.State.ReadState >= VideoComparerCore.ReadStatus.ReadKeyFrameCompleted;
+                    if (ready && !this.State.IsInitialized)
+                    {
+                        this.ResetCounters();
+                        this.State.IsInitialized = true;
+                    }
+                }
+                if (!ready)
+                {
+                    System.Threading.Thread.Sleep(10);
+                }
+            }
+            while (!this.m_bStopThread)
+            {
+                this.EventPing.Set();
+                int frameIndex;
+                int decodedIndex;
+                VideoFileIndex first = null;
+                VideoFileIndex second = null;
+                lock (this.State)
+                {
+                    if (this.TryAdvance(&frameIndex, &decodedIndex))
+                    {
+                        first = this.State.UsesSequentialIndex ? this.State.StandardItems[frameIndex] : this.State.ThoroughItems[frameIndex];
+                        second = this.State.ThoroughItems[decodedIndex];
+                    }
+                }
+                if (first == null)
+                {
+                    lock (this.State)
+                    {
+                        this.State.ProcessStates[this.WorkerIndex] = VideoComparerCore.ProcessStatus.ReportPairCompleted;
+                    }
+                    break;
+                }
+                this.ComparePair(first, second);
+                lock (this.State)
+                {
+                    this.State.StartTicks++;
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            System.Diagnostics.Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 1150, ex.Message, ex.StackTrace);
+            this.m_bIsException = true;
+        }
+    }
+
+    /// <summary>
+    /// Compares two files: the duration ratio, then frames at the same times, and in Thorough and
+    /// Full modes frames aligned by the key-frame pattern; a similar pair is built with its
+    /// display frames and grouped.
+    /// </summary>
+    private unsafe void ComparePair(VideoFileIndex first, VideoFileIndex second)
+    {
+        SyncPlan plan = new SyncPlan();
+        plan.Branches[0] = first;
+        plan.Branches[1] = second;
+        try
+        {
+            if (!this.Comparer.IsRatioAcceptable(plan) || !this.Comparer.IsAligned(plan))
+            {
+                return;
+            }
+            bool similar = this.Comparer.IsSecondaryMatch(plan) && this.ReadFrames(plan, VideoComparerCore.QueueCompareContainer.ReadVideoPair)
+                && this.Comparer.IsSimilar(plan, FramePairer.SimilarityThreshold);
+            if (!similar && this.State.ScanMode >= VideoComparerCore.ScanType.Thorough && this.Comparer.IsPrimaryMatch(plan))
+            {
+                similar = this.ReadFrames(plan, VideoComparerCore.QueueCompareContainer.ReadVideoPair) && this.Comparer.IsSimilar(plan, FramePairer.SimilarityThreshold);
+            }
+            if (!similar || !this.ReadFrames(plan, VideoComparerCore.QueueCompareContainer.ReadVideoBorder))
+            {
+                return;
+            }
+            VideoComparerCore.VcDataPair pair = new VideoComparerCore.VcDataPair();
+            using (VideoPairProcessor processor = new VideoPairProcessor())
+            {
+                if (!processor.ComparePair(plan, pair))
+                {
+                    pair.Dispose();
+                    return;
+                }
+            }
+            lock (this.State)
+            {
+                this.State.DataPairs.Add(pair);
+                bool isNewGroup;
+                this.TryRegisterPair(plan, pair, &isNewGroup);
+                this.SaveStream(first);
+                this.SaveStream(second);
+            }
+        }
+        finally
+        {
+            plan.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Asks the reading worker for the plan's frames through the queue and waits for them.
+    /// </summary>
+    private bool ReadFrames(SyncPlan plan, VideoComparerCore.QueueCompareContainer queue)
+    {
+        plan.IsBusy = true;
+        lock (this.State)
+        {
+            this.State.ProcessQueues[(int)queue].Enqueue(plan);
+        }
+        while (plan.IsBusy && !this.m_bStopThread)
+        {
+            this.EventPing.Set();
+            System.Threading.Thread.Sleep(5);
+        }
+        return !plan.IsBusy;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]

@@ -683,9 +683,32 @@ class VideoFileIndex : IDisposable
     }
 
     /// <summary>
-    /// Fills the file's VcFileReport (issue 4).
+    /// Fills the file's VcFileReport from the index; with UseStrictMode the name shown is
+    /// SourceName instead of the file's own.
     /// </summary>
     public bool Save(bool UseStrictMode, string SourceName) {
-        throw new NotImplementedException("VideoFileIndex.Save: issue 4, reading the videos");
+        VcFileReport report = FileReport;
+
+        report.strFullFileName = FilePath;
+        report.FileName = UseStrictMode ? SourceName : Path.GetFileName(FilePath);
+        report.Path = Path.GetDirectoryName(FilePath);
+        report.Extension = Path.GetExtension(FilePath).TrimStart('.').ToLower();
+        report.nFileSize = FileLength;
+        report.FileSize = string.Format("{0:N0} KB", (FileLength + 1023) / 1024);
+        report.dateTimeLastWrite = LastWriteTime;
+        report.FileDateTime = LastWriteTime.ToString("g");
+        report.nDurationMs = DurationMs;
+        report.Duration = TimeSpan.FromMilliseconds(DurationMs).ToString(@"h\:mm\:ss");
+        report.VideoWidth = SizeImage.Width;
+        report.VideoHeight = SizeImage.Height;
+        report.nFourCC = CodecFourCc;
+        report.Codec = new string(new char[] { (char)(CodecFourCc & 0xFF), (char)((CodecFourCc >> 8) & 0xFF), (char)((CodecFourCc >> 16) & 0xFF), (char)(CodecFourCc >> 24) }).Trim('\0', ' ');
+
+        // Bits per millisecond are kbit/s.
+        report.nBitratevalue = (DurationMs > 0) ? (int)(FileLength * 8 / DurationMs) : 0;
+        report.Bitrate = string.Format("{0} kbps", report.nBitratevalue);
+        report.reportStatus = CurrentReportStatus;
+        report.nFileIndex = (CacheFile != null) ? CacheFile.nFileIndex : -1;
+        return true;
     }
 }

@@ -293,10 +293,22 @@ internal partial class VideoPairProcessor : IDisposable
     protected bool allowPartial;
 
     /// <summary>
-    /// Aligns the display sequences of a pair (issue 5).
+    /// Appends each side's pairing frames after its before-frames and records the synchronized
+    /// range of each side in ms from the file's start.
     /// </summary>
     protected bool SynchronizeSequences(SyncPlan plan, VideoComparerCore.VcSequenceSync sync, VideoFileIndex[] files)
     {
-        throw new NotImplementedException("VideoPairProcessor.SynchronizeSequences: issue 5, comparing the videos");
+        bool loaded = true;
+        for (int side = 0; side < 2; side++)
+        {
+            loaded = this.LoadSequence(plan.FindSequence(VideoComparerCore.SequenceType.DisplayPairing, side), side, sync) && loaded;
+            VideoComparerCore.VcSequenceDispBimap bitmap = sync.arVcSequenceDispBimap[side];
+            if (bitmap != null && bitmap.arVcBitmapInfo != null && bitmap.arVcBitmapInfo.Length > bitmap.nImageFirstSynchIndex)
+            {
+                int start = (int)files[side].StartTimeMs;
+                bitmap.arSyncRangeMs = new int[] { bitmap.arVcBitmapInfo[bitmap.nImageFirstSynchIndex].nTimeMs - start, bitmap.arVcBitmapInfo[bitmap.arVcBitmapInfo.Length - 1].nTimeMs - start };
+            }
+        }
+        return loaded;
     }
 }

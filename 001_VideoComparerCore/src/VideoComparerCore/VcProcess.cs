@@ -200,11 +200,121 @@ namespace VideoComparerCore
             this.m_bIsProcessing = false;
         }
         /// <summary>
-        /// The scan thread's body (issue 4).
+        /// The scan thread's body: loads the cache, sets up the session, runs the enumerating,
+        /// reading, comparing and backup threads until the comparing ends or a stop is asked,
+        /// then stops them and saves the cache.
         /// </summary>
         public override void DoWork()
         {
-            throw new NotImplementedException("VcProcess.DoWork: issue 4, the scan thread");
+            this.m_bIsCompleted = false;
+            this.m_bIsException = false;
+            ComparisonSession session = this.m_vcStatistics;
+            VcClassThread[] threads = new VcClassThread[0];
+            Thread[] processors = new Thread[0];
+            try
+            {
+                if (this.m_vcCompareCache == null)
+                {
+                    this.m_vcCompareCache = new CacheStorage();
+                    if (File.Exists(ComparisonSession.DataCachePath()))
+                    {
+                        this.m_vcCompareCache.Load(ComparisonSession.DataCachePath());
+                    }
+                    // The part cache is the backup of a scan that did not end: its files join.
+                    CacheStorage partCache = new CacheStorage();
+                    if (File.Exists(ComparisonSession.PartCachePath()) && partCache.Load(ComparisonSession.PartCachePath()))
+                    {
+                        this.m_vcCompareCache.Container.MergeContainer(partCache.Container);
+                    }
+                    ((IDisposable)partCache).Dispose();
+                }
+                this.m_vcCompareCache.Container.ResetFileStatuses();
+                bool useStrictMode = this.licenseType == LicenseType.Free;
+                lock (session)
+                {
+                    session.CurrentOperation = this.m_vcCompareCache;
+                    session.FailedFiles = this.m_listFolderSearch;
+                    session.SkippedFiles = this.m_listFolderSrc ?? new List<string>();
+                    session.UsesSequentialIndex = session.SkippedFiles.Count > 0;
+                    session.ScanMode = this.m_scanMode;
+                    session.IsBusy = this.m_bSupportLog;
+                    session.ScaleFactor = this.m_dTimeRatioMax;
+                    session.ReadStates = new ReadStatus[1];
+                    session.ProcessStates = new ProcessStatus[1];
+                }
+                EnumFilesThread enumFiles = new EnumFilesThread();
+                enumFiles.Session = session;
+                enumFiles.Extensions = new List<string>(this.m_listVideoExtensionUsed);
+                enumFiles.IncludeHiddenFolders = this.m_bScanHiddenFolder;
+                enumFiles.MaxFileCount = this.limitFileCount;
+                VideoCompareWorker worker = new VideoCompareWorker(0, this.m_scanMode, this.m_nVideoDurationMin, this.m_nVideoDurationMax, useStrictMode);
+                worker.Session = session;
+                worker.TotalFrames = this.limitFileCount;
+                worker.ReportStatusTexts = this.m_listStrReportStatus;
+                worker.Names = this.m_strNoNameForFree;
+                CompareThread comparer = new CompareThread(0, this.m_dTimeRatioMax);
+                comparer.Session = session;
+                comparer.IsSilent = useStrictMode;
+                comparer.TagName = this.m_strNoNameForFree;
+                BackupThread backup = new BackupThread();
+                backup._Deleted = session;
+                threads = new VcClassThread[] { enumFiles, worker, comparer, backup };
+                processors = new Thread[threads.Length];
+                for (int i = 0; i < threads.Length; i++)
+                {
+                    processors[i] = new Thread(new ThreadStart(threads[i].DoWork));
+                    processors[i].Start();
+                }
+                Stopwatch stopwatch = Stopwatch.StartNew();
+                while (!this.m_bStopThread && !worker.IsCompleted && !(comparer.IsCompleted && enumFiles.IsCompleted))
+                {
+                    Thread.Sleep(50);
+                    if (!Monitor.TryEnter(session, 30000))
+                    {
+                        continue;
+                    }
+                    if (session.StartTicks > 0)
+                    {
+                        this.m_dProgressCompareRate = session.StartTicks / Math.Max(stopwatch.Elapsed.TotalSeconds, 0.001);
+                    }
+                    session.ReportIndex = session.ColorGroups.Count;
+                    session.CountRequiredScans();
+                    this.m_bMaxFileLimitReached = session.ReadyItems.Exists(item => item.CurrentReportStatus == ReportStatus.MaxFileReached);
+                    Monitor.Exit(session);
+                }
+                this.requestStopThreads(threads, processors);
+                if (Monitor.TryEnter(session, 30000))
+                {
+                    session.CountRequiredScans();
+                    this.m_bMaxFileLimitReached = session.ReadyItems.Exists(item => item.CurrentReportStatus == ReportStatus.MaxFileReached);
+                    VcCacheCompare duplicates = session.GetDuplicateFinal(false);
+                    if (duplicates != null)
+                    {
+                        this.m_vcCompareCache.Container.ListVcCacheCompareSession.Add(duplicates);
+                    }
+                    Monitor.Exit(session);
+                }
+                this.insertCacheDataFromNonLockedFile();
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", new object[]
+                {
+                    1090,
+                    ex.Message,
+                    ex.StackTrace
+                });
+                this.requestStopThreads(threads, processors);
+            }
+            finally
+            {
+                for (int i = 0; i < threads.Length; i++)
+                {
+                    ((IDisposable)threads[i]).Dispose();
+                }
+                this.m_bIsCompleted = true;
+                this.m_bIsProcessing = false;
+            }
         }
         [return: MarshalAs(UnmanagedType.U1)]
         public bool Lock(int millisecondsTimeout)
