@@ -266,27 +266,26 @@ namespace VideoComparerCore
                     processors[i].Start();
                 }
                 Stopwatch stopwatch = Stopwatch.StartNew();
-                while (!this.m_bStopThread && !worker.IsCompleted && !(comparer.IsCompleted && enumFiles.IsCompleted))
+                // The counters are kept current until the comparing has ended or a stop is asked.
+                do
                 {
                     Thread.Sleep(50);
-                    if (!Monitor.TryEnter(session, 30000))
+                    if (Monitor.TryEnter(session, 30000))
                     {
-                        continue;
+                        if (session.StartTicks > 0)
+                        {
+                            this.m_dProgressCompareRate = session.StartTicks / Math.Max(stopwatch.Elapsed.TotalSeconds, 0.001);
+                        }
+                        session.ReportIndex = session.ColorGroups.Count;
+                        session.CountRequiredScans();
+                        this.m_bMaxFileLimitReached = session.ReadyItems.Exists(item => item.CurrentReportStatus == ReportStatus.MaxFileReached);
+                        Monitor.Exit(session);
                     }
-                    if (session.StartTicks > 0)
-                    {
-                        this.m_dProgressCompareRate = session.StartTicks / Math.Max(stopwatch.Elapsed.TotalSeconds, 0.001);
-                    }
-                    session.ReportIndex = session.ColorGroups.Count;
-                    session.CountRequiredScans();
-                    this.m_bMaxFileLimitReached = session.ReadyItems.Exists(item => item.CurrentReportStatus == ReportStatus.MaxFileReached);
-                    Monitor.Exit(session);
                 }
+                while (!this.m_bStopThread && !worker.IsCompleted && !(comparer.IsCompleted && enumFiles.IsCompleted));
                 this.requestStopThreads(threads, processors);
                 if (Monitor.TryEnter(session, 30000))
                 {
-                    session.CountRequiredScans();
-                    this.m_bMaxFileLimitReached = session.ReadyItems.Exists(item => item.CurrentReportStatus == ReportStatus.MaxFileReached);
                     VcCacheCompare duplicates = session.GetDuplicateFinal(false);
                     if (duplicates != null)
                     {
