@@ -53,6 +53,7 @@ static class Media
     public static string XBig { get { return From("x-big.mp4", X, "-vf scale=320:240 -b:v 300k"); } }
     public static string YBig { get { return From("y-big.mp4", Y, "-vf scale=320:240 -b:v 300k"); } }
     public static string XCut { get { return From("x-cut.mp4", X, "-ss 20"); } }
+    public static string XFixed { get { return From("x-fixed.mp4", X, "-x264-params keyint=100:min-keyint=100:scenecut=0"); } }
 
     /// <summary>
     /// A clip made again from another with other options: a re-encode, or a copy with its start

@@ -60,6 +60,25 @@ public class ReadingTests
     }
 
     [Fact]
+    public void KeyFramesAtAFixedPeriodNeedTheThoroughAnalysis()
+    {
+        string folder = Media.Folder(Media.X, Media.XFixed);
+        using (VcProcess process = new VcProcess())
+        {
+            Media.Scan(process, null, new List<string> { folder });
+            Assert.Equal(ReportStatus.RequiredScanThorough, Media.Report(process, "x-fixed.mp4").reportStatus);
+            Assert.Equal(1, process.RequiredScanThoroughCount);
+            Assert.Empty(process.ListVcDataPair);
+
+            process.ScanMode = ScanType.Thorough;
+            Media.Scan(process, null, new List<string> { folder });
+            Assert.Equal(ReportStatus.Valid, Media.Report(process, "x-fixed.mp4").reportStatus);
+            Assert.Equal(0, process.RequiredScanThoroughCount);
+            Assert.Single(process.ListVcDataPair);
+        }
+    }
+
+    [Fact]
     public void SecondScanTakesEveryFileFromTheCache()
     {
         string folder = Media.Folder(Media.X, Media.Short);
