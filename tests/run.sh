@@ -12,7 +12,7 @@ fi
 # The code builds its paths with backslashes; the caches go to a folder of the run's own.
 export MONO_IOMAP=all
 export XDG_DATA_HOME=$(mktemp -d)
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
+runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
 out=$(mktemp)
 mono "$runner" tests/VideoComparer.Tests/bin/Debug/net48/VideoComparer.Tests.dll -noshadow -parallel none 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
