@@ -121,6 +121,7 @@ internal class BackupThread : VcClassThread
                         // Logs only when fewer than 100 MB are reported as available. Counter
                         // failures are traced and do not stop the save.
                         if (performanceCounterTmp.NextValue() < 100) Trace.TraceInformation("\tWarning low memory available ({0} MB)", performanceCounterTmp.NextValue().ToString());
+                        performanceCounterTmp.Dispose();
                     }
                     catch (Exception exception)
                     {
@@ -265,10 +266,18 @@ internal class BackupThread : VcClassThread
             exceptionTmp1 = exception;
             Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 213, exceptionTmp1.Message, exceptionTmp1.StackTrace);
             // Monitor.Exit throws SynchronizationLockException when the lock is not held by this
-            // thread; that exception is swallowed here.
+            // thread; that exception is swallowed here, for each of the two locks.
             try
             {
                 Monitor.Exit(Session);
+            }
+            catch (Exception)
+            {
+
+            }
+            try
+            {
+                Monitor.Exit(Session.CurrentOperation);
             }
             catch (Exception)
             {

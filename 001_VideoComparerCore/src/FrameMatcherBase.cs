@@ -911,9 +911,9 @@ internal partial class FrameMatcherBase : IDisposable
                     break;
                 }
                 sum /= matches;
+                period = sum;
                 if (pass < 1)
                 {
-                    period = sum;
                     tolerance /= 2;
                 }
                 if (pass == 1 && matches < minEvidence / 2 * 80 / 100)

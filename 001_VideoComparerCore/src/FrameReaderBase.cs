@@ -18,7 +18,9 @@ partial class FrameReaderBase : NativePointerTracker
 	{
 		try
 		{
-			// The wait is at most 15 seconds for the loop to end before the data is released.
+			// The loop is asked to stop, then given at most 15 seconds to end before the data is
+			// released.
+			StopRequested = true;
 			if (!IsFinished && WorkerThread.IsAlive)
 			{
 				WorkerThread.Join(15000);

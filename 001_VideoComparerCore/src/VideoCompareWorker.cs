@@ -178,6 +178,7 @@ internal partial class VideoCompareWorker : VcClassThread
             }
             catch (Exception)
             {
+                m_bIsException = true;
                 if (lockTaken)
                 {
                     lockTaken = false;

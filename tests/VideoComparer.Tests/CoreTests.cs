@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -128,6 +129,25 @@ public class CacheStorageTests
     }
 
     [Fact]
+    public void OldestFilesLeaveTheNewestOfThemAndEqualDiskIdsHashAlike()
+    {
+        VcCacheContainer container = new VcCacheContainer();
+        for (int days = 3; days >= 1; days--)
+        {
+            VcCacheFile file = new VcCacheFile();
+            file.LastVcScanTime = DateTime.Now.AddDays(-days);
+            container.ListVcCacheFile.Add(file);
+        }
+        Assert.Equal(new[] { 0, 1 }, container.GetOldestFileIndices(1, DateTime.Now));
+        Assert.Equal(new[] { 0, 1, 2 }, container.GetOldestFileIndices(0, DateTime.Now));
+        container.ListVcCacheFile.Add(new VcCacheFile());
+        Assert.Equal(new[] { 0, 1, 2 }, container.GetOldestFileIndices(0, DateTime.Now.AddMinutes(-1)));
+
+        HashSet<VcDiskFileId> ids = new HashSet<VcDiskFileId> { new VcDiskFileId(7, 42), new VcDiskFileId(7, 42) };
+        Assert.Single(ids);
+    }
+
+    [Fact]
     public void DeleteCacheFileRemovesBothCachesAndTheirTempCopies()
     {
         string[] paths = { ComparisonSession.DataCachePath(), ComparisonSession.DataCachePath() + ".temp", ComparisonSession.PartCachePath(), ComparisonSession.PartCachePath() + ".temp" };
@@ -143,6 +163,45 @@ public class CacheStorageTests
             Assert.True(process.DeleteCacheFile());
         }
         Assert.All(paths, path => Assert.False(File.Exists(path)));
+    }
+}
+
+public class BindingTests
+{
+    [Fact]
+    public void ChangeNoticesCarryTheNewValue()
+    {
+        VcDataBase row = new VcDataBase();
+        Dictionary<string, object> seen = new Dictionary<string, object>();
+        row.PropertyChanged += (sender, e) => seen[e.PropertyName] = typeof(VcDataBase).GetProperty(e.PropertyName).GetValue(row);
+        row.Extension = "mp4";
+        row.Codec = "avc1";
+        row.Bitrate = "1 Mb/s";
+        VcSequenceSync sequence = new VcSequenceSync();
+        row.ImageSequence = sequence;
+        VcSequenceDispBimap delay = new VcSequenceDispBimap();
+        row.Delay = delay;
+        row.Similarity = "90%";
+        Assert.Equal(new object[] { "mp4", "avc1", "1 Mb/s", sequence, delay, "90%" }, new[] { "Extension", "Codec", "Bitrate", "ImageSequence", "Delay", "Similarity" }.Select(name => seen[name]));
+
+        VcFileReport source = new VcFileReport();
+        source.Extension = "mkv";
+        source.Codec = "hevc";
+        source.Bitrate = "2 Mb/s";
+        row.Copy(source);
+        Assert.Equal(new object[] { "mkv", "hevc", "2 Mb/s" }, new[] { "Extension", "Codec", "Bitrate" }.Select(name => seen[name]));
+    }
+}
+
+public class ReaderTests
+{
+    [Fact]
+    public void DisposingARunningReaderStopsItsLoopAtOnce()
+    {
+        FrameCacheCleaner reader = new FrameCacheCleaner();
+        Stopwatch watch = Stopwatch.StartNew();
+        reader.Dispose();
+        Assert.True(watch.ElapsedMilliseconds < 5000);
     }
 }
 

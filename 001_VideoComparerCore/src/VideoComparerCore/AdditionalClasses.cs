@@ -235,19 +235,19 @@ namespace VideoComparerCore {
             }
             strExtension = pFileReportSrc.m_strExtension;
             if (m_strExtension != strExtension) {
+                m_strExtension = strExtension;
                 OnPropertyChanged("Extension");
             }
-            m_strExtension = strExtension;
             strCodec = pFileReportSrc.m_strCodec;
             if (m_strCodec != strCodec) {
+                m_strCodec = strCodec;
                 OnPropertyChanged("Codec");
             }
-            m_strCodec = strCodec;
             strBitrate = pFileReportSrc.m_strBitrate;
             if (m_strBitrate != strBitrate) {
+                m_strBitrate = strBitrate;
                 OnPropertyChanged("Bitrate");
             }
-            m_strBitrate = strBitrate;
             reportStatus = pFileReportSrc.reportStatus;
             nDurationMs = pFileReportSrc.nDurationMs;
             nFourCC = pFileReportSrc.nFourCC;
@@ -283,15 +283,15 @@ namespace VideoComparerCore {
         }
         public string Extension {
             get { return m_strExtension; }
-            set { if (m_strExtension != value) { OnPropertyChanged("Extension"); } m_strExtension = value; }
+            set { if (m_strExtension != value) { m_strExtension = value; OnPropertyChanged("Extension"); } }
         }
         public string Codec {
             get { return m_strCodec; }
-            set { if (m_strCodec != value) { OnPropertyChanged("Codec"); } m_strCodec = value; }
+            set { if (m_strCodec != value) { m_strCodec = value; OnPropertyChanged("Codec"); } }
         }
         public string Bitrate {
             get { return m_strBitrate; }
-            set { if (m_strBitrate != value) { OnPropertyChanged("Bitrate"); } m_strBitrate = value; }
+            set { if (m_strBitrate != value) { m_strBitrate = value; OnPropertyChanged("Bitrate"); } }
         }
         /// <summary>
         /// Passes the disposing flag to the base unchanged; this class holds nothing of its own to

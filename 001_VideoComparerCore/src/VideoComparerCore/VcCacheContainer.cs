@@ -101,7 +101,7 @@ namespace VideoComparerCore
 
             long lOldestScanTimeTickLowerBound = dtOldestVcLowerBound.Ticks;
 
-            if (nScanTimeCnt > nMinFilesLeave)
+            if (nScanTimeCnt > nMinFilesLeave && nMinFilesLeave > 0)
             {
                 Array.Sort(arLong, 0, nScanTimeCnt);
 

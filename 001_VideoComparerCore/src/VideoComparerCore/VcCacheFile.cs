@@ -260,6 +260,7 @@ namespace VideoComparerCore
             VcCacheFile pVcCacheFile = new VcCacheFile();
 
             pVcCacheFile.m_ReportStatus = this.m_ReportStatus;
+            pVcCacheFile.m_nReportStatusErrorCount = this.m_nReportStatusErrorCount;
             pVcCacheFile.nFileIndex = this.nFileIndex;
             pVcCacheFile.bIsNewFile = this.bIsNewFile;
             pVcCacheFile.bKfsUpdated = this.bKfsUpdated;

@@ -59,11 +59,13 @@ namespace VideoComparerCore
                 return m_pImageSequence; 
             }
             set {
-                // The change notice is raised before the field is assigned, so handlers reading
-                // the property still see the old value.
+                // The field is assigned before the change notice, so handlers reading the
+                // property see the new value.
                 if (m_pImageSequence != value)
+                {
+                    m_pImageSequence = value;
                     OnPropertyChanged("ImageSequence");
-                m_pImageSequence = value;
+                }
             }
         }
 
@@ -72,8 +74,10 @@ namespace VideoComparerCore
             get { return m_pVcSequenceDispBimap; }
             set { 
                 if (m_pVcSequenceDispBimap != value)
+                {
+                    m_pVcSequenceDispBimap = value;
                     OnPropertyChanged("Delay");
-                m_pVcSequenceDispBimap = value; 
+                }
             }
         }
 
@@ -82,8 +86,10 @@ namespace VideoComparerCore
             get { return m_strSimilarity; }
             set { 
                 if(m_strSimilarity != value)
+                {
+                    m_strSimilarity = value;
                     OnPropertyChanged("Similarity");
-                m_strSimilarity = value; 
+                }
             }
         }
 

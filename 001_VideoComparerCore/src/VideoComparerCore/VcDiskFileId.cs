@@ -34,5 +34,8 @@ namespace VideoComparerCore {
             }
             return result != 0;
         }
+        public override int GetHashCode() {
+            return nVolumeSerialNumber.GetHashCode() ^ nDiskFileIndex.GetHashCode();
+        }
     }
 }
