@@ -162,6 +162,7 @@ public class TreeView3States : TreeView {
                     break;
             }
 
+            pGraphics.Dispose();
             m_pImageListState.Images.Add(pBitmap);
         }
     }
@@ -247,6 +248,7 @@ public class TreeView3States : TreeView {
 
             pGraphics.DrawImage(pImageState, 0, 0);
             pGraphics.DrawImage(pImageIcon, (ImageList.ImageSize.Width - 2) / 2 + 2, 0);
+            pGraphics.Dispose();
 
             if (strKey.Length > 0) {
                 ImageList.Images.Add(strKey, bitmap);

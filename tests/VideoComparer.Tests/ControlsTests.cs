@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -14,6 +15,7 @@ public class CircularProgressCtrlTests
         public int CircleSize { get { return GetCircleSize(); } }
         public int Phase { get { return m_nProgressPhase; } }
         public int TimerInterval { get { return ((Timer)typeof(CircularProgressCtrl).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this)).Interval; } }
+        public void PaintOn(Graphics graphics) { OnPaint(new PaintEventArgs(graphics, ClientRectangle)); }
         public void Tick() { typeof(CircularProgressCtrl).GetMethod("timer_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { null, EventArgs.Empty }); }
     }
 
@@ -38,6 +40,23 @@ public class CircularProgressCtrlTests
                 ctrl.Tick();
             }
             Assert.Equal(start, ctrl.Phase);
+
+            // A turn shorter than the dot count still gets a timer interval.
+            ctrl.CircleCount = 10;
+            ctrl.ProgressInterval = 5;
+            Assert.Equal(1, ctrl.TimerInterval);
+
+            // Fewer dots while the phase stands past the new count still paint.
+            while (ctrl.Phase != 8)
+            {
+                ctrl.Tick();
+            }
+            ctrl.CircleCount = 5;
+            using (Bitmap bitmap = new Bitmap(ctrl.Width, ctrl.Height))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                ctrl.PaintOn(graphics);
+            }
         }
     }
 }

@@ -203,7 +203,7 @@ namespace CircularProgressProject
             for (int i = 0; i < m_nCircleCount; ++i)
             {
                 // color after shading
-                int nColor = (((i + m_nCircleCount - m_nProgressPhase) % m_nCircleCount) + 1) * 255 / m_nCircleCount;
+                int nColor = (((i + m_nCircleCount - m_nProgressPhase % m_nCircleCount) % m_nCircleCount) + 1) * 255 / m_nCircleCount;
                 Color colorCircle = Color.FromArgb(nColor, m_colorCircle);
                 br = new SolidBrush(colorCircle);
 
@@ -218,6 +218,7 @@ namespace CircularProgressProject
 
             // restore
             e.Graphics.SmoothingMode = pOldSmoothing;
+            base.OnPaint(e);
         }
 
         /// <summary>
@@ -226,9 +227,10 @@ namespace CircularProgressProject
         protected override void OnResize(EventArgs e)
         {
             Point pt;
-            // The label stays centred on every resize. base.OnResize is not called.
+            // The label stays centred on every resize.
             pt = new Point((this.Size.Width - LabelProgress.Width) / 2, (this.Size.Height - LabelProgress.Height) / 2);
             LabelProgress.Location = pt;
+            base.OnResize(e);
         }
 
         /// <summary>
@@ -300,12 +302,12 @@ namespace CircularProgressProject
         /// </summary>
         protected void UpdateTimerInterval()
         {
-            // Skipping this avoids dividing by zero. The result is 0 when the interval is shorter
-            // than the dot count.
+            // Skipping this avoids dividing by zero. The result is at least 1 ms, the shortest
+            // interval the timer takes, when the interval is shorter than the dot count.
             if (this.m_nCircleCount <= 0)
                 return;
 
-            int value = this.m_nProgressInterval / this.m_nCircleCount;
+            int value = Math.Max(1, this.m_nProgressInterval / this.m_nCircleCount);
 
             if (this.timer.Interval != value)
             {
@@ -318,8 +320,9 @@ namespace CircularProgressProject
         /// </summary>
         private void timer_Tick(object sender, EventArgs e)
         {
-            // The phase wraps within the range 0 to CircleCount-1.
-            m_nProgressPhase = (m_nProgressPhase + 1) % m_nCircleCount;
+            // The phase wraps within the range 0 to CircleCount-1; with no dots it stays.
+            if (m_nCircleCount > 0)
+                m_nProgressPhase = (m_nProgressPhase + 1) % m_nCircleCount;
             this.Invalidate();
         }
 
