@@ -130,7 +130,7 @@ internal class FrameCacheCleaner : FrameReaderBase {
     protected override unsafe NativeFrame* AllocateFrame(Size s, FrameOptions i) {
         NativeFrame* frame = NativeMethods.FrameAlloc();
         if (frame != null && NativeMethods.ImageAlloc(frame->Header.Data, frame->Header.LineSize, s.Width, s.Height, (int)i, 1) < 0) {
-            Module1.a(frame);
+            Module1.FreeFrame(frame);
             return null;
         }
         return frame;
@@ -315,8 +315,8 @@ internal class FrameCacheCleaner : FrameReaderBase {
 
     protected override unsafe void FreeFrame(NativeFrame* frame) {
         if (frame != null) {
-            Module1.a((HeaderBlock*)frame);
-            Module1.a(frame);
+            Module1.FreePicture((HeaderBlock*)frame);
+            Module1.FreeFrame(frame);
         }
     }
 

@@ -240,7 +240,7 @@ internal partial class FrameMatcherBase : IDisposable
     }
 
     /// <summary>
-    /// Calls p() and then disposes each slot, and clears the list at the end; a null list is
+    /// Calls FreeBuffers and then disposes each slot, and clears the list at the end; a null list is
     /// ignored.
     /// </summary>
     public static void DisposeAll(List<ReportSlot> listSep)
@@ -464,7 +464,7 @@ internal partial class FrameMatcherBase : IDisposable
 
     protected unsafe void ComputeCorrelation(int size, float* img1, float* img2, float* i1_i2)
     {
-        Module1.a(a(BufferPhaseCorr.Temp0, size), size, img1, img2, i1_i2);
+        Module1.PhaseCorrelation(GetWorkBuffer(BufferPhaseCorr.Temp0, size), size, img1, img2, i1_i2);
     }
 
     /// <summary>
@@ -938,17 +938,17 @@ internal partial class FrameMatcherBase : IDisposable
     /// The named phase-correlation work buffer for size x size images (2 * size * size floats,
     /// room for a complex spectrum); a new size frees the buffers of the old one.
     /// </summary>
-    protected unsafe float* a(BufferPhaseCorr buffer, int size)
+    protected unsafe float* GetWorkBuffer(BufferPhaseCorr buffer, int size)
     {
         if (SpectrumBuffers == null || BufferSize != size)
         {
-            a();
+            FreeWorkBuffers();
             SpectrumBuffers = new float*[(int)BufferPhaseCorr.Count];
             BufferSize = size;
         }
         if (SpectrumBuffers[(int)buffer] == null)
         {
-            SpectrumBuffers[(int)buffer] = (float*)Module1.c((ulong)(2L * size * size * sizeof(float)));
+            SpectrumBuffers[(int)buffer] = (float*)Module1.Allocate((ulong)(2L * size * size * sizeof(float)));
         }
         return SpectrumBuffers[(int)buffer];
     }
@@ -956,20 +956,20 @@ internal partial class FrameMatcherBase : IDisposable
     /// <summary>
     /// Frees the work buffers.
     /// </summary>
-    protected unsafe void a()
+    protected unsafe void FreeWorkBuffers()
     {
         if (SpectrumBuffers != null)
         {
             for (int i = 0; i < SpectrumBuffers.Length; i++)
             {
-                Module1.g(SpectrumBuffers[i]);
+                Module1.Free(SpectrumBuffers[i]);
                 SpectrumBuffers[i] = null;
             }
             SpectrumBuffers = null;
         }
-        Module1.g(ScoreBuffer);
+        Module1.Free(ScoreBuffer);
         ScoreBuffer = null;
-        Module1.g(ResultBuffer);
+        Module1.Free(ResultBuffer);
         ResultBuffer = null;
         BufferSize = 0;
     }
@@ -978,7 +978,7 @@ internal partial class FrameMatcherBase : IDisposable
     {
         if (disposing)
         {
-            a();
+            FreeWorkBuffers();
         }
     }
 

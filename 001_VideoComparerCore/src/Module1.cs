@@ -13,16 +13,16 @@ internal static unsafe class Module1
     /// <summary>
     /// Static slot holding the GCHandle of the running VcProcess.
     /// </summary>
-    public static void* bc;
+    public static void* ProcessHandle;
 
     private const int ProgramSignature = 216;
 
-    public static void* c(ulong size)
+    public static void* Allocate(ulong size)
     {
         return Marshal.AllocHGlobal((IntPtr)(long)size).ToPointer();
     }
 
-    public static void g(void* p)
+    public static void Free(void* p)
     {
         if (p != null)
         {
@@ -30,14 +30,14 @@ internal static unsafe class Module1
         }
     }
 
-    public static NativeHandle2* b(NativeHandle2* p)
+    public static NativeHandle2* CreateHandle(NativeHandle2* p)
     {
         *p = default(NativeHandle2);
         p->Signature = ProgramSignature;
         return p;
     }
 
-    public static NativeHandle* b(NativeHandle* p)
+    public static NativeHandle* CreateHandle(NativeHandle* p)
     {
         *p = default(NativeHandle);
         p->Signature = ProgramSignature;
@@ -45,7 +45,7 @@ internal static unsafe class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    public static bool a(NativeHandle2* p)
+    public static bool IsValidHandle(NativeHandle2* p)
     {
         return p != null && p->Signature == ProgramSignature;
     }
@@ -53,7 +53,7 @@ internal static unsafe class Module1
     /// <summary>
     /// FFmpeg 5 needs no global set-up; its log is quieted, the readers report their errors.
     /// </summary>
-    public static void l()
+    public static void Initialize()
     {
         NativeMethods.SetLogLevel(-8);
     }
@@ -85,7 +85,7 @@ internal static unsafe class Module1
     /// <summary>
     /// Frees the picture buffer of a frame.
     /// </summary>
-    public static void a(HeaderBlock* header)
+    public static void FreePicture(HeaderBlock* header)
     {
         NativeMethods.FreeP(&header->Data[0]);
     }
@@ -93,7 +93,7 @@ internal static unsafe class Module1
     /// <summary>
     /// Frees the frame itself.
     /// </summary>
-    public static void a(NativeFrame* frame)
+    public static void FreeFrame(NativeFrame* frame)
     {
         NativeMethods.FrameFree(&frame);
     }
@@ -102,7 +102,7 @@ internal static unsafe class Module1
     /// Phase correlation of two size x size images into i1_i2, the peak at the shift of img2
     /// against img1; work holds the normalized cross-power spectrum (2 * size * size floats).
     /// </summary>
-    public static void a(float* work, int size, float* img1, float* img2, float* i1_i2)
+    public static void PhaseCorrelation(float* work, int size, float* img1, float* img2, float* i1_i2)
     {
         int count = size * size;
         Complex32[] f1 = new Complex32[count];

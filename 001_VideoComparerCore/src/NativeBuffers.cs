@@ -55,18 +55,18 @@ partial class NativeBuffers:IDisposable
 	/// </summary>
 	protected unsafe void DisposeData()
 	{
-		Module1.g(FirstBuffer);
+		Module1.Free(FirstBuffer);
 		FirstBuffer = null;
-		Module1.g(SecondBuffer);
+		Module1.Free(SecondBuffer);
 		SecondBuffer = null;
-		Module1.g(Flags);
+		Module1.Free(Flags);
 		Flags = null;
-		Module1.g(Values);
+		Module1.Free(Values);
 		Values = null;
 		if (Frame != null)
 		{
-			Module1.a((HeaderBlock*)Frame);
-			Module1.a(Frame);
+			Module1.FreePicture((HeaderBlock*)Frame);
+			Module1.FreeFrame(Frame);
 		}
 		Frame = null;
 	}

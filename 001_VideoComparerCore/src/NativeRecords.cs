@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// The 216-byte program block that Module1.b fills; Signature tells that it was filled.
+/// The 216-byte program block that Module1.CreateHandle fills; Signature tells that it was filled.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 216)]
 internal struct NativeHandle2

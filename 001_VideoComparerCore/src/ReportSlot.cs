@@ -58,13 +58,13 @@ internal class ReportSlot : IDisposable {
         CopyFrom(source, true);
     }
     /// <summary>
-    /// Samples and Handles are set to null afterwards, so a second call passes nothing to Module1.g
+    /// Samples and Handles are set to null afterwards, so a second call passes nothing to Module1.Free
     /// again.
     /// </summary>
     public unsafe void FreeBuffers() {
         int index;
         if (Samples != null) {
-            Module1.g(Samples);
+            Module1.Free(Samples);
         }
         Samples = null;
         if (Handles != null) {
@@ -73,7 +73,7 @@ internal class ReportSlot : IDisposable {
             // Handles[0].
             if (0 < Handles.Length) {
                 do {
-                    Module1.g(Handles[index].ToPointer());
+                    Module1.Free(Handles[index].ToPointer());
                     index++;
                 } while (index < Handles.Length);
             }

@@ -41,7 +41,7 @@ class ScanBuffer : IDisposable
             ulong* ptmp = NativeBuffer;
             if (ptmp != null)
             {
-                Module1.g(ptmp);
+                Module1.Free(ptmp);
             }
             NativeBuffer = null;
         }

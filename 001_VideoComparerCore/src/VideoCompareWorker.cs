@@ -153,7 +153,7 @@ internal partial class VideoCompareWorker : VcClassThread
     {
         m_bIsCompleted = false;
         m_bIsException = false;
-        e();
+        ReadLoop();
         // With no session there is nothing to merge, but the worker is still marked completed.
         if (ScanContext != null)
         {
@@ -469,7 +469,7 @@ internal partial class VideoCompareWorker : VcClassThread
     /// cache, checked, stored in the cache and reported; meanwhile and afterwards the frame
     /// requests of the comparing threads are served, until the worker is stopped.
     /// </summary>
-    private unsafe void e()
+    private unsafe void ReadLoop()
     {
         FramePairer rules = new FramePairer();
         rules.Configure(0.0, MinDurationSec, MaxDurationSec);

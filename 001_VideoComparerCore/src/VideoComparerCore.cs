@@ -452,9 +452,9 @@ internal class FramePairer : FrameMatcherBase
     protected override unsafe bool TryFinalizeMatch(SyncPlan plan, int sample_size, double threshold, MatchState regionForSearch, int resW, int resH)
     {
         int size = resW;
-        float* first = this.a(VideoComparerCore.BufferPhaseCorr.Fft0, size);
-        float* second = this.a(VideoComparerCore.BufferPhaseCorr.Fft1, size);
-        float* correlation = this.a(VideoComparerCore.BufferPhaseCorr.PhaseCorr, size);
+        float* first = this.GetWorkBuffer(VideoComparerCore.BufferPhaseCorr.Fft0, size);
+        float* second = this.GetWorkBuffer(VideoComparerCore.BufferPhaseCorr.Fft1, size);
+        float* correlation = this.GetWorkBuffer(VideoComparerCore.BufferPhaseCorr.PhaseCorr, size);
         double sum = 0.0;
         int scored = 0;
         for (int i = 0; i < sample_size; i++)
@@ -745,13 +745,13 @@ internal partial class ProcessingContext : IDisposable
         this.BlockSize = blockSize;
         // 56 bytes are allocated natively. If CreateHandle throws, the block is freed and the
         // exception rethrown. If allocation fails, NativeBuffer stays null.
-        NativeHandle* ptr = (NativeHandle*)Module1.c(56UL);
+        NativeHandle* ptr = (NativeHandle*)Module1.Allocate(56UL);
         NativeHandle* value;
         try
         {
             if (ptr != null)
             {
-                value = Module1.b(ptr);
+                value = Module1.CreateHandle(ptr);
             }
             else
             {
@@ -760,7 +760,7 @@ internal partial class ProcessingContext : IDisposable
         }
         catch
         {
-            Module1.g((void*)ptr);
+            Module1.Free((void*)ptr);
             throw;
         }
         this.NativeBuffer = value;
@@ -809,7 +809,7 @@ internal partial class ProcessingContext : IDisposable
     {
         if (disposing)
         {
-            Module1.g(this.NativeBuffer);
+            Module1.Free(this.NativeBuffer);
             this.NativeBuffer = null;
         }
     }

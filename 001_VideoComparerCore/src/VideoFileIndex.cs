@@ -125,7 +125,7 @@ class VideoFileIndex : IDisposable
 
                 if (SubItems[iItem] != null) {
 
-                    // p() is called on each sub-item before it is disposed.
+                    // FreeBuffers is called on each sub-item before it is disposed.
                     SubItems[iItem].FreeBuffers();
 
                     ((IDisposable)SubItems[iItem]).Dispose();

@@ -76,14 +76,14 @@ namespace VideoComparerCore
                     NativeHandle2* programData;
                     // Raw native block of 216 bytes. If the call below throws, flag is still false
                     // and the finally block frees the block, so it never leaks. Once flag is set,
-                    // the block belongs to the result of Module1.b.
-                    NativeHandle2* memory = (NativeHandle2*)Module1.c(216uL);
+                    // the block belongs to the result of Module1.CreateHandle.
+                    NativeHandle2* memory = (NativeHandle2*)Module1.Allocate(216uL);
                     bool flag = false;
                     try
                     {
                         if (memory != null)
                         {
-                            programData = Module1.b(memory);
+                            programData = Module1.CreateHandle(memory);
                             flag = true;
                         }
                         else
@@ -96,13 +96,13 @@ namespace VideoComparerCore
                     {
                         if (!flag)
                         {
-                            Module1.g((void*)memory);
+                            Module1.Free((void*)memory);
                         }
                     }
                     // The pointer is stored before it is checked, so freeRessources frees it even
                     // when the check below fails.
                     this._systemProgramData = programData;
-                    if (!Module1.a(programData))
+                    if (!Module1.IsValidHandle(programData))
                     {
                         garbage = true;
                     }
@@ -134,7 +134,7 @@ namespace VideoComparerCore
                         this.m_strNoNameForFree = "No name for Free Edition";
                         this.prepareExtensionList();
                         this.InitString();
-                        Module1.l();
+                        Module1.Initialize();
                         garbage = true;
                     }
                 }
@@ -172,7 +172,7 @@ namespace VideoComparerCore
             NativeHandle2* systemProgramData = this._systemProgramData;
             if (systemProgramData != null)
             {
-                Module1.g((void*)systemProgramData);
+                Module1.Free((void*)systemProgramData);
             }
             this._systemProgramData = null;
         }
@@ -196,7 +196,7 @@ namespace VideoComparerCore
                 ((GCHandle)this.m_gcHandle).Free();
                 this.m_gcHandle = null;
             }
-            Module1.bc = null;
+            Module1.ProcessHandle = null;
             this.m_bIsProcessing = false;
         }
         /// <summary>
@@ -418,11 +418,11 @@ namespace VideoComparerCore
                     this.m_bMaxFileLimitReached = false;
                     // This handle keeps the object rooted while its address sits in a static
                     // native slot for the worker thread. It has to be allocated before the thread
-                    // starts, because the worker can read Module1.bc right away.
+                    // starts, because the worker can read Module1.ProcessHandle right away.
                     ValueType valueType = GCHandle.Alloc(this);
                     this.m_gcHandle = valueType;
                     IntPtr value = GCHandle.ToIntPtr((GCHandle)valueType);
-                    Module1.bc = value.ToPointer();
+                    Module1.ProcessHandle = value.ToPointer();
                     Thread threadProcessProcessor = new Thread(new ThreadStart(this.DoWork));
                     this.m_threadProcessProcessor = threadProcessProcessor;
                     // The worker runs at the lowest priority so a long comparison does not starve
