@@ -25,7 +25,7 @@ partial class CacheStorage : IDisposable
     }
 
     // destructor
-    protected virtual void Dispose8(bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposing)
         {
@@ -334,7 +334,7 @@ partial class CacheStorage : IDisposable
     // implementation of the IDisposable interface
     public void Dispose()
     {
-        this.Dispose8(true);
+        this.Dispose(true);
 
         // take this object off the finalization queue 
         GC.SuppressFinalize(this);

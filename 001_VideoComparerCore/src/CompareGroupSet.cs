@@ -138,7 +138,7 @@ internal class CompareGroupSet : IDisposable
         
     }
 
-    protected virtual void Dispose16(bool bDisposing)
+    protected virtual void Dispose(bool bDisposing)
     {
         if (bDisposing)
         {
@@ -151,7 +151,7 @@ internal class CompareGroupSet : IDisposable
 
     public void Dispose()
     {
-        Dispose16(true);
+        Dispose(true);
         GC.SuppressFinalize(this);
     }
 

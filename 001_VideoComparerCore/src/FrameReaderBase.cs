@@ -160,7 +160,7 @@ partial class FrameReaderBase : NativePointerTracker
 		{
 			// Finalize if there was a problem
 			if (!bOk)
-				base.Dispose11(true);
+				base.Dispose(true);
 		}
 	}
 
@@ -526,7 +526,7 @@ partial class FrameReaderBase : NativePointerTracker
 	/// <summary> 
 	/// Base.. need to call base.Dispose to clean up unmanged 
 	/// </summary> 
-	protected override void Dispose11([MarshalAs(UnmanagedType.U1)] bool disposing)
+	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 	{
 		if (disposing)
 		{
@@ -538,12 +538,12 @@ partial class FrameReaderBase : NativePointerTracker
 			{
 				// The base release runs even if Exit throws, so the native resources are always
 				// freed.
-				base.Dispose11(true);
+				base.Dispose(true);
 			}
 		}
 		else
 		{
-			base.Dispose11(false);
+			base.Dispose(false);
 		}
 	}
 	#endregion

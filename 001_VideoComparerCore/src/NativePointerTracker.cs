@@ -203,7 +203,7 @@ unsafe class NativePointerTracker : IDisposable
         }
     }
 
-    protected virtual void Dispose11(bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposing)
         {
@@ -213,7 +213,7 @@ unsafe class NativePointerTracker : IDisposable
 
     public void Dispose()
     {
-        Dispose11(true);
+        Dispose(true);
 
         GC.SuppressFinalize(this);
     }

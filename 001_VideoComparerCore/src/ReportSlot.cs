@@ -84,7 +84,7 @@ internal class ReportSlot : IDisposable {
     /// <summary>
     /// Only Signals is handled here; Samples and Handles are left for FreeBuffers.
     /// </summary>
-    protected virtual void Dispose18([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) {
+    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) {
         if (disposing) {
             if (Signals != null) {
                 IDisposable disposable = Signals as IDisposable;
@@ -96,7 +96,7 @@ internal class ReportSlot : IDisposable {
         }
     }
     public void Dispose() {
-        Dispose18(true);
+        Dispose(true);
         GC.SuppressFinalize(this);
     }
 }

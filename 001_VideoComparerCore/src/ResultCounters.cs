@@ -32,10 +32,10 @@ internal class ResultCounters : System.IDisposable {
         this.Values = null;
         this.Pending = 0;
     }
-    protected virtual void Dispose17([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) {
+    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) {
     }
     public void Dispose() {
-        Dispose17(true);
+        Dispose(true);
         System.GC.SuppressFinalize(this);
     }
 }

@@ -22,7 +22,7 @@ class ScanBuffer : IDisposable
 
     #region Dispose
 
-    protected virtual unsafe void Dispose13(bool disposing)
+    protected virtual unsafe void Dispose(bool disposing)
     {
         if (disposing)
         {
@@ -49,7 +49,7 @@ class ScanBuffer : IDisposable
 
     public void Dispose()
     {
-        this.Dispose13(true);
+        this.Dispose(true);
         GC.SuppressFinalize(this);
     }
 

@@ -135,7 +135,7 @@ class SyncPlan : IDisposable
         return null;
     }
 
-    protected virtual void Dispose6(bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposing)
         {
@@ -148,7 +148,7 @@ class SyncPlan : IDisposable
 
     public void Dispose()
     {
-        Dispose6(true);
+        Dispose(true);
 
         GC.SuppressFinalize(this);
     }

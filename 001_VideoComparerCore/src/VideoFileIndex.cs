@@ -670,14 +670,14 @@ class VideoFileIndex : IDisposable
     /// <summary>
     /// Only managed state is released; nothing is done on the finalizer path.
     /// </summary>
-    protected virtual void Dispose10(bool disposing) {
+    protected virtual void Dispose(bool disposing) {
         if (disposing) {
             _Dispose();
         }
     }
 
     public void Dispose() {
-        Dispose10(true);
+        Dispose(true);
 
         GC.SuppressFinalize(this);
     }

@@ -276,14 +276,14 @@ internal partial class VideoPairProcessor : IDisposable
     }
 
     //---------------
-    protected virtual void Dispose15([MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
     }
 
     #region IDisposable ;
     public void Dispose()
     {
-        Dispose15(true);
+        Dispose(true);
         GC.SuppressFinalize(this);
     }
     #endregion

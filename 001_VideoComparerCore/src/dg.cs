@@ -268,7 +268,7 @@ internal class FrameEntryBuffer : IDisposable
 		return -1;
 	}
 
-	protected virtual void Dispose7([MarshalAs(UnmanagedType.U1)] bool disposing)
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 	{
 		if (disposing)
 		{
@@ -278,7 +278,7 @@ internal class FrameEntryBuffer : IDisposable
 
 	public void Dispose()
 	{
-		this.Dispose7(true);
+		this.Dispose(true);
 		GC.SuppressFinalize(this);
 	}
 }
@@ -372,7 +372,7 @@ internal class TimeMapper : IDisposable
 		return (int)Math.Round((index - this.TargetOffset) * this.Scale) + this.SourceOffset;
 	}
 
-	protected virtual void Dispose9([MarshalAs(UnmanagedType.U1)] bool disposing)
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 	{
 		if (disposing)
 		{
@@ -387,7 +387,7 @@ internal class TimeMapper : IDisposable
 
 	public void Dispose()
 	{
-		this.Dispose9(true);
+		this.Dispose(true);
 		GC.SuppressFinalize(this);
 	}
 }
@@ -538,13 +538,13 @@ internal class FrameSnapshot : IDisposable
 		this.Position = null;
 	}
 
-	protected virtual void Dispose12([MarshalAs(UnmanagedType.U1)] bool disposing)
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 	{
 	}
 
 	public void Dispose()
 	{
-		this.Dispose12(true);
+		this.Dispose(true);
 		GC.SuppressFinalize(this);
 	}
 }
@@ -610,7 +610,7 @@ internal class SequenceBuffer : IDisposable
         }
 	}
 
-	protected virtual void Dispose5([MarshalAs(UnmanagedType.U1)] bool disposing)
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 	{
 		if (disposing)
 		{
@@ -620,7 +620,7 @@ internal class SequenceBuffer : IDisposable
 
 	public void Dispose()
 	{
-		this.Dispose5(true);
+		this.Dispose(true);
 		GC.SuppressFinalize(this);
 	}
 }
@@ -653,7 +653,7 @@ internal class DualFrameHolder : IDisposable
 		this.IsDirty = false;
 	}
 
-	protected virtual void Dispose14([MarshalAs(UnmanagedType.U1)] bool disposing)
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 	{
 		if (disposing)
 		{
@@ -668,7 +668,7 @@ internal class DualFrameHolder : IDisposable
 
 	public void Dispose()
 	{
-		this.Dispose14(true);
+		this.Dispose(true);
 		GC.SuppressFinalize(this);
 	}
 }

@@ -33,7 +33,7 @@ internal unsafe class NativeResourceHolder : TreeNodeTag, IDisposable
         SecondaryText = null;
     }
 
-    protected virtual void Dispose2(bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposing)
         {
@@ -43,7 +43,7 @@ internal unsafe class NativeResourceHolder : TreeNodeTag, IDisposable
 
     public void Dispose()
     {
-        Dispose2(true);
+        Dispose(true);
         GC.SuppressFinalize(this);
     }
 }

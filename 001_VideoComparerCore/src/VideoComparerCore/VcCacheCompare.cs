@@ -392,7 +392,7 @@ namespace VideoComparerCore
             return false;
         }
 
-        protected virtual void Dispose2(bool bDisposing)
+        protected virtual void Dispose(bool bDisposing)
 		{
 			if (bDisposing)
 			{
@@ -405,7 +405,7 @@ namespace VideoComparerCore
 
         public void Dispose()
         {
-            Dispose2(true);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 

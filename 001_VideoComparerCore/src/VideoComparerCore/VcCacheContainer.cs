@@ -26,7 +26,7 @@ namespace VideoComparerCore
             m_VcCacheExclude = new VcCacheExclude();
         }
 
-        protected virtual void Dispose3(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
@@ -560,7 +560,7 @@ namespace VideoComparerCore
 
         public void Dispose()
         {
-            this.Dispose3(true);
+            this.Dispose(true);
             GC.SuppressFinalize(this);
         }
 

@@ -129,7 +129,7 @@ namespace VideoComparerCore
             return true;
         }
 
-        protected virtual void Dispose4(bool bDisposing)
+        protected virtual void Dispose(bool bDisposing)
 		{
 			if (bDisposing)
 			{
@@ -144,7 +144,7 @@ namespace VideoComparerCore
 
         public void Dispose()
         {
-            Dispose4(true);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 
