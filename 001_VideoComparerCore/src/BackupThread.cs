@@ -47,10 +47,8 @@ internal class BackupThread : VcClassThread
         VcCacheFile VcCacheFileTmp = null;
         VcCacheCompare vcCacheCompareTmp = null;
 
-        CacheStorage record32Final = null;
-        CacheStorage record32Src = null;
-
-        Exception exceptionTmp1 = null, exceptionTmp2 = null;
+        CacheStorage partCache = null;
+        CacheStorage savedCache = null;
 
         PerformanceCounter performanceCounterTmp = null;
         Stopwatch stopWatch = null;
@@ -125,8 +123,7 @@ internal class BackupThread : VcClassThread
                     }
                     catch (Exception exception)
                     {
-                        exceptionTmp2 = exception;
-                        Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 80, exceptionTmp2.Message, exceptionTmp2.StackTrace);
+                        Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 80, exception.Message, exception.StackTrace);
                     }
                 }
 
@@ -215,8 +212,8 @@ internal class BackupThread : VcClassThread
                     {
                         if (bTrace == true) Trace.TraceInformation("\tSaveCache no ArrayDuplicateFound created");
                     }
-                    record32Final = new CacheStorage();
-                    record32Final.Container = VcCacheContainerTmp;
+                    partCache = new CacheStorage();
+                    partCache.Container = VcCacheContainerTmp;
                     VcCacheContainerTmp.RemoveUnreportedNewFiles();
 
                     try
@@ -225,12 +222,12 @@ internal class BackupThread : VcClassThread
                         // The cache is written to the temp file and reloaded to check it before it
                         // replaces the real cache. A failed save or load leaves the previous cache
                         // file untouched.
-                        if (record32Final.Save(sTempFileName) == true)
+                        if (partCache.Save(sTempFileName) == true)
                         {
-                            record32Src = new CacheStorage();
-                            if (record32Src.Load(sTempFileName) == true)
+                            savedCache = new CacheStorage();
+                            if (savedCache.Load(sTempFileName) == true)
                             {
-                                record32Src.Dispose();
+                                savedCache.Dispose();
                                 // File.Move throws when the destination exists, so the old cache
                                 // is deleted first.
                                 if (File.Exists(sSrcFileName)) File.Delete(sSrcFileName);
@@ -240,7 +237,7 @@ internal class BackupThread : VcClassThread
                             }
                             else
                             {
-                                record32Src.Dispose();
+                                savedCache.Dispose();
                             }
                         }
                         // Removes the temp file left by a failed save or load.
@@ -252,19 +249,17 @@ internal class BackupThread : VcClassThread
                     }
                     catch (Exception exception)
                     {
-                        exceptionTmp2 = exception;
-                        Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 198, exceptionTmp2.Message, exceptionTmp2.StackTrace);
+                        Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 198, exception.Message, exception.StackTrace);
                     }
                     // Disposed whether or not the save threw.
-                    record32Final.Dispose();
+                    partCache.Dispose();
                 }
                 else Monitor.Exit(Session.CurrentOperation);
             }
         }
         catch (Exception exception)
         {
-            exceptionTmp1 = exception;
-            Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 213, exceptionTmp1.Message, exceptionTmp1.StackTrace);
+            Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", 213, exception.Message, exception.StackTrace);
             // Monitor.Exit throws SynchronizationLockException when the lock is not held by this
             // thread; that exception is swallowed here, for each of the two locks.
             try

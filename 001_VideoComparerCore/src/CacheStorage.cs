@@ -176,12 +176,12 @@ partial class CacheStorage : IDisposable
 
                 BinaryFormatter bf = new BinaryFormatter();
 
-                VcCacheContainer vcFile = (VcCacheContainer)bf.Deserialize(mss);
+                VcCacheContainer container = (VcCacheContainer)bf.Deserialize(mss);
 
-                if (vcFile != null && vcFile.ListVcCacheFile != null && vcFile.ListVcCacheCompareSession != null)
+                if (container != null && container.ListVcCacheFile != null && container.ListVcCacheCompareSession != null)
                 {
                     // CRC safety test
-                    if (vcFile.VcCacheVersion >= 0x3 && uiCrcCalc != uiCrcFile)
+                    if (container.VcCacheVersion >= 0x3 && uiCrcCalc != uiCrcFile)
                     {
                         Trace.TraceError("Invalid CRC of cache file!");
                         fs.Close();
@@ -192,13 +192,13 @@ partial class CacheStorage : IDisposable
                     {
                         ((IDisposable)CacheContainer).Dispose();
                     }
-                    this.CacheContainer = vcFile;
+                    this.CacheContainer = container;
 
                     // update vc file
-                    if (vcFile.VcCacheVersion < 2)
+                    if (container.VcCacheVersion < 2)
                     {
                         // erase all compare sessions
-                        IDisposable disposableSessions = vcFile.ListVcCacheCompareSession as IDisposable;
+                        IDisposable disposableSessions = container.ListVcCacheCompareSession as IDisposable;
                         if (disposableSessions != null)
                         {
                             disposableSessions.Dispose();
@@ -210,10 +210,9 @@ partial class CacheStorage : IDisposable
                     {
                         this.CacheContainer.CacheExclude = new VcCacheExclude();
                     }
-                    VcCacheContainer curVc = this.CacheContainer;
-                    if (curVc.VcCacheVersion < 5)
+                    if (this.CacheContainer.VcCacheVersion < 5)
                     {
-                        curVc.CacheExclude.RemoveDuplicateExclude(0, false);
+                        this.CacheContainer.CacheExclude.RemoveDuplicateExclude(0, false);
                     }
 
 

@@ -1409,13 +1409,13 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
         }
         catch (Exception ex)
         {
-            object[] args2 = new object[]
+            object[] args = new object[]
             {
                 1202,
                 ex.Message,
                 ex.StackTrace
             };
-            System.Diagnostics.Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", args2);
+            System.Diagnostics.Trace.TraceError("Exception (traceline {0})\t{1}\n{2}", args);
             result = false;
         }
         return result;

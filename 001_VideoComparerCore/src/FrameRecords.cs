@@ -133,13 +133,11 @@ internal class FrameEntry : IComparer
 	{
 		FrameEntry first = (FrameEntry)left;
         FrameEntry second = (FrameEntry)right;
-		int num = first.Index;
-		int num2 = second.Index;
-	    if (num < num2)
+	    if (first.Index < second.Index)
 	    {
 	        return -1;
 	    }
-	    return num == num2 ? 0 : 1;
+	    return first.Index == second.Index ? 0 : 1;
 	}
 }
 
@@ -152,13 +150,12 @@ internal class FrameEntryByTime : FrameEntry
 	                            object right)
 	{
 		FrameEntry first = (FrameEntry)left;
-		double num = first.Time;
-		double num2 = ((FrameEntry)right).Time;
-		if (num < num2)
+		FrameEntry second = (FrameEntry)right;
+		if (first.Time < second.Time)
 		{
 			return -1;
 		}
-	    return num == num2 ? 0 : 1;
+	    return first.Time == second.Time ? 0 : 1;
 	}
 }
 
@@ -174,20 +171,17 @@ internal class FrameEntryBuffer : IDisposable
 	{
         // Every slot is filled with an entry, so the other methods never meet a null slot. A count
         // of 0 gives an empty array, and Insert then cannot be used.
-        FrameEntry[] array = new FrameEntry[count];
-        this.Entries = array;
-        int num = 0;
-		array = this.Entries;
-	    if (0 >= array.Length)
+        this.Entries = new FrameEntry[count];
+        int index = 0;
+	    if (0 >= this.Entries.Length)
 	    {
 	        return;
 	    }
 	    do
 	    {
-	        this.Entries[num] = new FrameEntry();
-            num = num + 1;
-	        array = this.Entries;
-	    } while (num < array.Length);
+	        this.Entries[index] = new FrameEntry();
+            index = index + 1;
+	    } while (index < this.Entries.Length);
 	}
 
 	private void ReleaseEntries()
@@ -229,41 +223,35 @@ internal class FrameEntryBuffer : IDisposable
 	public int Insert(double time)
 	{
         FrameEntry[] array = this.Entries;
-	    int num2;
-	    int length = array.Length - 1;
-		if (time > array[length].Time)
+	    int last = array.Length - 1;
+		if (time > array[last].Time)
 		{
-            int i = length;
+            int i = last;
 			while (i > 0)
 			{
-                int num = i - 1;
-                if (time <= array[num].Time)
+                if (time <= array[i - 1].Time)
                 {
                     break;
                 }
-				i = num;
+				i = i - 1;
 			}
-		    num2 = length;
-			int num3 = i + 1;
-		    if (num2 >= num3)
+		    int slot = last;
+		    if (slot >= i + 1)
 		    {
 		        // Entries are shifted one slot down by copying values, because the entry objects
 		        // stay fixed in their slots.
 		        do
 		        {
-		            array = this.Entries;
-		            int num4 = num2 - 1;
-		            array[num2].CopyFrom(array[num4]);
-		            num2 = num4;
-		        } while (num2 >= num3);
+		            array[slot].CopyFrom(array[slot - 1]);
+		            slot = slot - 1;
+		        } while (slot >= i + 1);
 		    }
-		    int i2 = i;
-			FrameEntry entry = this.Entries[i2];
+			FrameEntry entry = this.Entries[i];
 			entry.Time = time;
 			// Only Time and Index are set. The other fields keep the values copied from the entry
 			// that was shifted down.
 			entry.Index = 0;
-			return i2;
+			return i;
 		}
 		return -1;
 	}
@@ -309,13 +297,11 @@ internal class SequenceIndexComparer : IComparer
 	{
 		SequenceIndexComparer first = (SequenceIndexComparer)left;
         SequenceIndexComparer second = (SequenceIndexComparer)right;
-		int num = first.Key;
-		int num2 = second.Key;
-        if (num < num2)
+        if (first.Key < second.Key)
         {
             return -1;
         }
-        return num == num2 ? 0 : 1;
+        return first.Key == second.Key ? 0 : 1;
 	}
 }
 
@@ -417,25 +403,22 @@ internal class PositionKey : IComparer
 	                           object right)
 	{
 		PositionKey first = (PositionKey)left;
-		int num = first.Index;
-		int num2 = ((PositionKey)right).Index;
-        if (num < num2)
+		PositionKey second = (PositionKey)right;
+        if (first.Index < second.Index)
         {
             return -1;
         }
-        return num == num2 ? 0 : 1;
+        return first.Index == second.Index ? 0 : 1;
 	}
 
 	public virtual int CompareKeys(PositionKey first,
 	                               PositionKey second)
 	{
-		int num = first.Index;
-		int num2 = second.Index;
-	    if (num < num2)
+	    if (first.Index < second.Index)
 	    {
 	        return -1;
 	    }
-	    return num == num2 ? 0 : 1;
+	    return first.Index == second.Index ? 0 : 1;
 	}
 }
 
@@ -520,19 +503,18 @@ internal class FrameSnapshot : IDisposable
 	/// </summary>
 	public void ReleaseResources()
 	{
-        Bitmap disposable = this.Frame;
-		if (disposable != null)
+		if (this.Frame != null)
 		{
-			disposable.Dispose();
+			this.Frame.Dispose();
 		}
 		this.Frame = null;
 		ExtendedPositionKey position = this.Position;
 		if (position != null)
 		{
-            IDisposable disposable2 = position as IDisposable;
-			if (disposable2 != null)
+            IDisposable disposable = position as IDisposable;
+			if (disposable != null)
 			{
-				disposable2.Dispose();
+				disposable.Dispose();
 			}
 		}
 		this.Position = null;
@@ -588,23 +570,17 @@ internal class SequenceBuffer : IDisposable
 		FrameSnapshot[] array = this.Frames;
 		if (array != null)
 		{
-            int num = 0;
+            int index = 0;
 		    // Each snapshot first releases its bitmap, and only then is it disposed.
-		    while (num < array.Length)
+		    while (index < array.Length)
 		    {
-		        array = this.Frames;
-		        FrameSnapshot snapshot = array[num];
+		        FrameSnapshot snapshot = array[index];
 		        if (snapshot != null)
 		        {
 		            snapshot.ReleaseResources();
-                    IDisposable disposable = this.Frames[num];
-		            if (disposable != null)
-		            {
-		                disposable.Dispose();
-		            }
+		            snapshot.Dispose();
 		        }
-		        num = num + 1;
-		        array = this.Frames;
+		        index = index + 1;
 		    }
 			this.Frames = null;
         }

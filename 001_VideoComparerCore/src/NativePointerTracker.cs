@@ -47,17 +47,14 @@ unsafe class NativePointerTracker : IDisposable
                     // Frame 1 is the method that called RegisterPointer. The file and line come
                     // from frame 2, one level further up. Without debug symbols the file is null
                     // and the line is 0.
-                    System.Diagnostics.StackFrame frame2 = new System.Diagnostics.StackFrame(1, true);
-                    record.MethodName = frame2.GetMethod().Name;
+                    System.Diagnostics.StackFrame caller = new System.Diagnostics.StackFrame(1, true);
+                    record.MethodName = caller.GetMethod().Name;
 
-                    System.Diagnostics.StackFrame frame = new System.Diagnostics.StackFrame(2, true);
-                    record.SourceFile = frame.GetFileName();
+                    System.Diagnostics.StackFrame source = new System.Diagnostics.StackFrame(2, true);
+                    record.SourceFile = source.GetFileName();
+                    record.LineNumber = source.GetFileLineNumber();
 
-                    System.Diagnostics.StackFrame frame1 = new System.Diagnostics.StackFrame(2, true);
-                    record.LineNumber = frame1.GetFileLineNumber();
-
-                    IntPtr intPtr = new IntPtr(unmanagedObject);
-                    record.Pointer = intPtr;
+                    record.Pointer = new IntPtr(unmanagedObject);
 
                     Records.Add(record);
 

@@ -38,10 +38,9 @@ class ScanBuffer : IDisposable
                 Buckets = null;
             }
 
-            ulong* ptmp = NativeBuffer;
-            if (ptmp != null)
+            if (NativeBuffer != null)
             {
-                Module1.Free(ptmp);
+                Module1.Free(NativeBuffer);
             }
             NativeBuffer = null;
         }

@@ -147,18 +147,15 @@ public class TreeView3States : TreeView {
 
             switch (nIndex) {
                 case 0:
-                    Point point = new Point(0, 0);
-                    CheckBoxRenderer.DrawCheckBox(pGraphics, point, CheckBoxState.UncheckedNormal);
+                    CheckBoxRenderer.DrawCheckBox(pGraphics, new Point(0, 0), CheckBoxState.UncheckedNormal);
                     break;
 
                 case 1:
-                    Point point1 = new Point(0, 0);
-                    CheckBoxRenderer.DrawCheckBox(pGraphics, point1, CheckBoxState.CheckedNormal);
+                    CheckBoxRenderer.DrawCheckBox(pGraphics, new Point(0, 0), CheckBoxState.CheckedNormal);
                     break;
 
                 case 2:
-                    Point point2 = new Point(0, 0);
-                    CheckBoxRenderer.DrawCheckBox(pGraphics, point2, CheckBoxState.MixedNormal);
+                    CheckBoxRenderer.DrawCheckBox(pGraphics, new Point(0, 0), CheckBoxState.MixedNormal);
                     break;
             }
 

@@ -92,7 +92,7 @@ namespace VideoComparerCore {
             remove { m_propertyChangedHandler = (PropertyChangedEventHandler)Delegate.Remove(m_propertyChangedHandler, value); }
         }
         [System.Runtime.CompilerServices.SpecialName]
-        protected virtual void raise_PropertyChanged(object value0, PropertyChangedEventArgs value1) { PropertyChangedEventHandler handler = m_propertyChangedHandler; if (handler != null) { handler.Invoke(value0, value1); } }
+        protected virtual void raise_PropertyChanged(object sender, PropertyChangedEventArgs e) { PropertyChangedEventHandler handler = m_propertyChangedHandler; if (handler != null) { handler.Invoke(sender, e); } }
         
         public string Group {
             get { return m_strGroup; }

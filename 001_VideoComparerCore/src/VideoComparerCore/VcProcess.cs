@@ -604,10 +604,10 @@ namespace VideoComparerCore
                             {
                                 // A negative index means the selector chose no file to keep, and
                                 // that group keeps its current marks.
-                                int num = vcVideoGroupSelector.Select(this.m_groupKeepSel, this.m_vcStatistics.ColorGroups[i].Reports);
-                                if (num >= 0)
+                                int keep = vcVideoGroupSelector.Select(this.m_groupKeepSel, this.m_vcStatistics.ColorGroups[i].Reports);
+                                if (keep >= 0)
                                 {
-                                    VcFileReport vcFileReport = this.m_vcStatistics.ColorGroups[i].Reports[num];
+                                    VcFileReport vcFileReport = this.m_vcStatistics.ColorGroups[i].Reports[keep];
                                     // All reports except the one to keep get marked. The pairs are
                                     // updated the same way below, so GetMarkedFiles and the group
                                     // view agree.
@@ -782,11 +782,11 @@ namespace VideoComparerCore
                                         {
                                             continue;
                                         }
-                                        for (int num2 = 0; num2 < 2; num2++)
+                                        for (int side = 0; side < 2; side++)
                                         {
-                                            if (vcVideoGroup.DataPairs[k].arVcDataBase[num2].strFullFileName == listFile[l] && list.IndexOf(vcVideoGroup.DataPairs[k].arVcDataBase[num2].vcFileReport) == -1)
+                                            if (vcVideoGroup.DataPairs[k].arVcDataBase[side].strFullFileName == listFile[l] && list.IndexOf(vcVideoGroup.DataPairs[k].arVcDataBase[side].vcFileReport) == -1)
                                             {
-                                                list.Add(vcVideoGroup.DataPairs[k].arVcDataBase[num2].vcFileReport);
+                                                list.Add(vcVideoGroup.DataPairs[k].arVcDataBase[side].vcFileReport);
                                             }
                                         }
                                         flag = true;
@@ -800,9 +800,9 @@ namespace VideoComparerCore
                                 // referred to them. After this, removal is by reference.
                                 for (int n = 0; n < vcVideoGroup.Reports.Count; n++)
                                 {
-                                    for (int num3 = 0; num3 < listFile.Count; num3++)
+                                    for (int fileIndex = 0; fileIndex < listFile.Count; fileIndex++)
                                     {
-                                        if (vcVideoGroup.Reports[n].strFullFileName == listFile[num3] && list.IndexOf(vcVideoGroup.Reports[n]) == -1)
+                                        if (vcVideoGroup.Reports[n].strFullFileName == listFile[fileIndex] && list.IndexOf(vcVideoGroup.Reports[n]) == -1)
                                         {
                                             list.Add(vcVideoGroup.Reports[n]);
                                         }
@@ -829,12 +829,12 @@ namespace VideoComparerCore
                             // Pairs in the session-wide list are matched by report reference,
                             // because a pair can reach this list without belonging to any group
                             // visited above.
-                            for (int num4 = this.m_vcStatistics.DataPairs.Count - 1; num4 >= 0; num4--)
+                            for (int pairIndex = this.m_vcStatistics.DataPairs.Count - 1; pairIndex >= 0; pairIndex--)
                             {
                                 bool found = false;
-                                for (int num5 = 0; num5 < list.Count; num5++)
+                                for (int removedIndex = 0; removedIndex < list.Count; removedIndex++)
                                 {
-                                    if (ReferenceEquals(this.m_vcStatistics.DataPairs[num4].arVcDataBase[0].vcFileReport, list[num5]) || ReferenceEquals(this.m_vcStatistics.DataPairs[num4].arVcDataBase[1].vcFileReport, list[num5]))
+                                    if (ReferenceEquals(this.m_vcStatistics.DataPairs[pairIndex].arVcDataBase[0].vcFileReport, list[removedIndex]) || ReferenceEquals(this.m_vcStatistics.DataPairs[pairIndex].arVcDataBase[1].vcFileReport, list[removedIndex]))
                                     {
                                         found = true;
                                         break;
@@ -842,26 +842,26 @@ namespace VideoComparerCore
                                 }
                                 if (found)
                                 {
-                                    for (int num6 = 0; num6 < this.m_vcStatistics.DataPairs[num4].arVcDataBase.Length; num6++)
+                                    for (int side = 0; side < this.m_vcStatistics.DataPairs[pairIndex].arVcDataBase.Length; side++)
                                     {
-                                        if (this.m_vcStatistics.DataPairs[num4].arVcDataBase[num6].ImageSequence != null)
+                                        if (this.m_vcStatistics.DataPairs[pairIndex].arVcDataBase[side].ImageSequence != null)
                                         {
                                             // Image sequences of removed pairs are flagged with
                                             // bDestroy, not freed here. Cleanup is left to
                                             // whatever watches that flag.
-                                            this.m_vcStatistics.DataPairs[num4].arVcDataBase[num6].ImageSequence.bDestroy = true;
+                                            this.m_vcStatistics.DataPairs[pairIndex].arVcDataBase[side].ImageSequence.bDestroy = true;
                                         }
                                     }
-                                    this.m_vcStatistics.DataPairs.RemoveAt(num4);
+                                    this.m_vcStatistics.DataPairs.RemoveAt(pairIndex);
                                 }
                             }
-                            for (int num7 = this.m_vcStatistics.FileReports.Count - 1; num7 >= 0; num7--)
+                            for (int reportIndex = this.m_vcStatistics.FileReports.Count - 1; reportIndex >= 0; reportIndex--)
                             {
-                                for (int num8 = 0; num8 < list.Count; num8++)
+                                for (int removedIndex = 0; removedIndex < list.Count; removedIndex++)
                                 {
-                                    if (ReferenceEquals(this.m_vcStatistics.FileReports[num7], list[num8]))
+                                    if (ReferenceEquals(this.m_vcStatistics.FileReports[reportIndex], list[removedIndex]))
                                     {
-                                        this.m_vcStatistics.FileReports.RemoveAt(num7);
+                                        this.m_vcStatistics.FileReports.RemoveAt(reportIndex);
                                         break;
                                     }
                                 }
@@ -893,20 +893,20 @@ namespace VideoComparerCore
             // A new list is built each time, so callers holding the old one do not see the change.
             // Ignored names must match the lowercase, dot-free default entries exactly.
             this.m_listVideoExtensionUsed = new List<string>();
-            int num = 0;
+            int index = 0;
             // The default list must already exist. prepareExtensionList in the constructor ensures
             // that.
             if (0 < this.m_listVideoExtensionDefault.Count)
             {
                 do
                 {
-                    if (listIgnoreVideoExtension == null || listIgnoreVideoExtension.IndexOf(this.m_listVideoExtensionDefault[num]) < 0)
+                    if (listIgnoreVideoExtension == null || listIgnoreVideoExtension.IndexOf(this.m_listVideoExtensionDefault[index]) < 0)
                     {
-                        this.m_listVideoExtensionUsed.Add(this.m_listVideoExtensionDefault[num]);
+                        this.m_listVideoExtensionUsed.Add(this.m_listVideoExtensionDefault[index]);
                     }
-                    num++;
+                    index++;
                 }
-                while (num < this.m_listVideoExtensionDefault.Count);
+                while (index < this.m_listVideoExtensionDefault.Count);
             }
         }
         [return: MarshalAs(UnmanagedType.U1)]
@@ -921,22 +921,21 @@ namespace VideoComparerCore
             }
             // Both cache files and their .temp copies are removed. A leftover .temp file would
             // otherwise remain after the delete.
-            string[] array = new string[4];
-            array[0] = ComparisonSession.DataCachePath();
-            array[1] = ComparisonSession.DataCachePath() + ".temp";
-            array[2] = ComparisonSession.PartCachePath();
-            array[3] = ComparisonSession.PartCachePath() + ".temp";
-            string[] array2 = array;
+            string[] paths = new string[4];
+            paths[0] = ComparisonSession.DataCachePath();
+            paths[1] = ComparisonSession.DataCachePath() + ".temp";
+            paths[2] = ComparisonSession.PartCachePath();
+            paths[3] = ComparisonSession.PartCachePath() + ".temp";
             try
             {
-                for (int i = 0; i < array2.Length; i++)
+                for (int i = 0; i < paths.Length; i++)
                 {
-                    if (System.IO.File.Exists(array2[i]))
+                    if (System.IO.File.Exists(paths[i]))
                     {
-                        System.IO.File.Delete(array2[i]);
+                        System.IO.File.Delete(paths[i]);
                     }
                 }
-                array2 = null;
+                paths = null;
                 // The in-memory cache is dropped only after every file delete succeeds. If a
                 // delete throws, the cache stays loaded and false is returned.
                 CacheStorage vcCompareCache = this.m_vcCompareCache;
@@ -1214,24 +1213,24 @@ namespace VideoComparerCore
                         th_objects[i].StopThread = true;
                     }
                 }
-                int num;
+                int timeoutMs;
                 // The budget is 1500 ms after an exception and 14500 ms otherwise. The loop polls
                 // every 10 ms. For example, three threads that each take 200 ms to exit end the
                 // loop after about 20 polls.
                 if (this.m_bIsException)
                 {
-                    num = 1500;
+                    timeoutMs = 1500;
                 }
                 else
                 {
-                    num = 14500;
+                    timeoutMs = 14500;
                 }
                 bool stopped = false;
                 Stopwatch stopwatch = new Stopwatch();
                 stopwatch.Start();
                 while (!stopped)
                 {
-                    if (stopwatch.ElapsedMilliseconds > (long)num)
+                    if (stopwatch.ElapsedMilliseconds > timeoutMs)
                     {
                         break;
                     }
@@ -1303,10 +1302,10 @@ namespace VideoComparerCore
         [return: MarshalAs(UnmanagedType.U1)]
         private bool insertCacheDataFromNonLockedFile()
         {
-            string text = ComparisonSession.DataCachePath();
-            string text2 = ComparisonSession.DataCachePath() + ".temp";
-            string text3 = ComparisonSession.PartCachePath();
-            string text4 = ComparisonSession.PartCachePath() + ".temp";
+            string dataCache = ComparisonSession.DataCachePath();
+            string dataCacheTemp = ComparisonSession.DataCachePath() + ".temp";
+            string partCache = ComparisonSession.PartCachePath();
+            string partCacheTemp = ComparisonSession.PartCachePath() + ".temp";
             bool result = false;
             // Up to 3 attempts. Each attempt, including a successful one, is followed by a 2 s
             // sleep, because break comes after the sleep is reached. The best case is therefore
@@ -1318,26 +1317,26 @@ namespace VideoComparerCore
                     // The cache is written to the .temp path first and loaded back. Only if it
                     // loads does it replace the main file, so a bad save never overwrites a good
                     // cache.
-                    if (this.m_vcStatistics.CurrentOperation.Save(text2))
+                    if (this.m_vcStatistics.CurrentOperation.Save(dataCacheTemp))
                     {
                         CacheStorage vcCompareCache = new CacheStorage();
-                        if (vcCompareCache.Load(text2))
+                        if (vcCompareCache.Load(dataCacheTemp))
                         {
                             ((IDisposable)vcCompareCache).Dispose();
-                            if (System.IO.File.Exists(text))
+                            if (System.IO.File.Exists(dataCache))
                             {
-                                System.IO.File.Delete(text);
+                                System.IO.File.Delete(dataCache);
                             }
-                            System.IO.File.Move(text2, text);
+                            System.IO.File.Move(dataCacheTemp, dataCache);
                             // Once the data cache is replaced, the part cache and its .temp copy
                             // are deleted.
-                            if (System.IO.File.Exists(text3))
+                            if (System.IO.File.Exists(partCache))
                             {
-                                System.IO.File.Delete(text3);
+                                System.IO.File.Delete(partCache);
                             }
-                            if (System.IO.File.Exists(text4))
+                            if (System.IO.File.Exists(partCacheTemp))
                             {
-                                System.IO.File.Delete(text4);
+                                System.IO.File.Delete(partCacheTemp);
                             }
                             result = true;
                             break;
@@ -1346,9 +1345,9 @@ namespace VideoComparerCore
                     }
                     // A failed attempt deletes its .temp file so the next attempt starts from a
                     // clean state.
-                    if (!result && System.IO.File.Exists(text2))
+                    if (!result && System.IO.File.Exists(dataCacheTemp))
                     {
-                        System.IO.File.Delete(text2);
+                        System.IO.File.Delete(dataCacheTemp);
                     }
                 }
                 catch (Exception ex)
