@@ -22,63 +22,63 @@ internal class FrameCacheCleaner : FrameReaderBase {
     }
 
     /// <summary>
-    /// Hands the file to the decode thread: has false reads its stream information, has true its
-    /// key frames at the level ReadStatus asks for. IsPending stays set until it is done.
+    /// Hands the file to the decode thread: readKeyFrames false reads its stream information, true
+    /// its key frames at the level ReadStatus asks for. IsPending stays set until it is done.
     /// </summary>
-    public override bool TryQueueItem(VideoFileIndex data, bool has) {
-        data.IsPending = true;
+    public override bool TryQueueItem(VideoFileIndex file, bool readKeyFrames) {
+        file.IsPending = true;
         lock (PendingFrames) {
-            PendingFrames.Enqueue(new KeyValuePair<VideoFileIndex, bool>(data, has));
+            PendingFrames.Enqueue(new KeyValuePair<VideoFileIndex, bool>(file, readKeyFrames));
         }
         WorkSignal.Set();
         return true;
     }
 
-    public override unsafe bool TryProcessItem(VideoFileIndex data, bool has) {
+    public override unsafe bool TryProcessItem(VideoFileIndex file, bool readKeyFrames) {
         try {
-            LeakLabel = Path.GetFileName(data.FilePath);
-            bool analyze = has && data.ReadStatus >= ReadKfsStatus.DetectKfFromHeaderSize;
-            if (!OpenSource(data, analyze)) {
+            LeakLabel = Path.GetFileName(file.FilePath);
+            bool analyze = readKeyFrames && file.ReadStatus >= ReadKfsStatus.DetectKfFromHeaderSize;
+            if (!OpenSource(file, analyze)) {
                 return false;
             }
-            if (!has) {
+            if (!readKeyFrames) {
                 NativeStream* stream = NativeHandle->Streams[SourceIndex];
-                data.TimeBaseNum = stream->TimeBaseNum;
-                data.TimeBaseDen = stream->TimeBaseDen;
-                if (data.TimeBaseNum <= 0 || data.TimeBaseDen <= 0) {
-                    data.SetReportStatus(ReportStatus.ErrorDataCorrupted);
+                file.TimeBaseNum = stream->TimeBaseNum;
+                file.TimeBaseDen = stream->TimeBaseDen;
+                if (file.TimeBaseNum <= 0 || file.TimeBaseDen <= 0) {
+                    file.SetReportStatus(ReportStatus.ErrorDataCorrupted);
                     return false;
                 }
-                data.FrameRate = (stream->FrameRateDen > 0) ? (double)stream->FrameRateNum / stream->FrameRateDen : 0.0;
-                data.StartTimeMs = (stream->StartTime != NativeMethods.NoPts) ? ToMs(data, stream->StartTime) : 0;
-                data.DurationMs = (stream->Duration > 0) ? ToMs(data, stream->Duration) : NativeHandle->Duration / 1000;
-                data.FrameCount = (stream->FrameCount > 0) ? stream->FrameCount : (long)(data.DurationMs * data.FrameRate / 1000.0);
-                data.SizeImage = new Size(stream->CodecPar->Width, stream->CodecPar->Height);
-                data.CodecFourCc = stream->CodecPar->CodecTag;
-                if (data.CodecFourCc == 0) {
+                file.FrameRate = (stream->FrameRateDen > 0) ? (double)stream->FrameRateNum / stream->FrameRateDen : 0.0;
+                file.StartTimeMs = (stream->StartTime != NativeMethods.NoPts) ? ToMs(file, stream->StartTime) : 0;
+                file.DurationMs = (stream->Duration > 0) ? ToMs(file, stream->Duration) : NativeHandle->Duration / 1000;
+                file.FrameCount = (stream->FrameCount > 0) ? stream->FrameCount : (long)(file.DurationMs * file.FrameRate / 1000.0);
+                file.SizeImage = new Size(stream->CodecPar->Width, stream->CodecPar->Height);
+                file.CodecFourCc = stream->CodecPar->CodecTag;
+                if (file.CodecFourCc == 0) {
                     // Without a tag in the container the codec's own name gives the FourCC.
                     string name = (Marshal.PtrToStringAnsi(NativeMethods.GetCodecName(stream->CodecPar->CodecId)) + "    ").Substring(0, 4);
                     for (int i = 3; i >= 0; i--) {
-                        data.CodecFourCc = (data.CodecFourCc << 8) | (byte)name[i];
+                        file.CodecFourCc = (file.CodecFourCc << 8) | (byte)name[i];
                     }
                 }
-                if (!IsValidFrameSize(data.SizeImage)) {
-                    data.SetReportStatus(ReportStatus.ErrorParamsOutOfRange);
+                if (!IsValidFrameSize(file.SizeImage)) {
+                    file.SetReportStatus(ReportStatus.ErrorParamsOutOfRange);
                 }
                 return true;
             }
-            List<PositionKey> keys = analyze ? AnalyzeFrames(data) : ReadKeyFrames(data);
+            List<PositionKey> keys = analyze ? AnalyzeFrames(file) : ReadKeyFrames(file);
             keys.Sort((first, second) => first.Index.CompareTo(second.Index));
-            data.Entries = keys.ToArray();
-            data.KfsReadStatus = analyze ? ReadKfsStatus.DetectKfFromFullAnalyze : ReadKfsStatus.ReadKfFromEntry;
-            data.ReadStatus = data.KfsReadStatus;
-            if (data.Entries.Length < 2) {
-                data.SetReportStatus(ReportStatus.ErrorNotEnoughContent);
+            file.Entries = keys.ToArray();
+            file.KfsReadStatus = analyze ? ReadKfsStatus.DetectKfFromFullAnalyze : ReadKfsStatus.ReadKfFromEntry;
+            file.ReadStatus = file.KfsReadStatus;
+            if (file.Entries.Length < 2) {
+                file.SetReportStatus(ReportStatus.ErrorNotEnoughContent);
             }
             return true;
         } catch (Exception ex) {
             Trace.TraceError("Exception (traceline {0}, videoname {1} )\t{2}\n{3}", 1410, LeakLabel ?? "", ex.Message, ex.StackTrace);
-            data.SetReportStatus(ReportStatus.ErrorUnknow);
+            file.SetReportStatus(ReportStatus.ErrorUnknow);
             return false;
         } finally {
             DisposeData();
@@ -86,12 +86,12 @@ internal class FrameCacheCleaner : FrameReaderBase {
     }
 
     /// <summary>
-    /// Decodes the frames that the sequence of kind *t asks for on branch n: small gray frames for
+    /// Decodes the frames that the sequence of *kind asks for on the branch: small gray frames for
     /// GrayPairing, display frames for the others.
     /// </summary>
-    public override unsafe void ReadFrame(SyncPlan data, int n, SequenceType* t) {
-        SequenceBuffer sequence = data.FindSequence(*t, n);
-        VideoFileIndex file = data.Branches[n];
+    public override unsafe void ReadFrame(SyncPlan plan, int branch, SequenceType* kind) {
+        SequenceBuffer sequence = plan.FindSequence(*kind, branch);
+        VideoFileIndex file = plan.Branches[branch];
         if (sequence == null || sequence.Frames == null) {
             return;
         }
@@ -100,7 +100,7 @@ internal class FrameCacheCleaner : FrameReaderBase {
             if (!OpenSource(file, true)) {
                 return;
             }
-            bool gray = *t == SequenceType.GrayPairing;
+            bool gray = *kind == SequenceType.GrayPairing;
             Size size = gray ? new Size(GraySize, GraySize) : new Size(DisplayWidth, Math.Max(2, DisplayWidth * file.SizeImage.Height / Math.Max(1, file.SizeImage.Width) / 2 * 2));
             NativeFrame* frame = NativeMethods.FrameAlloc();
             NativePacket* packet = NativeMethods.PacketAlloc();
@@ -127,9 +127,9 @@ internal class FrameCacheCleaner : FrameReaderBase {
         }
     }
 
-    protected override unsafe NativeFrame* AllocateFrame(Size s, FrameOptions i) {
+    protected override unsafe NativeFrame* AllocateFrame(Size size, FrameOptions format) {
         NativeFrame* frame = NativeMethods.FrameAlloc();
-        if (frame != null && NativeMethods.ImageAlloc(frame->Header.Data, frame->Header.LineSize, s.Width, s.Height, (int)i, 1) < 0) {
+        if (frame != null && NativeMethods.ImageAlloc(frame->Header.Data, frame->Header.LineSize, size.Width, size.Height, (int)format, 1) < 0) {
             Module1.FreeFrame(frame);
             return null;
         }

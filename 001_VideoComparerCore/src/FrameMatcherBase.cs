@@ -121,9 +121,9 @@ internal partial class FrameMatcherBase : IDisposable
     /// only if it is not already more severe.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public bool IsDurationInRange(VideoFileIndex input_file)
+    public bool IsDurationInRange(VideoFileIndex file)
     {
-        long durationMs = input_file.DurationMs;
+        long durationMs = file.DurationMs;
         if (durationMs >= 120000L)
         {
             long durationSec = durationMs / 1000;
@@ -135,26 +135,26 @@ internal partial class FrameMatcherBase : IDisposable
                 }
                 // Keeps any status of 9 or higher instead of overwriting it with
                 // ErrorDurationGreaterMax.
-                if (9 > (int)input_file.CurrentReportStatus)
+                if (9 > (int)file.CurrentReportStatus)
                 {
-                    input_file.CurrentReportStatus = ReportStatus.ErrorDurationGreaterMax;
+                    file.CurrentReportStatus = ReportStatus.ErrorDurationGreaterMax;
                 }
                 return false;
             }
         }
         // A status of 8 or higher is kept; below that the file is marked ErrorDurationLessMin.
-        if (8 <= (int)input_file.CurrentReportStatus)
+        if (8 <= (int)file.CurrentReportStatus)
         {
             return false;
         }
-        input_file.CurrentReportStatus = ReportStatus.ErrorDurationLessMin;
+        file.CurrentReportStatus = ReportStatus.ErrorDurationLessMin;
         return false;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    public bool IsRatioAcceptable(SyncPlan input_file)
+    public bool IsRatioAcceptable(SyncPlan plan)
     {
-        double ratio = ComputeRatio(input_file);
+        double ratio = ComputeRatio(plan);
         // Allows half a unit above MaxRatio; a ratio of 0 means unknown and is rejected.
         if (ratio != 0.0 && !(ratio > MaxRatio + 0.5))
         {
@@ -167,11 +167,11 @@ internal partial class FrameMatcherBase : IDisposable
     /// Longer duration divided by shorter, for example 90000 / 60000 = 1.5; returns 0 if a duration
     /// is not positive or there are fewer than two branches.
     /// </summary>
-    public double ComputeRatio(SyncPlan input_file)
+    public double ComputeRatio(SyncPlan plan)
     {
-        if (input_file != null)
+        if (plan != null)
         {
-            VideoFileIndex[] branches = input_file.Branches;
+            VideoFileIndex[] branches = plan.Branches;
             if (branches.Length >= 2)
             {
                 long shortest = Math.Min(branches[0].DurationMs, branches[1].DurationMs);
@@ -179,7 +179,7 @@ internal partial class FrameMatcherBase : IDisposable
                 {
                     return 0.0;
                 }
-                VideoFileIndex[] current = input_file.Branches;
+                VideoFileIndex[] current = plan.Branches;
                 return (double)Math.Max(current[0].DurationMs, current[1].DurationMs) / (double)shortest;
             }
         }
@@ -192,16 +192,16 @@ internal partial class FrameMatcherBase : IDisposable
     /// that level.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public unsafe bool IsKeyFrameIndexUsable(VideoFileIndex input_file)
+    public unsafe bool IsKeyFrameIndexUsable(VideoFileIndex file)
     {
         int period;
         int skipped;
-        EstimateStepSize(input_file.Entries, &period, &skipped);
-        input_file.KfPeriodLowDetectedMs = period;
-        input_file.KfPeriodHighDetectedMs = period;
-        if (period > 0 && input_file.KfsReadStatus < ReadKfsStatus.DetectKfFromHeaderSize)
+        EstimateStepSize(file.Entries, &period, &skipped);
+        file.KfPeriodLowDetectedMs = period;
+        file.KfPeriodHighDetectedMs = period;
+        if (period > 0 && file.KfsReadStatus < ReadKfsStatus.DetectKfFromHeaderSize)
         {
-            ResetKfStatus(input_file);
+            ResetKfStatus(file);
             return false;
         }
         return true;
@@ -211,30 +211,30 @@ internal partial class FrameMatcherBase : IDisposable
     /// Orders the pair for comparing (FindBestAlignment).
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public unsafe bool IsAligned(SyncPlan input_file)
+    public unsafe bool IsAligned(SyncPlan plan)
     {
         int edgeMs;
-        return FindBestAlignment(input_file, &edgeMs);
+        return FindBestAlignment(plan, &edgeMs);
     }
 
     /// <summary>
     /// Scores the plan's gray frames into plan.MaxDelta; true when it reaches threshold.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public bool IsSimilar(SyncPlan input_file, double threshold)
+    public bool IsSimilar(SyncPlan plan, double threshold)
     {
-        int count = (input_file.Tracks != null) ? input_file.Tracks.Length : 0;
-        return TryFinalizeMatch(input_file, count, threshold, null, FrameCacheCleaner.GraySize, FrameCacheCleaner.GraySize);
+        int count = (plan.Tracks != null) ? plan.Tracks.Length : 0;
+        return TryFinalizeMatch(plan, count, threshold, null, FrameCacheCleaner.GraySize, FrameCacheCleaner.GraySize);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    public virtual bool IsPrimaryMatch(SyncPlan input_file)
+    public virtual bool IsPrimaryMatch(SyncPlan plan)
     {
         return false;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    public virtual bool IsSecondaryMatch(SyncPlan input_file)
+    public virtual bool IsSecondaryMatch(SyncPlan plan)
     {
         return false;
     }
@@ -243,26 +243,26 @@ internal partial class FrameMatcherBase : IDisposable
     /// Calls FreeBuffers and then disposes each slot, and clears the list at the end; a null list is
     /// ignored.
     /// </summary>
-    public static void DisposeAll(List<ReportSlot> listSep)
+    public static void DisposeAll(List<ReportSlot> slots)
     {
-        if (listSep != null)
+        if (slots != null)
         {
             int i = 0;
-            if (0 < listSep.Count)
+            if (0 < slots.Count)
             {
                 do
                 {
-                    listSep[i].FreeBuffers();
-                    IDisposable disposable = listSep[i];
+                    slots[i].FreeBuffers();
+                    IDisposable disposable = slots[i];
                     if (disposable != null)
                     {
                         disposable.Dispose();
                     }
                     i++;
                 }
-                while (i < listSep.Count);
+                while (i < slots.Count);
             }
-            listSep.Clear();
+            slots.Clear();
         }
     }
 
@@ -270,42 +270,42 @@ internal partial class FrameMatcherBase : IDisposable
     /// Moves the file one key-frame detection level higher, skipping NearKf and keeping the level
     /// between 3 and 5.
     /// </summary>
-    protected void UpdateKfStatus(VideoFileIndex input_file, ReadKfsStatus forceDetection)
+    protected void UpdateKfStatus(VideoFileIndex file, ReadKfsStatus forceDetection)
     {
-        if (input_file != null)
+        if (file != null)
         {
             // Starts from the higher of the two recorded levels, so a detection level never goes
             // down.
-            int nextStatus = Math.Max((int)input_file.KfsReadStatus, (int)input_file.ReadStatus) + 1;
-            input_file.ReadStatus = (ReadKfsStatus)nextStatus;
+            int nextStatus = Math.Max((int)file.KfsReadStatus, (int)file.ReadStatus) + 1;
+            file.ReadStatus = (ReadKfsStatus)nextStatus;
             if ((int)forceDetection > 0)
             {
-                input_file.ReadStatus = (ReadKfsStatus)Math.Max(nextStatus, (int)forceDetection);
+                file.ReadStatus = (ReadKfsStatus)Math.Max(nextStatus, (int)forceDetection);
             }
-            if ((int)input_file.ReadStatus < 3)
+            if ((int)file.ReadStatus < 3)
             {
-                input_file.ReadStatus = ReadKfsStatus.DetectKfFromHeaderSize;
+                file.ReadStatus = ReadKfsStatus.DetectKfFromHeaderSize;
             }
-            if (input_file.ReadStatus == ReadKfsStatus.DetectKfFromNearKf)
+            if (file.ReadStatus == ReadKfsStatus.DetectKfFromNearKf)
             {
-                input_file.ReadStatus = ReadKfsStatus.DetectKfFromFullAnalyze;
+                file.ReadStatus = ReadKfsStatus.DetectKfFromFullAnalyze;
             }
-            if ((int)input_file.ReadStatus > 5)
+            if ((int)file.ReadStatus > 5)
             {
-                input_file.ReadStatus = ReadKfsStatus.DetectKfFromFullAnalyze;
+                file.ReadStatus = ReadKfsStatus.DetectKfFromFullAnalyze;
             }
             // Short files (under 480 s) skip header-size detection and go straight to full
             // analysis.
-            if (input_file.ReadStatus == ReadKfsStatus.DetectKfFromHeaderSize && input_file.DurationMs < 4 * 120 * 1000)
+            if (file.ReadStatus == ReadKfsStatus.DetectKfFromHeaderSize && file.DurationMs < 4 * 120 * 1000)
             {
-                input_file.ReadStatus = ReadKfsStatus.DetectKfFromFullAnalyze;
+                file.ReadStatus = ReadKfsStatus.DetectKfFromFullAnalyze;
             }
         }
     }
 
-    protected void ResetKfStatus(VideoFileIndex input_file)
+    protected void ResetKfStatus(VideoFileIndex file)
     {
-        UpdateKfStatus(input_file, ReadKfsStatus.Unknown);
+        UpdateKfStatus(file, ReadKfsStatus.Unknown);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -315,36 +315,36 @@ internal partial class FrameMatcherBase : IDisposable
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    protected virtual bool TryMatchFrame(SyncPlan input_file, SequenceBuffer channel, int min_rect_width)
+    protected virtual bool TryMatchFrame(SyncPlan plan, SequenceBuffer sequence, int density)
     {
         return false;
     }
 
     /// <summary>
     /// Spreads sample start positions evenly over the duration; each sample is
-    /// m_iForceContinuousNumKf long, so the last start leaves room for it.
+    /// sampleMs long, so the last start leaves room for it.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    protected bool BuildSampleOffsets(VideoFileIndex input_file, int m_iForceContinuousNumKf, double due_to_dta, ref int[] arr_measurement_pos)
+    protected bool BuildSampleOffsets(VideoFileIndex file, int sampleMs, double ratio, ref int[] positions)
     {
-        if (m_iForceContinuousNumKf <= 0 || due_to_dta <= 0.0)
+        if (sampleMs <= 0 || ratio <= 0.0)
         {
             return false;
         }
-        double sampleLength = (double)m_iForceContinuousNumKf;
-        if (due_to_dta > sampleLength)
+        double sampleLength = (double)sampleMs;
+        if (ratio > sampleLength)
         {
             return false;
         }
-        long mp_qwDuration = input_file.DurationMs;
-        if (mp_qwDuration <= 0)
+        long durationMs = file.DurationMs;
+        if (durationMs <= 0)
         {
             return false;
         }
-        long lengthMs = m_iForceContinuousNumKf;
+        long lengthMs = sampleMs;
         // Example: 100000 ms duration, 10000 ms length and ratio 0.5 give 90000 × 0.5 / 10000 + 1
         // = 5.5, rounded to 6 samples.
-        double estimate = (double)(mp_qwDuration - lengthMs) * due_to_dta / sampleLength + 1.0;
+        double estimate = (double)(durationMs - lengthMs) * ratio / sampleLength + 1.0;
         int sampleCount = (int)Math.Round(estimate);
         // An estimate just above 1.25 still gives two samples, so the start and end are both
         // measured.
@@ -357,11 +357,11 @@ internal partial class FrameMatcherBase : IDisposable
             sampleCount = Math.Max(sampleCount, 1);
         }
         int[] offsets = new int[sampleCount];
-        arr_measurement_pos = offsets;
+        positions = offsets;
         if (sampleCount <= 1)
         {
             // A single sample is centred in the file.
-            offsets[0] = (int)((input_file.DurationMs - lengthMs) / 2 + input_file.StartTimeMs);
+            offsets[0] = (int)((file.DurationMs - lengthMs) / 2 + file.StartTimeMs);
         }
         else
         {
@@ -372,7 +372,7 @@ internal partial class FrameMatcherBase : IDisposable
                 long step = 0L;
                 do
                 {
-                    arr_measurement_pos[i] = (int)((input_file.DurationMs - lengthMs) * step / divisor + input_file.StartTimeMs);
+                    positions[i] = (int)((file.DurationMs - lengthMs) * step / divisor + file.StartTimeMs);
                     i++;
                     step++;
                 }
@@ -386,15 +386,15 @@ internal partial class FrameMatcherBase : IDisposable
     /// Orders the branches in a fixed way, then sets the edge-check window in milliseconds.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    protected unsafe bool FindBestAlignment(SyncPlan input_file, int* m_iValidateDurationAroundEdgesMs)
+    protected unsafe bool FindBestAlignment(SyncPlan plan, int* edgeMs)
     {
-        if (input_file != null)
+        if (plan != null)
         {
-            VideoFileIndex[] candidates = input_file.Branches;
+            VideoFileIndex[] candidates = plan.Branches;
             if (candidates != null && candidates.Length >= 2 && candidates[0] != null && candidates[1] != null && candidates[0].Entries.Length >= 1 && candidates[1].Entries.Length >= 1)
             {
-                input_file.ClearGroups();
-                VideoFileIndex[] branches = input_file.Branches;
+                plan.ClearGroups();
+                VideoFileIndex[] branches = plan.Branches;
                 VideoFileIndex second = branches[1];
                 VideoFileIndex first = branches[0];
                 bool swap = false;
@@ -416,7 +416,7 @@ internal partial class FrameMatcherBase : IDisposable
                         {
                             swap = true;
                         }
-                        else if (first.FileLength == second.FileLength && Path.GetFileName(input_file.Branches[0].FilePath).CompareTo(Path.GetFileName(second.FilePath)) > 0)
+                        else if (first.FileLength == second.FileLength && Path.GetFileName(plan.Branches[0].FilePath).CompareTo(Path.GetFileName(second.FilePath)) > 0)
                         {
                             swap = true;
                         }
@@ -424,12 +424,12 @@ internal partial class FrameMatcherBase : IDisposable
                 }
                 if (swap)
                 {
-                    branches = input_file.Branches;
+                    branches = plan.Branches;
                     VideoFileIndex held = branches[0];
                     branches[0] = branches[1];
-                    input_file.Branches[1] = held;
+                    plan.Branches[1] = held;
                 }
-                VideoFileIndex[] ordered = input_file.Branches;
+                VideoFileIndex[] ordered = plan.Branches;
                 int shorterIndex;
                 if (ordered[0].DurationMs <= ordered[1].DurationMs)
                 {
@@ -439,7 +439,7 @@ internal partial class FrameMatcherBase : IDisposable
                 {
                     shorterIndex = 1;
                 }
-                input_file.Counter = shorterIndex;
+                plan.Counter = shorterIndex;
                 long duration = ordered[shorterIndex].DurationMs;
                 if (duration <= 10)
                 {
@@ -454,8 +454,8 @@ internal partial class FrameMatcherBase : IDisposable
                 // header-size key frames), then rounded to the nearest 100, which is 500.
                 double estimate = duration * 0.00012 + 100.0;
                 int roundedMs = (int)Math.Round(estimate);
-                *m_iValidateDurationAroundEdgesMs = roundedMs;
-                *m_iValidateDurationAroundEdgesMs = (Math.Max(minimumMs, Math.Min(1000, roundedMs)) + 50) / 100 * 100;
+                *edgeMs = roundedMs;
+                *edgeMs = (Math.Max(minimumMs, Math.Min(1000, roundedMs)) + 50) / 100 * 100;
                 return true;
             }
         }
@@ -472,22 +472,22 @@ internal partial class FrameMatcherBase : IDisposable
     /// exact match it returns the nearest lower index. Needs min &lt; max.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    protected unsafe bool BinarySearchIndex(PositionKey[] input_arr, int target_value, int min, int max, int* result)
+    protected unsafe bool BinarySearchIndex(PositionKey[] entries, int target, int min, int max, int* result)
     {
-        if (min >= 0 && max < input_arr.Length && min < max)
+        if (min >= 0 && max < entries.Length && min < max)
         {
             // A target at or below the first entry maps to min.
-            if (target_value <= input_arr[min].Index)
+            if (target <= entries[min].Index)
             {
                 *result = min;
                 return true;
             }
-            int maxValue = input_arr[max].Index;
-            if (target_value > maxValue)
+            int maxValue = entries[max].Index;
+            if (target > maxValue)
             {
                 return false;
             }
-            if (target_value == maxValue)
+            if (target == maxValue)
             {
                 *result = max;
                 return true;
@@ -496,13 +496,13 @@ internal partial class FrameMatcherBase : IDisposable
             while (true)
             {
                 int middle = (min + max) / 2;
-                int middleValue = input_arr[middle].Index;
-                if (middleValue == target_value)
+                int middleValue = entries[middle].Index;
+                if (middleValue == target)
                 {
                     *result = middle;
                     return true;
                 }
-                if (middleValue < target_value)
+                if (middleValue < target)
                 {
                     min = middle;
                 }
@@ -529,16 +529,16 @@ internal partial class FrameMatcherBase : IDisposable
     /// True when the mapped span does not fit inside both files' durations.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    protected bool IsOutsideBounds(SyncPlan input_file, TimeMapper h)
+    protected bool IsOutsideBounds(SyncPlan plan, TimeMapper group)
     {
-        int sourceOffset = h.SourceOffset;
+        int sourceOffset = group.SourceOffset;
         if (sourceOffset >= 0)
         {
-            VideoFileIndex[] branches = input_file.Branches;
-            long duration = h.Duration;
+            VideoFileIndex[] branches = plan.Branches;
+            long duration = group.Duration;
             if (sourceOffset + duration <= branches[0].DurationMs)
             {
-                int targetOffset = h.TargetOffset;
+                int targetOffset = group.TargetOffset;
                 if (targetOffset >= 0 && targetOffset + duration <= branches[1].DurationMs)
                 {
                     return false;
@@ -550,7 +550,7 @@ internal partial class FrameMatcherBase : IDisposable
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    protected virtual bool TryFinalizeMatch(SyncPlan input_file, int sample_size, double threshold, MatchState regionForSearch, int resW, int resH)
+    protected virtual bool TryFinalizeMatch(SyncPlan plan, int sample_size, double threshold, MatchState regionForSearch, int resW, int resH)
     {
         return false;
     }
@@ -559,21 +559,21 @@ internal partial class FrameMatcherBase : IDisposable
     /// Marks the slot idle and wakes every thread that was waiting on it.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    protected bool ReleaseWaiters(ReportSlot threadCtx)
+    protected bool ReleaseWaiters(ReportSlot slot)
     {
-        threadCtx.Kind = WaitState.eThreadIleTasksNumber;
-        List<AutoResetEvent> list_pColWake = threadCtx.Signals;
-        if (list_pColWake != null)
+        slot.Kind = WaitState.eThreadIleTasksNumber;
+        List<AutoResetEvent> signals = slot.Signals;
+        if (signals != null)
         {
             int i = 0;
-            if (0 < list_pColWake.Count)
+            if (0 < signals.Count)
             {
                 do
                 {
-                    threadCtx.Signals[i].Set();
+                    slot.Signals[i].Set();
                     i++;
                 }
-                while (i < threadCtx.Signals.Count);
+                while (i < slot.Signals.Count);
             }
         }
         return true;
@@ -584,20 +584,20 @@ internal partial class FrameMatcherBase : IDisposable
     /// lock, and checks twice at most.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    protected bool WaitForAccess(ReportSlot threadCtx)
+    protected bool WaitForAccess(ReportSlot slot)
     {
         int attempt = 0;
         do
         {
-            if (threadCtx.Kind == WaitState.eThreadTasksAllCompleted)
+            if (slot.Kind == WaitState.eThreadTasksAllCompleted)
             {
-                if (threadCtx.Signals == null)
+                if (slot.Signals == null)
                 {
-                    threadCtx.Signals = new List<AutoResetEvent>();
+                    slot.Signals = new List<AutoResetEvent>();
                 }
                 // The event is reset before the lock is released, so an earlier Set does not end
                 // the wait.
-                threadCtx.Signals.Add(WakeSignal);
+                slot.Signals.Add(WakeSignal);
                 WakeSignal.Reset();
                 Monitor.Exit(SyncRoot);
                 // If no wake arrives within 30 seconds the lock is not retaken; the caller must
@@ -611,16 +611,16 @@ internal partial class FrameMatcherBase : IDisposable
                 {
                     return false;
                 }
-                threadCtx.Signals.Remove(WakeSignal);
+                slot.Signals.Remove(WakeSignal);
             }
-            if (threadCtx.Kind == WaitState.eThreadIleTasksNumber)
+            if (slot.Kind == WaitState.eThreadIleTasksNumber)
             {
                 break;
             }
             attempt++;
         }
         while (attempt < 2);
-        if (threadCtx.Kind != WaitState.eThreadIleTasksNumber)
+        if (slot.Kind != WaitState.eThreadIleTasksNumber)
         {
             Trace.Assert(false);
             return false;
@@ -629,7 +629,7 @@ internal partial class FrameMatcherBase : IDisposable
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    protected virtual bool IsCandidateFrame(SyncPlan input_file, int skipSearchAheadMs)
+    protected virtual bool IsCandidateFrame(SyncPlan plan, int sampleCount)
     {
         return false;
     }
@@ -639,27 +639,27 @@ internal partial class FrameMatcherBase : IDisposable
     /// span, and writes its bounds.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    protected unsafe bool FindDurationWindow(SyncPlan input_file, int use_same_start_index, int* mp_iDurationCheckingStart, int* mp_iDurationCheckingEnd)
+    protected unsafe bool FindDurationWindow(SyncPlan plan, int offsetMs, int* start, int* end)
     {
         double bestScore = -1.0;
-        int currentIndex = input_file.CurrentIndex;
+        int currentIndex = plan.CurrentIndex;
         int bestStart = currentIndex;
-        int step = input_file.Step;
+        int step = plan.Step;
         int bestEnd = step;
         int windowSize = step - currentIndex;
-        int groupCount = input_file.Groups.Length;
+        int groupCount = plan.Groups.Length;
         if (groupCount >= 2)
         {
-            int groupSpacing = (int)((input_file.Branches[1 - input_file.Counter].DurationMs - use_same_start_index) / (groupCount - 1));
+            int groupSpacing = (int)((plan.Branches[1 - plan.Counter].DurationMs - offsetMs) / (groupCount - 1));
             if (groupSpacing > 0)
             {
                 // Sets the window size to about 2400000 ms of groups, less the offset, divided by
                 // the spacing.
-                windowSize = (int)Math.Round((double)(2400000 - use_same_start_index) / (double)groupSpacing) + 1;
+                windowSize = (int)Math.Round((double)(2400000 - offsetMs) / (double)groupSpacing) + 1;
             }
         }
-        int lastStart = input_file.Step - windowSize;
-        int firstStart = input_file.CurrentIndex;
+        int lastStart = plan.Step - windowSize;
+        int firstStart = plan.CurrentIndex;
         if (lastStart - firstStart >= 1)
         {
             int windowStart = firstStart;
@@ -679,7 +679,7 @@ internal partial class FrameMatcherBase : IDisposable
                     {
                         do
                         {
-                            TimeMapper group = input_file.Groups[groupIndex];
+                            TimeMapper group = plan.Groups[groupIndex];
                             int entryIndex = group.LastIndex;
                             if (entryIndex >= 0)
                             {
@@ -715,22 +715,22 @@ internal partial class FrameMatcherBase : IDisposable
                     windowStart++;
                     windowEnd++;
                 }
-                while (windowStart <= input_file.Step - windowSize);
+                while (windowStart <= plan.Step - windowSize);
                 if (bestScore > -1.0)
                 {
-                    *mp_iDurationCheckingStart = bestStart;
-                    *mp_iDurationCheckingEnd = bestEnd;
+                    *start = bestStart;
+                    *end = bestEnd;
                     return true;
                 }
             }
         }
-        *mp_iDurationCheckingStart = input_file.CurrentIndex;
-        *mp_iDurationCheckingEnd = input_file.Step;
+        *start = plan.CurrentIndex;
+        *end = plan.Step;
         return true;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    protected virtual unsafe bool TryScoreCandidate(SyncPlan input_file, double last_pos, double* newStart)
+    protected virtual unsafe bool TryScoreCandidate(SyncPlan plan, double last_pos, double* newStart)
     {
         return false;
     }
@@ -740,15 +740,15 @@ internal partial class FrameMatcherBase : IDisposable
     /// there is no clear period.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    protected unsafe bool EstimateStepSize(PositionKey[] input_arr, int* m_iMaxDiffGop, int* m_iDetectedGopSkipped)
+    protected unsafe bool EstimateStepSize(PositionKey[] entries, int* detectedPeriod, int* detectedSkipped)
     {
-        *m_iMaxDiffGop = 0;
-        *m_iDetectedGopSkipped = 0;
-        if (input_arr == null)
+        *detectedPeriod = 0;
+        *detectedSkipped = 0;
+        if (entries == null)
         {
             return false;
         }
-        int keyCount = input_arr.Length;
+        int keyCount = entries.Length;
         // Fewer than 25 keys is too little evidence; this still returns true with zero outputs.
         if (keyCount < 25)
         {
@@ -770,7 +770,7 @@ internal partial class FrameMatcherBase : IDisposable
                     {
                         // Compares each key with up to 4 keys before it, so multiples of the
                         // period are counted too.
-                        int diff = input_arr[current].Index - input_arr[previous].Index;
+                        int diff = entries[current].Index - entries[previous].Index;
                         if (diff > 0)
                         {
                             // Each gap is counted in both its floor bucket and its rounded bucket
@@ -793,7 +793,7 @@ internal partial class FrameMatcherBase : IDisposable
                 }
                 current++;
             }
-            while (current < input_arr.Length);
+            while (current < entries.Length);
         }
         int peakCount = 0;
         int peakBucket = 0;
@@ -832,7 +832,7 @@ internal partial class FrameMatcherBase : IDisposable
             while (top >= histogram.Length - 3);
         }
         // Example: 100 keys give 10 × 6 + 4 = 64 as the evidence needed.
-        int minEvidence = (int)Math.Sqrt(input_arr.Length) * 6 + 4;
+        int minEvidence = (int)Math.Sqrt(entries.Length) * 6 + 4;
         if (excess < minEvidence || peakCount < minEvidence / 3)
         {
             return true;
@@ -861,7 +861,7 @@ internal partial class FrameMatcherBase : IDisposable
             }
             int position = 1;
             long passIndex = pass;
-            if (1 < input_arr.Length)
+            if (1 < entries.Length)
             {
                 do
                 {
@@ -873,7 +873,7 @@ internal partial class FrameMatcherBase : IDisposable
                         int left = span;
                         do
                         {
-                            int delta = input_arr[position].Index - input_arr[earlier].Index;
+                            int delta = entries[position].Index - entries[earlier].Index;
                             if (delta >= lowerBound && delta <= tolerance + period)
                             {
                                 if (passIndex < 2)
@@ -902,7 +902,7 @@ internal partial class FrameMatcherBase : IDisposable
                     }
                     position++;
                 }
-                while (position < input_arr.Length);
+                while (position < entries.Length);
             }
             if (pass < 2)
             {
@@ -928,8 +928,8 @@ internal partial class FrameMatcherBase : IDisposable
         int requiredHits = Math.Max(Math.Max(peakCount / 2 * 80 / 100, matches * 70 / 100), 5);
         if (regularHits >= requiredHits)
         {
-            *m_iMaxDiffGop = period;
-            *m_iDetectedGopSkipped = skippedGops;
+            *detectedPeriod = period;
+            *detectedSkipped = skippedGops;
         }
         return true;
     }

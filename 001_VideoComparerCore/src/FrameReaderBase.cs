@@ -231,7 +231,7 @@ partial class FrameReaderBase : NativePointerTracker
 
 	#region ===== Public Delegated =====
 	[return: MarshalAs(UnmanagedType.U1)]
-	public virtual bool TryProcessItem(VideoFileIndex data, [MarshalAs(UnmanagedType.U1)]bool has)
+	public virtual bool TryProcessItem(VideoFileIndex file, [MarshalAs(UnmanagedType.U1)]bool readKeyFrames)
 	{
 		return false;
 	}
@@ -244,27 +244,27 @@ partial class FrameReaderBase : NativePointerTracker
 	}
 
 
-	public virtual unsafe void ReadFrame(SyncPlan data, int n, SequenceType* t)
+	public virtual unsafe void ReadFrame(SyncPlan plan, int branch, SequenceType* kind)
 	{
 
 	}
 
 
-	public virtual void HandleChange(SequenceBuffer o)
+	public virtual void HandleChange(SequenceBuffer buffer)
 	{
 
 	}
 
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	public virtual bool TryQueueItem(VideoFileIndex data, [MarshalAs(UnmanagedType.U1)]bool has)
+	public virtual bool TryQueueItem(VideoFileIndex file, [MarshalAs(UnmanagedType.U1)]bool readKeyFrames)
 	{
 		return false;
 	}
 
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	public virtual bool CanSkipItem(VideoFileIndex data)
+	public virtual bool CanSkipItem(VideoFileIndex file)
 	{
 		return false;
 	}
@@ -306,13 +306,13 @@ partial class FrameReaderBase : NativePointerTracker
 	#endregion
 
 	#region ===== Protected Methods =====
-	protected virtual unsafe NativeFrame* AllocateFrame(Size s, FrameOptions i)
+	protected virtual unsafe NativeFrame* AllocateFrame(Size size, FrameOptions format)
 	{
 		return null;
 	}
 
 
-	protected virtual unsafe void FreeFrame(NativeFrame* m)
+	protected virtual unsafe void FreeFrame(NativeFrame* frame)
 	{
 		
 	}
@@ -443,7 +443,7 @@ partial class FrameReaderBase : NativePointerTracker
 	/// Waits while the queue is full, releasing and retaking the locks 
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	protected unsafe bool WaitForSlot(Stopwatch KeyTime, bool* pFalse)
+	protected unsafe bool WaitForSlot(Stopwatch KeyTime, bool* pLocked)
 	{
 		// The caller must hold both MonitorLock and PendingFrames on entry; both are released
 		// while the queue drains.
@@ -455,7 +455,7 @@ partial class FrameReaderBase : NativePointerTracker
 				Monitor.Exit(key);
 			}
 
-			(*pFalse) = false;
+			(*pLocked) = false;
 			KeyTime.Stop();
 			KeyTime.Reset();
 
@@ -498,7 +498,7 @@ partial class FrameReaderBase : NativePointerTracker
 					return false;
 				}
 
-				(*pFalse) = true;
+				(*pLocked) = true;
 				KeyTime.Start();
 
 				if (!Monitor.TryEnter(PendingFrames, 30000))
@@ -517,10 +517,10 @@ partial class FrameReaderBase : NativePointerTracker
 	/// Verify the frame size is between 16 and 8192 pixels
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	protected bool IsValidFrameSize(Size s)
+	protected bool IsValidFrameSize(Size size)
 	{
 		// Both sides must be within 16 to 8192 inclusive; e.g. 8192x16 passes and 15x100 fails.
-		return (s.Width >= 16 && s.Height >= 16 && s.Width <= 8192 && s.Height <= 8192);
+		return (size.Width >= 16 && size.Height >= 16 && size.Width <= 8192 && size.Height <= 8192);
 	}
 
 	/// <summary> 

@@ -624,12 +624,12 @@ internal partial class VideoCompareWorker : VcClassThread
     }
 
     /// <summary>
-    /// Has the reader's thread read the file (has: its key frames) and waits for it; false when
-    /// that failed or the worker was stopped.
+    /// Has the reader's thread read the file (readKeyFrames: its key frames) and waits for it; false
+    /// when that failed or the worker was stopped.
     /// </summary>
-    private bool Read(VideoFileIndex file, bool has)
+    private bool Read(VideoFileIndex file, bool readKeyFrames)
     {
-        Reader.TryQueueItem(file, has);
+        Reader.TryQueueItem(file, readKeyFrames);
         if (!Monitor.TryEnter(ScanContext, 30000))
         {
             return false;
