@@ -13,7 +13,7 @@ using VideoComparerCore;
 internal class BackupThread : VcClassThread
 {// threaded local class
 
-    protected ComparisonSession Session;// reference to parent
+    protected ComparisonSession State;// reference to parent
 
     /// <summary>Default constructor </summary>
     public BackupThread()
@@ -23,7 +23,7 @@ internal class BackupThread : VcClassThread
         bool bDispose = false;
         try
         {
-            Session = null;
+            State = null;
             bDispose = true;
         }
         finally
@@ -59,9 +59,9 @@ internal class BackupThread : VcClassThread
 
         m_bIsException = false;
 
-        // Session must be assigned through _Deleted before the thread starts; without it the
-        // thread marks itself completed and exits at once.
-        if (Session == null)
+        // Session must be assigned before the thread starts; without it the thread marks itself
+        // completed and exits at once.
+        if (State == null)
         {
             m_bIsCompleted = true;
             Trace.TraceError("\tVcThreadBackup error line {0}", 22);
@@ -70,20 +70,20 @@ internal class BackupThread : VcClassThread
 
         try
         {
-            if (Session.IsBusy) Trace.TraceInformation("\tVcThreadBackup start\tname={0}\tid={1}", Thread.CurrentThread.Name, Thread.CurrentThread.GetHashCode());
+            if (State.SupportLog) Trace.TraceInformation("\tVcThreadBackup start\tname={0}\tid={1}", Thread.CurrentThread.Name, Thread.CurrentThread.GetHashCode());
 
-            // get Session fields under lock
-            if (Monitor.TryEnter(Session, 30 * 1000) == false)
+            // get session fields under lock
+            if (Monitor.TryEnter(State, 30 * 1000) == false)
             {
                 m_bIsCompleted = true;
                 Trace.TraceError("\tVcThreadBackup error line {0}", 34);
                 return;
             }
-            // The trace flag is read once, under the lock, so later changes to IsBusy do not
+            // The trace flag is read once, under the lock, so later changes to SupportLog do not
             // change logging for this run.
-            bTrace = Session.IsBusy;
+            bTrace = State.SupportLog;
 
-            Monitor.Exit(Session);
+            Monitor.Exit(State);
 
             sSrcFileName = ComparisonSession.PartCachePath();
             sTempFileName = sSrcFileName + ".temp";
@@ -128,58 +128,58 @@ internal class BackupThread : VcClassThread
                 }
 
                 // log pending queues
-                if (Monitor.TryEnter(Session, 30 * 1000) == false)
+                if (Monitor.TryEnter(State, 30 * 1000) == false)
                 {
                     m_bIsCompleted = true;
                     Trace.TraceError("\tVcThreadBackup error line {0}", 88);
                     return;
                 }
                 sString = "\tQueueComparePending";
-                for (nCnt = 0; nCnt < Session.ProcessQueues.Length; nCnt++) sString += String.Format("\t{0}", Session.ProcessQueues[nCnt].Count);
+                for (nCnt = 0; nCnt < State.ProcessQueues.Length; nCnt++) sString += String.Format("\t{0}", State.ProcessQueues[nCnt].Count);
 
                 sString1 = "\tQueueKfsPending";
-                for (nCnt = 0; nCnt < Session.ReadQueues.Length; nCnt++)
+                for (nCnt = 0; nCnt < State.ReadQueues.Length; nCnt++)
                 {
-                    sString1 += String.Format("\t{0}", Session.ReadQueues[nCnt].Count);
+                    sString1 += String.Format("\t{0}", State.ReadQueues[nCnt].Count);
                 }
 
                 // The lock is released before tracing so the session is held only while the counts
                 // are read.
-                Monitor.Exit(Session);
+                Monitor.Exit(State);
 
                 Trace.TraceInformation(sString);
                 Trace.TraceInformation(sString1);
 
                 // get cache list under lock
-                if (Monitor.TryEnter(Session.CurrentOperation, 30 * 1000) == false)
+                if (Monitor.TryEnter(State.Cache, 30 * 1000) == false)
                 {
                     m_bIsCompleted = true;
                     Trace.TraceError("\tVcThreadBackup error line {0}", 109);
                     return;
                 }
-                if (Session.ReadyItems.Count >= 1)
+                if (State.ReadyItems.Count >= 1)
                 {
                     VcCacheContainerTmp = new VcCacheContainer();
 
-                    intArrayTmp = new int[Session.ReadyItems.Count];
+                    intArrayTmp = new int[State.ReadyItems.Count];
                     nCnt = 0;
-                    for (int nCnt2 = 0; nCnt2 < Session.ReadyItems.Count; nCnt2++)
+                    for (int nCnt2 = 0; nCnt2 < State.ReadyItems.Count; nCnt2++)
                     {
                         // Only non-null, valid and complete items that have keyframe timestamps
                         // are saved.
                         if
                         (
-                            Session.ReadyItems[nCnt2] != null
-                            && Session.ReadyItems[nCnt2].CacheFile.reportStatus == ReportStatus.Valid
-                            && Session.ReadyItems[nCnt2].CacheFile.ArnDiffKfTimeStamp.Length > 0
-                            && Session.ReadyItems[nCnt2].IsComplete == true
+                            State.ReadyItems[nCnt2] != null
+                            && State.ReadyItems[nCnt2].CacheFile.reportStatus == ReportStatus.Valid
+                            && State.ReadyItems[nCnt2].CacheFile.ArnDiffKfTimeStamp.Length > 0
+                            && State.ReadyItems[nCnt2].IsComplete == true
                         )
                         {
                             // An item is skipped when its Next holds an equal cache file, so a run
                             // of equal consecutive entries contributes only its last one.
-                            if (Session.ReadyItems[nCnt2].Next == null || Session.ReadyItems[nCnt2].CacheFile.IsEqual(Session.ReadyItems[nCnt2].Next.CacheFile) == false)
+                            if (State.ReadyItems[nCnt2].Next == null || State.ReadyItems[nCnt2].CacheFile.IsEqual(State.ReadyItems[nCnt2].Next.CacheFile) == false)
                             {
-                                VcCacheFileTmp = Session.ReadyItems[nCnt2].CacheFile.Clone();
+                                VcCacheFileTmp = State.ReadyItems[nCnt2].CacheFile.Clone();
                                 // intArrayTmp records each saved file's original index in list
                                 // order. It is trimmed to the saved count below.
                                 intArrayTmp[nCnt] = VcCacheFileTmp.nFileIndex;
@@ -189,10 +189,10 @@ internal class BackupThread : VcClassThread
                         }
                     }
                     Array.Resize(ref intArrayTmp, nCnt);
-                    // The duplicate data is taken while CurrentOperation is still locked, so it
+                    // The duplicate data is taken while Cache is still locked, so it
                     // matches the file list just collected.
-                    vcCacheCompareTmp = Session.GetDuplicateFinal(false);
-                    Monitor.Exit(Session.CurrentOperation);
+                    vcCacheCompareTmp = State.GetDuplicateFinal(false);
+                    Monitor.Exit(State.Cache);
                     if (vcCacheCompareTmp != null)
                     {
                         // After a successful remap, files are renumbered 0..n-1 in list order to
@@ -254,7 +254,7 @@ internal class BackupThread : VcClassThread
                     // Disposed whether or not the save threw.
                     partCache.Dispose();
                 }
-                else Monitor.Exit(Session.CurrentOperation);
+                else Monitor.Exit(State.Cache);
             }
         }
         catch (Exception exception)
@@ -264,7 +264,7 @@ internal class BackupThread : VcClassThread
             // thread; that exception is swallowed here, for each of the two locks.
             try
             {
-                Monitor.Exit(Session);
+                Monitor.Exit(State);
             }
             catch (Exception)
             {
@@ -272,7 +272,7 @@ internal class BackupThread : VcClassThread
             }
             try
             {
-                Monitor.Exit(Session.CurrentOperation);
+                Monitor.Exit(State.Cache);
             }
             catch (Exception)
             {
@@ -281,21 +281,21 @@ internal class BackupThread : VcClassThread
             m_bIsException = true;
         }
 
-        if (Session.IsBusy == true) Trace.TraceInformation("\tVcThreadBackup stop");
+        if (State.SupportLog == true) Trace.TraceInformation("\tVcThreadBackup stop");
         m_bIsCompleted = true;
         return;
     }// end of DoWork
 
 
-    public ComparisonSession _Deleted
+    public ComparisonSession Session
     {
         get
         {
-            return Session;
+            return State;
         }
         set
         {
-            Session = value;
+            State = value;
         }
     }
 

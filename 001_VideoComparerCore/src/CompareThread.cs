@@ -518,9 +518,9 @@ internal class FramePairer : FrameMatcherBase
             int step = plan.Step;
             if (step >= 1)
             {
-                // sequence.Count is used as the branch index, 0 for source and 1 for target,
+                // sequence.Branch is the branch index, 0 for source and 1 for target,
                 // selecting the offsets below.
-                int branch = sequence.Count;
+                int branch = sequence.Branch;
                 TimeMapper[] groups = plan.Groups;
                 TimeMapper previous = groups[step - 1];
                 int duration = (int)previous.Duration;
@@ -578,7 +578,7 @@ internal class FramePairer : FrameMatcherBase
                 // The window is clamped to the file's start and to start plus duration, so near
                 // the edges it can shrink below range.
                 start = Math.Max((int)plan.Branches[branch].StartTimeMs, start);
-                VideoFileIndex file = plan.Branches[sequence.Count];
+                VideoFileIndex file = plan.Branches[sequence.Branch];
                 end = Math.Min((int)(file.DurationMs + file.StartTimeMs), end);
                 // Samples are proportional to the part of the window left after clamping, times
                 // the density, and capped at 32. For example, a full window with density 4 gives
@@ -914,7 +914,7 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
 
     /// <summary>
     /// The comparing loop: once every file is read, TryAdvance hands out the pairs, and each one
-    /// is compared and counted in StartTicks.
+    /// is compared and counted in ComparisonDoneCount.
     /// </summary>
     private unsafe void CompareFiles()
     {
@@ -953,8 +953,8 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
                 {
                     if (this.TryAdvance(&frameIndex, &decodedIndex))
                     {
-                        first = this.State.UsesSequentialIndex ? this.State.StandardItems[frameIndex] : this.State.ThoroughItems[frameIndex];
-                        second = this.State.ThoroughItems[decodedIndex];
+                        first = this.State.UsesSequentialIndex ? this.State.SourceItems[frameIndex] : this.State.SearchItems[frameIndex];
+                        second = this.State.SearchItems[decodedIndex];
                     }
                 }
                 if (first == null)
@@ -968,7 +968,7 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
                 this.ComparePair(first, second);
                 lock (this.State)
                 {
-                    this.State.StartTicks++;
+                    this.State.ComparisonDoneCount++;
                 }
             }
         }
@@ -1057,15 +1057,15 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
         int frameIndex;
         if (session.UsesSequentialIndex)
         {
-            frameIndex = session.StandardItems.Count;
+            frameIndex = session.SourceItems.Count;
         }
         else
         {
-            frameIndex = session.ThoroughItems.Count;
+            frameIndex = session.SearchItems.Count;
         }
         this.State.FrameIndex = frameIndex;
         this.State.ExpectedFrames = 0;
-        this.State.ScannedFrames = this.State.ThoroughItems.Count;
+        this.State.ScannedFrames = this.State.SearchItems.Count;
         return true;
     }
 
@@ -1272,16 +1272,16 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
             }
             group = this.State.ColorGroups[target];
         }
-        this.State.ReportIndex = this.State.ColorGroups.Count;
+        this.State.GroupDuplicatedCount = this.State.ColorGroups.Count;
         for (int l = 0; l < 2; l++)
         {
             VideoFileIndex file = plan.Branches[l];
-            // Each file increases ReportCount only once, on its first match.
+            // Each file increases VideoDuplicatedCount only once, on its first match.
             if (!file.IsModified)
             {
                 file.IsModified = true;
                 ComparisonSession session = this.State;
-                session.ReportCount++;
+                session.VideoDuplicatedCount++;
             }
             plan.Branches[l].FileReport.Duplicate = true;
         }
@@ -1334,18 +1334,18 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
             if (session.UsesSequentialIndex)
             {
                 session = this.State;
-                if (session.StandardItems.Count > session.FrameIndex)
+                if (session.SourceItems.Count > session.FrameIndex)
                 {
                     session.ScanStep = 0;
-                    this.State.FrameIndex = this.State.StandardItems.Count;
+                    this.State.FrameIndex = this.State.SourceItems.Count;
                 }
             }
             session = this.State;
             int scanned = session.ScannedFrames;
-            if (this.State.ThoroughItems.Count > scanned)
+            if (this.State.SearchItems.Count > scanned)
             {
                 session.ExpectedFrames = scanned;
-                this.State.ScannedFrames = this.State.ThoroughItems.Count;
+                this.State.ScannedFrames = this.State.SearchItems.Count;
             }
             session = this.State;
             if (!session.UsesSequentialIndex)
@@ -1398,7 +1398,7 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
                 {
                     ComparisonSession current = this.State;
                     int decoded = current.DecodedFrames;
-                    if (decoded >= this.State.ThoroughItems.Count || (decoded >= 0 && (object)current.ThoroughItems[decoded] != (object)this.State.QueuedItems[i]))
+                    if (decoded >= this.State.SearchItems.Count || (decoded >= 0 && (object)current.SearchItems[decoded] != (object)this.State.QueuedItems[i]))
                     {
                         FrameMatcherBase.DisposeAll(this.State.QueuedItems[i].SubItems);
                         this.State.QueuedItems.Remove(this.State.QueuedItems[i]);

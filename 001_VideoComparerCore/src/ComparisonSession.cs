@@ -46,10 +46,10 @@ class ComparisonSession : IDisposable
 	public object LockObject;
 	public object CacheLock;
 	public object ProgressLock;
-	public CacheStorage CurrentOperation;
+	public CacheStorage Cache;
 	public ScanBuffer CacheWriter;
-	public List<string> SkippedFiles;
-	public List<string> FailedFiles;
+	public List<string> SourceFolders;
+	public List<string> SearchFolders;
 	public int ProcessedCount;
 	public int TotalCount;
 	public List<string> ScannedPaths;
@@ -61,8 +61,8 @@ class ComparisonSession : IDisposable
 	public List<string> CacheKeys;
 	public Queue<VideoFileIndex>[] ReadQueues;
 	public Queue<SyncPlan>[] ProcessQueues;
-	public List<VideoFileIndex> StandardItems;
-	public List<VideoFileIndex> ThoroughItems;
+	public List<VideoFileIndex> SourceItems;
+	public List<VideoFileIndex> SearchItems;
 	public List<VideoFileIndex> CompletedItems;
 	public List<VideoFileIndex> ReadyItems;
 	public List<VcDataPair> DataPairs;
@@ -85,21 +85,21 @@ class ComparisonSession : IDisposable
 	public int SequenceIndex;
 	public bool IsPaused;
 	public List<VideoFileIndex> QueuedItems;
-	public int WorkerCount;
-	public long StartTicks;
+	public int FileCount;
+	public long ComparisonDoneCount;
 	public long ElapsedTicks;
-	public long TotalTicks;
-	public int ReportCount;
-	public int ReportIndex;
+	public long ComparisonTotalCount;
+	public int VideoDuplicatedCount;
+	public int GroupDuplicatedCount;
 	public int MaxReports;
 	public int StandardScanCount;
 	public int RequiredStandardCount;
 	public int RequiredThoroughCount;
 	public ScanType ScanMode;
-	public bool IsBusy;
+	public bool SupportLog;
 	public int SaveIntervalSeconds;
 	public int ExpiryLimitSeconds;
-	public double ScaleFactor;
+	public double TimeRatioMax;
 	public string[] SearchPaths;
 	#endregion
 
@@ -112,25 +112,25 @@ class ComparisonSession : IDisposable
 		LockObject = new object();
 		ScannedPaths = new List<string>();
 		PendingPaths = new List<string>();
-		// FailedFiles and SkippedFiles start null and are never created here, so readers must
+		// SearchFolders and SourceFolders start null and are never created here, so readers must
 		// check for null.
-		FailedFiles = null;
-		SkippedFiles = null;
-		StandardItems = new List<VideoFileIndex>();
-		ThoroughItems = new List<VideoFileIndex>();
+		SearchFolders = null;
+		SourceFolders = null;
+		SourceItems = new List<VideoFileIndex>();
+		SearchItems = new List<VideoFileIndex>();
 		CompletedItems = new List<VideoFileIndex>();
 		DataPairs = new List<VcDataPair>();
 		CacheLock = new object();
 		ProgressLock = new object();
 		FileReports = new List<VcFileReport>();
 		ColorGroups = new List<CompareGroupSet>();
-		CurrentOperation = null;
+		Cache = null;
 		Sequences = new List<EntryPair>();
-		IsBusy = false;
+		SupportLog = false;
 		SaveIntervalSeconds = 120;
 		ExpiryLimitSeconds = 86399;
 		FrameMap = null;
-		ScaleFactor = 1.0d;
+		TimeRatioMax = 1.0d;
 		QueuedItems = new List<VideoFileIndex>();
 
 		// Seven read queues and five process queues are fixed at construction; ClearCaches empties
@@ -184,10 +184,10 @@ class ComparisonSession : IDisposable
 		ScannedPaths = null;
 		DisposeObject(PendingPaths);
 		PendingPaths = null;
-		DisposeObject(StandardItems);
-		StandardItems = null;
-		DisposeObject(ThoroughItems);
-		ThoroughItems = null;
+		DisposeObject(SourceItems);
+		SourceItems = null;
+		DisposeObject(SearchItems);
+		SearchItems = null;
 		DisposeObject(CompletedItems);
 		CompletedItems = null;
 		DisposeObject(Sequences);
@@ -223,7 +223,7 @@ class ComparisonSession : IDisposable
 		ClearCaches(false);
 		IsStopped = false;
 		IsInitialized = false;
-		CurrentOperation = null;
+		Cache = null;
 		ProcessState = ProcessStatus.Init;
 		ReadState = ReadStatus.Init;
 		UsesSequentialIndex = false;
@@ -241,12 +241,12 @@ class ComparisonSession : IDisposable
 		SkipCount = 0;
 		RetryCount = 0;
 		IsPaused = false;
-		WorkerCount = 0;
-		StartTicks = 0L;
+		FileCount = 0;
+		ComparisonDoneCount = 0L;
 		ElapsedTicks = 0L;
-		TotalTicks = 0L;
-		ReportCount = 0;
-		ReportIndex = 0;
+		ComparisonTotalCount = 0L;
+		VideoDuplicatedCount = 0;
+		GroupDuplicatedCount = 0;
 		MaxReports = 0;
 		ScanMode = ScanType.Standard;
 		StandardScanCount = 0;
@@ -295,7 +295,7 @@ class ComparisonSession : IDisposable
 		ReadyItems.Clear();
 
 		// Items in these three lists are cleared but not disposed, unlike ReadyItems above.
-		List<VideoFileIndex>[] lists = new List<VideoFileIndex>[] { StandardItems, ThoroughItems, CompletedItems };
+		List<VideoFileIndex>[] lists = new List<VideoFileIndex>[] { SourceItems, SearchItems, CompletedItems };
 		for (int i = 0; i < lists.Length; i++)
 		{
 			lists[i].Clear();
@@ -396,38 +396,38 @@ class ComparisonSession : IDisposable
 	/// </summary> 
 	public void MarkFrameDone(int frame, int index)
 	{
-		List<VideoFileIndex> items = ThoroughItems;
+		List<VideoFileIndex> items = SearchItems;
 		// Items that are already enabled are ignored, so a late call cannot re-create their flags.
-		if (items != null && frame >= 0 && index >= 0 && index < items.Count && !ThoroughItems[index].IsEnabled)
+		if (items != null && frame >= 0 && index >= 0 && index < items.Count && !SearchItems[index].IsEnabled)
 		{
-			// Flags are created lazily on the first frame, sized to StandardItems.Count in
+			// Flags are created lazily on the first frame, sized to SourceItems.Count in
 			// sequential mode, else to the item's own index.
-			if (ThoroughItems[index].Flags == null)
+			if (SearchItems[index].Flags == null)
 			{
 				int size;
 				if (UsesSequentialIndex)
 				{
-					size = StandardItems.Count;
+					size = SourceItems.Count;
 				}
 				else
 				{
 					size = index;
 				}
-				ThoroughItems[index].Flags = new bool[size];
+				SearchItems[index].Flags = new bool[size];
 			}
 
 			// A frame at or beyond the flag length is not recorded but still triggers the
 			// completion check below.
-			if (frame < ThoroughItems[index].Flags.Length)
+			if (frame < SearchItems[index].Flags.Length)
 			{
-				ThoroughItems[index].Flags[frame] = true;
+				SearchItems[index].Flags[frame] = true;
 			}
 
 			// One unset flag stops the check; e.g. with 3 flags set as true,false,true the item
 			// stays disabled.
-			for (int i = 0; i < ThoroughItems[index].Flags.Length; i++)
+			for (int i = 0; i < SearchItems[index].Flags.Length; i++)
 			{
-				if (!ThoroughItems[index].Flags[i])
+				if (!SearchItems[index].Flags[i])
 				{
 					return;
 				}
@@ -435,8 +435,8 @@ class ComparisonSession : IDisposable
 
 			// Once every flag is set the item is enabled and its flags are freed; with a
 			// zero-length array this happens on the first call.
-			ThoroughItems[index].IsEnabled = true;
-			ThoroughItems[index].Flags = null;
+			SearchItems[index].IsEnabled = true;
+			SearchItems[index].Flags = null;
 		}
 	}
 
@@ -512,9 +512,9 @@ class ComparisonSession : IDisposable
 		}
 
 		VcCacheCompare compare = new VcCacheCompare();
-		compare.DurationRation = ScaleFactor;
-		compare.ArnFileSrcCacheIndex = StandardItems.ConvertAll(item => item.CacheFile.nFileIndex).ToArray();
-		compare.ArnFileSearchCacheIndex = ThoroughItems.ConvertAll(item => item.CacheFile.nFileIndex).ToArray();
+		compare.DurationRation = TimeRatioMax;
+		compare.ArnFileSrcCacheIndex = SourceItems.ConvertAll(item => item.CacheFile.nFileIndex).ToArray();
+		compare.ArnFileSearchCacheIndex = SearchItems.ConvertAll(item => item.CacheFile.nFileIndex).ToArray();
 		if (!compare.PrepareDuplicateFound(bLoadAsComparison || UsesSequentialIndex))
 		{
 			compare.Dispose();

@@ -33,7 +33,7 @@ internal class EnumFilesThread : VcClassThread {
             Trace.TraceError("\tVcThreadEnumFile error line {0}", 47);
             return;
         }
-        if (session.IsBusy) {
+        if (session.SupportLog) {
             Trace.TraceInformation("\tVcThreadEnumFile start\tname={0}\tid={1}", Thread.CurrentThread.Name, Thread.CurrentThread.GetHashCode());
         }
         try {
@@ -47,8 +47,8 @@ internal class EnumFilesThread : VcClassThread {
             }
             session = ScanState;
             // Two passes are made only when the session uses a sequential index; the loop counts
-            // down so pass 1 (SkippedFiles into ScannedPaths) runs before pass 0 (FailedFiles into
-            // PendingPaths).
+            // down so pass 1 (SourceFolders into ScannedPaths) runs before pass 0 (SearchFolders
+            // into PendingPaths).
             int passCount = session.UsesSequentialIndex ? 2 : 1;
             // The lock is released before the directory walk so other threads can use the session
             // while the disk is scanned; each later access takes it again with a 30 second
@@ -67,13 +67,13 @@ internal class EnumFilesThread : VcClassThread {
                 session = ScanState;
                 if (pass == 0) {
                     FoundFiles = session.PendingPaths;
-                    SourceFolders = session.FailedFiles;
+                    SourceFolders = session.SearchFolders;
                     if (session.ReadState < ReadStatus.EnumFilesSrcCompleted) {
                         session.ReadState = ReadStatus.EnumFilesSrcCompleted;
                     }
                 } else {
                     FoundFiles = session.ScannedPaths;
-                    SourceFolders = session.SkippedFiles;
+                    SourceFolders = session.SourceFolders;
                 }
                 Monitor.Exit(ScanState);
                 if (FoundFiles == null || SourceFolders == null) {
@@ -108,7 +108,7 @@ internal class EnumFilesThread : VcClassThread {
             }
             m_bIsException = true;
         }
-        if (ScanState.IsBusy) {
+        if (ScanState.SupportLog) {
             Trace.TraceInformation("\tVcThreadEnumFile stop");
         }
         m_bIsCompleted = true;

@@ -533,7 +533,7 @@ internal class FrameSnapshot : IDisposable
 
 internal class SequenceBuffer : IDisposable
 {
-	public int Count;
+	public int Branch;
 
 	public SequenceType Kind;
 
@@ -542,20 +542,20 @@ internal class SequenceBuffer : IDisposable
 	public int[] Indices;
 
 	/// <summary>
-	/// Only records kind and count. Frames stays null and Indices is not set.
+	/// Only records kind and branch. Frames stays null and Indices is not set.
 	/// </summary>
 	public SequenceBuffer(SequenceType kind,
-	                      int count)
+	                      int branch)
 	{
 		this.Kind = kind;
-		this.Count = count;
+		this.Branch = branch;
 		this.Frames = null;
 	}
 
 	public SequenceBuffer()
 	{
 		this.Kind = SequenceType.None;
-		this.Count = 0;
+		this.Branch = 0;
 		this.Frames = null;
 		this.Indices = null;
 	}

@@ -119,15 +119,14 @@ class SyncPlan : IDisposable
     }
 
     /// <summary>
-    /// Matches on Count, not on the slot, so it depends on each SequenceBuffer's Count being its
-    /// branch index. Returns null when nothing matches.
+    /// Matches on each SequenceBuffer's Branch, not on the slot. Returns null when nothing matches.
     /// </summary>
     public SequenceBuffer FindSequence(SequenceType seqType, int index)
     {
         SequenceBuffer[] sequences = Sequences;
         for (int i = 0; i < sequences.Length; ++i)
         {
-            if (sequences[i] != null && sequences[i].Count == index && sequences[i].Kind == seqType)
+            if (sequences[i] != null && sequences[i].Branch == index && sequences[i].Kind == seqType)
             {
                 return sequences[i];
             }

@@ -254,7 +254,7 @@ internal partial class VideoCompareWorker : VcClassThread
     /// </summary>
     protected void UpdateCounts()
     {
-        ScanContext.WorkerCount = ScanContext.ThoroughItems.Count + ScanContext.StandardItems.Count;
+        ScanContext.FileCount = ScanContext.SearchItems.Count + ScanContext.SourceItems.Count;
         int scannedRemaining = ScanContext.ScannedPaths.Count - ScanContext.ReadCount;
         ComparisonSession session = ScanContext;
         int pendingRemaining = ScanContext.PendingPaths.Count - ScanContext.ErrorCount;
@@ -263,7 +263,7 @@ internal partial class VideoCompareWorker : VcClassThread
         // 40 ticks.
         if (session.UsesSequentialIndex)
         {
-            session.TotalTicks = (long)pendingRemaining * (long)scannedRemaining;
+            session.ComparisonTotalCount = (long)pendingRemaining * (long)scannedRemaining;
             long total = FrameTotal;
             limit = total * total;
         }
@@ -271,11 +271,11 @@ internal partial class VideoCompareWorker : VcClassThread
         {
             // Otherwise each unordered pair is counted once: n(n-1)/2, so 10 pending items give 45
             // ticks.
-            session.TotalTicks = (long)(pendingRemaining - 1) * (long)pendingRemaining / 2L;
+            session.ComparisonTotalCount = (long)(pendingRemaining - 1) * (long)pendingRemaining / 2L;
             int total = FrameTotal;
             limit = (long)(total - 1) * (long)total / 2L;
         }
-        ScanContext.TotalTicks = Math.Min(ScanContext.TotalTicks, limit);
+        ScanContext.ComparisonTotalCount = Math.Min(ScanContext.ComparisonTotalCount, limit);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -539,9 +539,9 @@ internal partial class VideoCompareWorker : VcClassThread
         FileInfo info = new FileInfo(path);
         file.FileLength = info.Length;
         file.LastWriteTime = info.LastWriteTime;
-        CacheStorage cache = ScanContext.CurrentOperation;
+        CacheStorage cache = ScanContext.Cache;
 
-        if (ScanContext.StandardItems.Count + ScanContext.ThoroughItems.Count >= FrameTotal)
+        if (ScanContext.SourceItems.Count + ScanContext.SearchItems.Count >= FrameTotal)
         {
             file.SetReportStatus(ReportStatus.MaxFileReached);
         }
@@ -609,7 +609,7 @@ internal partial class VideoCompareWorker : VcClassThread
             ScanContext.FileReports.Add(file.FileReport);
             if (file.IsValid)
             {
-                (isSource ? ScanContext.StandardItems : ScanContext.ThoroughItems).Add(file);
+                (isSource ? ScanContext.SourceItems : ScanContext.SearchItems).Add(file);
             }
             else if (isSource)
             {

@@ -232,13 +232,13 @@ namespace VideoComparerCore
                 bool useStrictMode = this.licenseType == LicenseType.Free;
                 lock (session)
                 {
-                    session.CurrentOperation = this.m_vcCompareCache;
-                    session.FailedFiles = this.m_listFolderSearch;
-                    session.SkippedFiles = this.m_listFolderSrc ?? new List<string>();
-                    session.UsesSequentialIndex = session.SkippedFiles.Count > 0;
+                    session.Cache = this.m_vcCompareCache;
+                    session.SearchFolders = this.m_listFolderSearch;
+                    session.SourceFolders = this.m_listFolderSrc ?? new List<string>();
+                    session.UsesSequentialIndex = session.SourceFolders.Count > 0;
                     session.ScanMode = this.m_scanMode;
-                    session.IsBusy = this.m_bSupportLog;
-                    session.ScaleFactor = this.m_dTimeRatioMax;
+                    session.SupportLog = this.m_bSupportLog;
+                    session.TimeRatioMax = this.m_dTimeRatioMax;
                     session.ReadStates = new ReadStatus[1];
                     session.ProcessStates = new ProcessStatus[1];
                 }
@@ -257,7 +257,7 @@ namespace VideoComparerCore
                 comparer.IsSilent = useStrictMode;
                 comparer.TagName = this.m_strNoNameForFree;
                 BackupThread backup = new BackupThread();
-                backup._Deleted = session;
+                backup.Session = session;
                 threads = new VcClassThread[] { enumFiles, worker, comparer, backup };
                 processors = new Thread[threads.Length];
                 for (int i = 0; i < threads.Length; i++)
@@ -272,11 +272,11 @@ namespace VideoComparerCore
                     Thread.Sleep(50);
                     if (Monitor.TryEnter(session, 30000))
                     {
-                        if (session.StartTicks > 0)
+                        if (session.ComparisonDoneCount > 0)
                         {
-                            this.m_dProgressCompareRate = session.StartTicks / Math.Max(stopwatch.Elapsed.TotalSeconds, 0.001);
+                            this.m_dProgressCompareRate = session.ComparisonDoneCount / Math.Max(stopwatch.Elapsed.TotalSeconds, 0.001);
                         }
-                        session.ReportIndex = session.ColorGroups.Count;
+                        session.GroupDuplicatedCount = session.ColorGroups.Count;
                         session.CountRequiredScans();
                         this.m_bMaxFileLimitReached = session.ReadyItems.Exists(item => item.CurrentReportStatus == ReportStatus.MaxFileReached);
                         Monitor.Exit(session);
@@ -869,7 +869,7 @@ namespace VideoComparerCore
                             // The group count is written before AssignColorGroups runs, so
                             // GroupDuplicatedCount reflects the groups that remain. For example, 5
                             // groups with 2 emptied give 3.
-                            this.m_vcStatistics.ReportIndex = this.m_vcStatistics.ColorGroups.Count;
+                            this.m_vcStatistics.GroupDuplicatedCount = this.m_vcStatistics.ColorGroups.Count;
                             this.m_vcStatistics.AssignColorGroups();
                             return true;
                         }
@@ -1029,38 +1029,39 @@ namespace VideoComparerCore
         {
             get
             {
-                return this.m_vcStatistics.WorkerCount;
+                return this.m_vcStatistics.FileCount;
             }
         }
         public long ComparisonDoneCount
         {
             get
             {
-                // This returns StartTicks from the session, which is the count shown as
+                // This returns ComparisonDoneCount from the session, which is the count shown as
                 // comparisons done.
-                return this.m_vcStatistics.StartTicks;
+                return this.m_vcStatistics.ComparisonDoneCount;
             }
         }
         public long ComparisonTotalCount
         {
             get
             {
-                return this.m_vcStatistics.TotalTicks;
+                return this.m_vcStatistics.ComparisonTotalCount;
             }
         }
         public int VideoDuplicatedCount
         {
             get
             {
-                return this.m_vcStatistics.ReportCount;
+                return this.m_vcStatistics.VideoDuplicatedCount;
             }
         }
         public int GroupDuplicatedCount
         {
             get
             {
-                // This returns ReportIndex, which RemoveFiles sets to the number of groups left.
-                return this.m_vcStatistics.ReportIndex;
+                // This returns GroupDuplicatedCount, which RemoveFiles sets to the number of groups
+                // left.
+                return this.m_vcStatistics.GroupDuplicatedCount;
             }
         }
         public double ComparisonRate
@@ -1317,7 +1318,7 @@ namespace VideoComparerCore
                     // The cache is written to the .temp path first and loaded back. Only if it
                     // loads does it replace the main file, so a bad save never overwrites a good
                     // cache.
-                    if (this.m_vcStatistics.CurrentOperation.Save(dataCacheTemp))
+                    if (this.m_vcStatistics.Cache.Save(dataCacheTemp))
                     {
                         CacheStorage vcCompareCache = new CacheStorage();
                         if (vcCompareCache.Load(dataCacheTemp))
