@@ -31,7 +31,7 @@ partial class CacheStorage : IDisposable
         {
             if (CacheContainer != null)
             {
-                ((IDisposable)CacheContainer).Dispose();
+                CacheContainer.Dispose();
             }
             CacheContainer = null;
         }
@@ -104,11 +104,11 @@ partial class CacheStorage : IDisposable
             if (fs != null)
             {
                 fs.Close();
-                ((IDisposable)fs).Dispose();
+                fs.Dispose();
             }
             if (mss != null)
             {
-                ((IDisposable)mss).Dispose();
+                mss.Dispose();
             }
         }
         catch (Exception)
@@ -190,7 +190,7 @@ partial class CacheStorage : IDisposable
 
                     if (CacheContainer != null)
                     {
-                        ((IDisposable)CacheContainer).Dispose();
+                        CacheContainer.Dispose();
                     }
                     this.CacheContainer = container;
 
@@ -253,13 +253,13 @@ partial class CacheStorage : IDisposable
             if (fs != null)
             {
                 fs.Close();
-                ((IDisposable)fs).Dispose();
+                fs.Dispose();
                 fs = null;
             }
 
             if (mss != null)
             {
-                ((IDisposable)mss).Dispose();
+                mss.Dispose();
             }
             mss = null;
 

@@ -760,7 +760,7 @@ internal partial class ProcessingContext : IDisposable
         }
         catch
         {
-            Module1.Free((void*)ptr);
+            Module1.Free(ptr);
             throw;
         }
         this.NativeBuffer = value;
@@ -850,13 +850,13 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
         FrameMatcherBase comparer = this.Comparer;
         if (comparer != null)
         {
-            ((IDisposable)comparer).Dispose();
+            comparer.Dispose();
         }
         this.Comparer = null;
         ProcessingContext buffer = this.Buffer;
         if (buffer != null)
         {
-            ((IDisposable)buffer).Dispose();
+            buffer.Dispose();
         }
         this.Buffer = null;
     }
@@ -1268,7 +1268,7 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
             this.State.ColorGroups[target].MergeFrom(group);
             if (group != null)
             {
-                ((IDisposable)group).Dispose();
+                group.Dispose();
             }
             group = this.State.ColorGroups[target];
         }
@@ -1300,7 +1300,7 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
         {
             return false;
         }
-        if ((object)next != (object)second && (object)second.Next != (object)first)
+        if (next != second && second.Next != first)
         {
             return false;
         }
@@ -1398,7 +1398,7 @@ internal partial class CompareThread : VideoComparerCore.VcClassThread
                 {
                     ComparisonSession current = this.State;
                     int decoded = current.DecodedFrames;
-                    if (decoded >= this.State.SearchItems.Count || (decoded >= 0 && (object)current.SearchItems[decoded] != (object)this.State.QueuedItems[i]))
+                    if (decoded >= this.State.SearchItems.Count || (decoded >= 0 && current.SearchItems[decoded] != this.State.QueuedItems[i]))
                     {
                         FrameMatcherBase.DisposeAll(this.State.QueuedItems[i].SubItems);
                         this.State.QueuedItems.Remove(this.State.QueuedItems[i]);

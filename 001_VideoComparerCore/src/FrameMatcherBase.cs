@@ -135,7 +135,7 @@ internal partial class FrameMatcherBase : IDisposable
                 }
                 // Keeps any status of 9 or higher instead of overwriting it with
                 // ErrorDurationGreaterMax.
-                if (9 > (int)file.CurrentReportStatus)
+                if (ReportStatus.ErrorDurationGreaterMax > file.CurrentReportStatus)
                 {
                     file.CurrentReportStatus = ReportStatus.ErrorDurationGreaterMax;
                 }
@@ -143,7 +143,7 @@ internal partial class FrameMatcherBase : IDisposable
             }
         }
         // A status of 8 or higher is kept; below that the file is marked ErrorDurationLessMin.
-        if (8 <= (int)file.CurrentReportStatus)
+        if (ReportStatus.ErrorDurationLessMin <= file.CurrentReportStatus)
         {
             return false;
         }
@@ -278,11 +278,11 @@ internal partial class FrameMatcherBase : IDisposable
             // down.
             int nextStatus = Math.Max((int)file.KfsReadStatus, (int)file.ReadStatus) + 1;
             file.ReadStatus = (ReadKfsStatus)nextStatus;
-            if ((int)forceDetection > 0)
+            if (forceDetection > ReadKfsStatus.Unknown)
             {
                 file.ReadStatus = (ReadKfsStatus)Math.Max(nextStatus, (int)forceDetection);
             }
-            if ((int)file.ReadStatus < 3)
+            if (file.ReadStatus < ReadKfsStatus.DetectKfFromHeaderSize)
             {
                 file.ReadStatus = ReadKfsStatus.DetectKfFromHeaderSize;
             }
@@ -290,7 +290,7 @@ internal partial class FrameMatcherBase : IDisposable
             {
                 file.ReadStatus = ReadKfsStatus.DetectKfFromFullAnalyze;
             }
-            if ((int)file.ReadStatus > 5)
+            if (file.ReadStatus > ReadKfsStatus.DetectKfFromFullAnalyze)
             {
                 file.ReadStatus = ReadKfsStatus.DetectKfFromFullAnalyze;
             }

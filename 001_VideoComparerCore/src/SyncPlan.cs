@@ -80,7 +80,7 @@ class SyncPlan : IDisposable
             {
                 if (Groups[pos] != null)
                 {
-                    ((IDisposable)Groups[pos]).Dispose();
+                    Groups[pos].Dispose();
                 }
             }
             Groups = null;
@@ -99,7 +99,7 @@ class SyncPlan : IDisposable
             {
                 if (Tracks[pos] != null)
                 {
-                    ((IDisposable)Tracks[pos]).Dispose();
+                    Tracks[pos].Dispose();
                 }
             }
             Tracks = null;
@@ -111,7 +111,7 @@ class SyncPlan : IDisposable
             {
                 if (Sequences[pos] != null)
                 {
-                    ((IDisposable)Sequences[pos]).Dispose();
+                    Sequences[pos].Dispose();
                 }
             }
             Sequences = null;

@@ -140,7 +140,7 @@ internal partial class VideoCompareWorker : VcClassThread
         FrameReaderBase reader = Reader;
         if (reader != null)
         {
-            ((IDisposable)reader).Dispose();
+            reader.Dispose();
         }
         Reader = null;
     }
@@ -415,14 +415,14 @@ internal partial class VideoCompareWorker : VcClassThread
                 ReportStatus siblingStatus = sibling.CurrentReportStatus;
                 // Status values of 3 and above count as finished; C# evaluates && before ||, so
                 // the second test stands on its own.
-                if ((int)siblingStatus >= 3 && input_file.BranchStatus == BranchReadStatus.DelaySameCache || (int)input_file.CurrentReportStatus >= 3)
+                if (siblingStatus >= ReportStatus.ErrorUnknow && input_file.BranchStatus == BranchReadStatus.DelaySameCache || input_file.CurrentReportStatus >= ReportStatus.ErrorUnknow)
                 {
                     input_file.Next = sibling;
                     input_file.BranchStatus = BranchReadStatus.Synchronous;
                     *mustWaitSync = false;
                     return;
                 }
-                if ((int)siblingStatus < 3)
+                if (siblingStatus < ReportStatus.ErrorUnknow)
                 {
                     *mustWaitSync = true;
                     // The sibling is not finished, so the pair is queued as a possible binary copy
@@ -523,7 +523,7 @@ internal partial class VideoCompareWorker : VcClassThread
         finally
         {
             Reader.IsStopRequested = true;
-            ((IDisposable)rules).Dispose();
+            rules.Dispose();
         }
     }
 

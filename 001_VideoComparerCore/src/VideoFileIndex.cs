@@ -128,7 +128,7 @@ class VideoFileIndex : IDisposable
                     // FreeBuffers is called on each sub-item before it is disposed.
                     SubItems[iItem].FreeBuffers();
 
-                    ((IDisposable)SubItems[iItem]).Dispose();
+                    SubItems[iItem].Dispose();
                 }
             }
             SubItems = null;

@@ -24,7 +24,7 @@ namespace VideoComparerCore
             Bitmap ohBitmap = pBitmap;
             if (ohBitmap != null)
             {
-                ((IDisposable)ohBitmap).Dispose();
+                ohBitmap.Dispose();
             }
 
             pBitmap = null;
@@ -37,7 +37,7 @@ namespace VideoComparerCore
                 Bitmap ohBitmap = pBitmap;
                 if (ohBitmap != null)
                 {
-                    ((IDisposable)ohBitmap).Dispose();
+                    ohBitmap.Dispose();
                 }
 
                 pBitmap = null;

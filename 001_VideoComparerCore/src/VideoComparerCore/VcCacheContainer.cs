@@ -152,7 +152,7 @@ namespace VideoComparerCore
                         Trace.Assert(m_listVcCacheFile[arUp[i]].nFileIndex == arUp[i]);
 
                         // dispose object
-                        ((IDisposable)m_listVcCacheFile[arUp[i]]).Dispose();
+                        m_listVcCacheFile[arUp[i]].Dispose();
                     }
                     m_listVcCacheFile.RemoveAt(arUp[i]);
                 }
@@ -448,7 +448,7 @@ namespace VideoComparerCore
                         if (vcCacheCompSessCln.PrepareDuplicateFound(vcCacheCompSessCln.ArnFileSrcCacheIndex.Length > 0) == false)
                         {
                             // delete added dupl
-                            ((IDisposable)vcCacheCompSessCln).Dispose();
+                            vcCacheCompSessCln.Dispose();
 
                             return false;
                         }
@@ -486,7 +486,7 @@ namespace VideoComparerCore
                         else
                         {
                             // delete added dupl
-                            ((IDisposable)vcCacheCompSessCln).Dispose();
+                            vcCacheCompSessCln.Dispose();
                         }
                     }
                 }

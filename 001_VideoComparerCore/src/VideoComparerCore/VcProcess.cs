@@ -88,7 +88,7 @@ namespace VideoComparerCore
                         }
                         else
                         {
-                            programData = (NativeHandle2*)0;
+                            programData = null;
                             flag = true;
                         }
                     }
@@ -96,7 +96,7 @@ namespace VideoComparerCore
                     {
                         if (!flag)
                         {
-                            Module1.Free((void*)memory);
+                            Module1.Free(memory);
                         }
                     }
                     // The pointer is stored before it is checked, so freeRessources frees it even
@@ -158,7 +158,7 @@ namespace VideoComparerCore
             ComparisonSession statistics = this.m_vcStatistics;
             if (statistics != null)
             {
-                ((IDisposable)statistics).Dispose();
+                statistics.Dispose();
             }
             this.m_vcStatistics = null;
             this.m_listVideoExtensionDefault = null;
@@ -166,13 +166,13 @@ namespace VideoComparerCore
             CacheStorage cache = this.m_vcCompareCache;
             if (cache != null)
             {
-                ((IDisposable)cache).Dispose();
+                cache.Dispose();
             }
             this.m_vcCompareCache = null;
             NativeHandle2* systemProgramData = this._systemProgramData;
             if (systemProgramData != null)
             {
-                Module1.Free((void*)systemProgramData);
+                Module1.Free(systemProgramData);
             }
             this._systemProgramData = null;
         }
@@ -226,7 +226,7 @@ namespace VideoComparerCore
                     {
                         this.m_vcCompareCache.Container.MergeContainer(partCache.Container);
                     }
-                    ((IDisposable)partCache).Dispose();
+                    partCache.Dispose();
                 }
                 this.m_vcCompareCache.Container.ResetFileStatuses();
                 bool useStrictMode = this.licenseType == LicenseType.Free;
@@ -309,7 +309,7 @@ namespace VideoComparerCore
             {
                 for (int i = 0; i < threads.Length; i++)
                 {
-                    ((IDisposable)threads[i]).Dispose();
+                    threads[i].Dispose();
                 }
                 this.m_bIsCompleted = true;
                 this.m_bIsProcessing = false;
@@ -941,7 +941,7 @@ namespace VideoComparerCore
                 CacheStorage vcCompareCache = this.m_vcCompareCache;
                 if (vcCompareCache != null)
                 {
-                    ((IDisposable)vcCompareCache).Dispose();
+                    vcCompareCache.Dispose();
                 }
                 this.m_vcCompareCache = null;
             }
@@ -1323,7 +1323,7 @@ namespace VideoComparerCore
                         CacheStorage vcCompareCache = new CacheStorage();
                         if (vcCompareCache.Load(dataCacheTemp))
                         {
-                            ((IDisposable)vcCompareCache).Dispose();
+                            vcCompareCache.Dispose();
                             if (System.IO.File.Exists(dataCache))
                             {
                                 System.IO.File.Delete(dataCache);
@@ -1342,7 +1342,7 @@ namespace VideoComparerCore
                             result = true;
                             break;
                         }
-                        ((IDisposable)vcCompareCache).Dispose();
+                        vcCompareCache.Dispose();
                     }
                     // A failed attempt deletes its .temp file so the next attempt starts from a
                     // clean state.
