@@ -1,5 +1,5 @@
-// Example of part 2: the four controls in one window; the checked folders are printed when it
-// closes. An optional argument closes it after that many seconds.
+// Example of CircularProgressProject.dll: the four controls in one window; the checked folders
+// are printed when it closes. An optional argument closes it after that many seconds.
 using System;
 using System.Drawing;
 using System.Windows.Forms;

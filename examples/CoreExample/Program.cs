@@ -1,4 +1,4 @@
-// Example of part 1: what the desktop program does up to the licence check.
+// Example of VideoComparerCore.dll: what the desktop program does up to the licence check.
 using System;
 using System.Collections.Generic;
 using VideoComparerCore;

@@ -596,7 +596,7 @@ namespace VideoComparerCore
                 {
                     if (this.m_vcStatistics.ColorGroups != null)
                     {
-                        // With AllGroup, no group is touched and the call still returns true.
+                        // With None, no group is touched and the call still returns true.
                         if (this.m_groupKeepSel != GroupKeepSel.None)
                         {
                             VcVideoGroupSelector vcVideoGroupSelector = new VcVideoGroupSelector();

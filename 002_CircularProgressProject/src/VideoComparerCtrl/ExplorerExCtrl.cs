@@ -25,31 +25,31 @@ namespace VideoComparerCtrl
 
         
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
-        static extern bool DestroyIcon(IntPtr p0);
+        static extern bool DestroyIcon(IntPtr hIcon);
         
         
         [DllImport("shell32.dll", EntryPoint = "#71")]
         static extern bool Shell_GetImageLists(
-              ref IntPtr p0,
-              ref IntPtr p1);
+              ref IntPtr phimlLarge,
+              ref IntPtr phimlSmall);
         
         
         [DllImport("shell32.dll", EntryPoint = "#2", SetLastError = true, CharSet = CharSet.Auto)]
         static extern uint SHChangeNotifyRegister(
-               IntPtr p0,
-               int p1,
-               int p2,
-               uint p3,
-               int p4,
-               ShellChangeEntry* p5);
+               IntPtr hwnd,
+               int fSources,
+               int fEvents,
+               uint wMsg,
+               int cEntries,
+               ShellChangeEntry* pshcne);
 
         
         [DllImport("shell32.dll", EntryPoint = "#4", CharSet = CharSet.Auto)]
-        static extern bool SHChangeNotifyDeregister(uint p0);
+        static extern bool SHChangeNotifyDeregister(uint ulID);
 
         
         [DllImport("comctl32.dll", SetLastError = true)]
-        static extern IntPtr ImageList_GetIcon(IntPtr p0, int p1, int p2);
+        static extern IntPtr ImageList_GetIcon(IntPtr himl, int i, int flags);
 
         
         [DllImport("Shell32.dll", EntryPoint = "#660")]
@@ -106,7 +106,7 @@ namespace VideoComparerCtrl
             string[] pDirectories = new string[64];
             int nDirectoriesCount = 0;
 
-            InternalmEnumDirectories(Nodes, ref pDirectories, &nDirectoriesCount);
+            InternalEnumDirectories(Nodes, ref pDirectories, &nDirectoriesCount);
             Array.Resize(ref pDirectories, nDirectoriesCount);
             return pDirectories;
         }
@@ -356,7 +356,7 @@ namespace VideoComparerCtrl
             m_bIsInit = false;
         }
 
-        protected void InternalmEnumDirectories(TreeNodeCollection pNodeCollection, ref string[] pDirectories, int* nDirectoriesCount)
+        protected void InternalEnumDirectories(TreeNodeCollection pNodeCollection, ref string[] pDirectories, int* nDirectoriesCount)
         {
             NativeResourceHolder pItemData;
             TreeNode pNode;
@@ -379,7 +379,7 @@ namespace VideoComparerCtrl
                         // its whole subtree.
                         if (pNode.Level < 2)
                         {
-                            this.InternalmEnumDirectories(pNode.Nodes, ref pDirectories, nDirectoriesCount);
+                            this.InternalEnumDirectories(pNode.Nodes, ref pDirectories, nDirectoriesCount);
                         }
                         else if (pItemData.PrimaryText != null && pItemData.PrimaryText.Length > 0)
                         {
@@ -399,7 +399,7 @@ namespace VideoComparerCtrl
                     }
                     else if (pItemData.CheckedState == CheckState.Indeterminate)
                     {
-                        this.InternalmEnumDirectories(pNode.Nodes, ref pDirectories, nDirectoriesCount);
+                        this.InternalEnumDirectories(pNode.Nodes, ref pDirectories, nDirectoriesCount);
                     }
                 }
             }
