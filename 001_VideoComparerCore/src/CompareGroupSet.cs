@@ -26,7 +26,7 @@ internal class CompareGroupSet : IDisposable
     }
 
 
-    private void _Dispose()
+    private void DisposeData()
     {
         if (DataPairs != null)
         {
@@ -142,7 +142,7 @@ internal class CompareGroupSet : IDisposable
     {
         if (bDisposing)
         {
-            _Dispose();
+            DisposeData();
         }
 
     }

@@ -189,7 +189,7 @@ partial class FrameReaderBase : NativePointerTracker
 	/// <summary>
 	/// One pass of the decode thread: every queued file is processed, and its IsPending cleared
 	/// </summary>
-	protected void _startProcess()
+	protected void ProcessQueue()
 	{
 		while (!StopRequested)
 		{
@@ -371,7 +371,7 @@ partial class FrameReaderBase : NativePointerTracker
 				// even when no work is signalled.
 				if (WorkSignal.WaitOne(100))
 				{
-					_startProcess();
+					ProcessQueue();
 				}
 			}
 

@@ -116,7 +116,7 @@ class VideoFileIndex : IDisposable
     /// Disposes the entries and sub-items and drops the lists, so the instance must not be used
     /// again after Dispose.
     /// </summary>
-    private void _Dispose() {
+    private void DisposeData() {
 
         DisposeEntries(ref Entries);
 
@@ -672,7 +672,7 @@ class VideoFileIndex : IDisposable
     /// </summary>
     protected virtual void Dispose(bool disposing) {
         if (disposing) {
-            _Dispose();
+            DisposeData();
         }
     }
 

@@ -21,12 +21,12 @@ public class TreeView3States : TreeView {
 
     void cleanup() {
         if (ImageList != null) {
-            (ImageList as IDisposable)?.Dispose();
+            ImageList.Dispose();
         }
         ImageList = null;
 
         if (m_pImageListState != null) {
-            (m_pImageListState as IDisposable)?.Dispose();
+            m_pImageListState.Dispose();
         }
         m_pImageListState = null;
     }

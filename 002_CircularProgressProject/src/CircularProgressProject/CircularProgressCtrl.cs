@@ -82,7 +82,7 @@ namespace CircularProgressProject
         /// Dispose components.
         /// </summary>
         void cleanup() {
-            if (components != null) (components as IDisposable)?.Dispose();
+            if (components != null) components.Dispose();
         }
 
         public bool EnableProgress

@@ -30,7 +30,7 @@ namespace VideoComparerExplorer
         {
             // Disposes the designer container, if one was created, together with the components it
             // holds.
-            if (components != null) (components as IDisposable)?.Dispose();
+            if (components != null) components.Dispose();
         }
 
         protected override void Dispose(bool disposing)
