@@ -240,8 +240,8 @@ internal partial class FrameMatcherBase : IDisposable
     }
 
     /// <summary>
-    /// Calls FreeBuffers and then disposes each slot, and clears the list at the end; a null list is
-    /// ignored.
+    /// Calls FreeBuffers and then disposes each slot, and clears the list at the end; a null list
+    /// is ignored.
     /// </summary>
     public static void DisposeAll(List<ReportSlot> slots)
     {

@@ -58,8 +58,8 @@ internal class ReportSlot : IDisposable {
         CopyFrom(source, true);
     }
     /// <summary>
-    /// Samples and Handles are set to null afterwards, so a second call passes nothing to Module1.Free
-    /// again.
+    /// Samples and Handles are set to null afterwards, so a second call passes nothing to
+    /// Module1.Free again.
     /// </summary>
     public unsafe void FreeBuffers() {
         int index;

@@ -624,8 +624,8 @@ internal partial class VideoCompareWorker : VcClassThread
     }
 
     /// <summary>
-    /// Has the reader's thread read the file (readKeyFrames: its key frames) and waits for it; false
-    /// when that failed or the worker was stopped.
+    /// Has the reader's thread read the file (readKeyFrames: its key frames) and waits for it;
+    /// false when that failed or the worker was stopped.
     /// </summary>
     private bool Read(VideoFileIndex file, bool readKeyFrames)
     {
